@@ -1,0 +1,51 @@
+using RentaZa.Monitor;
+using Xunit;
+
+namespace RentaZa.Tests;
+
+public class MonitorTests
+{
+    [Fact]
+    public void M1_Edid_checksum_name_and_c_array()
+    {
+        var edid = EdidUretici.Uret(MonitorCihaz.Tercih);
+        Assert.Equal(128, edid.Length);
+        Assert.True(EdidUretici.SaglamaGecerli(edid));
+        Assert.Equal("RentaZaMonito", EdidUretici.AdOku(edid));
+        Assert.Equal("Kisa", EdidUretici.AdOku(EdidUretici.Uret(MonitorCihaz.Tercih, "Kisa")));
+
+        var bozuk = (byte[])edid.Clone();
+        bozuk[30]++;
+        Assert.False(EdidUretici.SaglamaGecerli(bozuk));
+
+        Assert.Equal(edid, EdidUretici.CDizisindenOku(EdidUretici.CDizi()));
+        Assert.True(EdidUretici.SaglamaGecerli(EdidUretici.Uret(new MonitorKip(1280, 720, 60))));
+    }
+
+    static EkranAdayi Aday(int i, bool birincil) => new(i, 0, 0, 800, 600, birincil, "DISPLAY" + i, "Generic");
+
+    [Fact]
+    public void M2_Screen_choice_prefers_virtual_then_primary_then_first()
+    {
+        var sanal = new EkranAdayi(7, 0, 0, 1920, 1080, false, "\\\\.\\DISPLAY7", "RentaZa Monitor");
+        EkranAdayi[] liste = [Aday(3, false), Aday(4, true), sanal];
+        Assert.Equal(7, EkranSecici.Sec(liste, true));
+        Assert.Equal(4, EkranSecici.Sec(liste, false));
+        Assert.Equal(3, EkranSecici.Sec([Aday(3, false), Aday(5, false)], true));
+        Assert.Equal(-1, EkranSecici.Sec([], true));
+
+        Assert.False(EkranSecici.SanalTercih("0", true));
+        Assert.True(EkranSecici.SanalTercih("1", false));
+        Assert.True(EkranSecici.SanalTercih("yes", true));
+        Assert.False(EkranSecici.SanalTercih(null, false));
+    }
+
+    [Fact]
+    public void M3_Ioctl_codes()
+    {
+        Assert.Equal(MonitorIoctl.Tak, MonitorIoctl.Ctl(MonitorIoctl.TakFn));
+        Assert.Equal(0x222004u, MonitorIoctl.Tak);
+        Assert.Equal(0x222008u, MonitorIoctl.Cikar);
+        Assert.Equal(MonitorIoctl.Cikar, MonitorIoctl.Ctl(MonitorIoctl.CikarFn));
+    }
+}
