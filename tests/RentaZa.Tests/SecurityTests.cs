@@ -1,0 +1,81 @@
+using System.Text;
+using Org.BouncyCastle.Crypto.Agreement.Srp;
+using Org.BouncyCastle.Crypto.Digests;
+using Org.BouncyCastle.Math;
+using Org.BouncyCastle.Security;
+using RentaZa.Core.Security;
+using Xunit;
+
+namespace RentaZa.Tests;
+
+public class SecurityTests
+{
+    // Viewer tarafı: tek özel a, her yuva için x, S ve M1.
+    sealed class SrpIstemci
+    {
+        readonly BigInteger _a;
+        public BigInteger A { get; }
+        public SrpIstemci()
+        {
+            var g = SrpParams.Group;
+            _a = Srp6Utilities.GeneratePrivateValue(new Sha256Digest(), g.N, g.G, new SecureRandom());
+            A = g.G.ModPow(_a, g.N);
+        }
+
+        public (BigInteger M1, BigInteger S) Kanit(byte[] salt, string kimlik, string parola, BigInteger b)
+        {
+            var g = SrpParams.Group;
+            var d = new Sha256Digest();
+            var x = Srp6Utilities.CalculateX(d, g.N, salt, Encoding.UTF8.GetBytes(kimlik), Encoding.UTF8.GetBytes(parola));
+            var u = Srp6Utilities.CalculateU(d, g.N, A, b);
+            var k = Srp6Utilities.CalculateK(d, g.N, g.G);
+            var s = b.Subtract(g.G.ModPow(x, g.N).Multiply(k).Mod(g.N)).Mod(g.N).ModPow(u.Multiply(x).Add(_a), g.N);
+            return (Srp6Utilities.CalculateM1(d, g.N, A, b, s), s);
+        }
+    }
+
+    static (byte[] Salt, Srp6Server Server, BigInteger B) Yuva(string kimlik, string parola)
+    {
+        var salt = SrpParams.NewSalt();
+        var v = SrpParams.NewVerifierGenerator().GenerateVerifier(salt, Encoding.UTF8.GetBytes(kimlik), Encoding.UTF8.GetBytes(parola));
+        var server = SrpParams.NewServer(SrpParams.FromBase64ToBigInteger(SrpParams.ToBase64(v)));
+        return (salt, server, server.GenerateServerCredentials());
+    }
+
+    [Fact]
+    public void A2_Srp_one_client_A_serves_pin_and_perm_slots()
+    {
+        var pin = Yuva("123456789", "482913");
+        var perm = Yuva("123456789|perm", "kalici-parola");
+        var istemci = new SrpIstemci();
+        var a = SrpParams.FromBase64ToBigInteger(SrpParams.ToBase64(istemci.A));
+        pin.Server.CalculateSecret(a);
+        perm.Server.CalculateSecret(a);
+
+        var (m1, s) = istemci.Kanit(pin.Salt, "123456789", "482913", pin.B);
+        Assert.True(pin.Server.VerifyClientEvidenceMessage(m1));
+        var g = SrpParams.Group;
+        Assert.Equal(pin.Server.CalculateServerEvidenceMessage(), Srp6Utilities.CalculateM2(new Sha256Digest(), g.N, istemci.A, m1, s));
+
+        var (yanlis, _) = istemci.Kanit(perm.Salt, "123456789|perm", "482913", perm.B);
+        Assert.False(perm.Server.VerifyClientEvidenceMessage(yanlis));
+
+        Assert.ThrowsAny<Exception>(() => SrpParams.FromBase64ToBigInteger("bozuk*A"));
+    }
+
+    [Fact]
+    public void PeerCipher_round_trip_and_tampering()
+    {
+        var sid = Guid.NewGuid();
+        var veri = Encoding.UTF8.GetBytes("ekran karesi");
+        var sifreli = new PeerCipher("482913", sid).Encrypt(veri);
+        Assert.Equal(12 + veri.Length + 16, sifreli.Length);
+        Assert.Equal(veri, new PeerCipher("482913", sid).Decrypt(sifreli));
+
+        var bozuk = (byte[])sifreli.Clone();
+        bozuk[20] ^= 1;
+        Assert.ThrowsAny<Exception>(() => new PeerCipher("482913", sid).Decrypt(bozuk));
+        Assert.ThrowsAny<Exception>(() => new PeerCipher("482913", Guid.NewGuid()).Decrypt(sifreli));
+        Assert.ThrowsAny<Exception>(() => new PeerCipher("000000", sid).Decrypt(sifreli));
+    }
+}
