@@ -1,3 +1,4 @@
+#nullable enable
 // What the Polyfill package lacks and the first commit uses on net48.
 using System.Diagnostics;
 using System.IO.Pipes;
