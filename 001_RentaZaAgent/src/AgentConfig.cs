@@ -343,6 +343,7 @@ public sealed class AgentConfig
                             if (!string.IsNullOrEmpty(kalici))
                                 config.SetPermAccessVerifier(kalici);
                         }
+                        config._kimlikBilgisiDegisti = true;
                         config.Save();
                     }
                     if (config.EskiDonanimKararidiTemizle())

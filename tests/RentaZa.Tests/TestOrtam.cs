@@ -1,49 +1,58 @@
 using System.Runtime.CompilerServices;
 
-namespace RentaZa.Tests;
-
-/// <summary>Bütün koşu için tek geçici ayar klasörü ve yerel sunucu adresi.</summary>
-static class TestOrtam
+namespace RentaZa.Tests
 {
-    public static readonly string Klasor = Path.Combine(Path.GetTempPath(), "rentaza-test-" + Guid.NewGuid().ToString("N"));
 
-    [ModuleInitializer]
-    internal static void Kur()
+    /// <summary>Bütün koşu için tek geçici ayar klasörü ve yerel sunucu adresi.</summary>
+    static class TestOrtam
     {
-        Directory.CreateDirectory(Klasor);
-        Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", Path.Combine(Klasor, "config"));
-        Environment.SetEnvironmentVariable("RENTAZA_SERVER_URL", "ws://127.0.0.1:18080/ws");
-    }
+        public static readonly string Klasor = Path.Combine(Path.GetTempPath(), "rentaza-test-" + Guid.NewGuid().ToString("N"));
 
-    public static string YeniKlasor()
-    {
-        var k = Path.Combine(Klasor, Guid.NewGuid().ToString("N"));
-        Directory.CreateDirectory(k);
-        return k;
-    }
-
-    /// <summary>Koşul doğru olana dek bekler (en çok ms).</summary>
-    public static bool Bekle(Func<bool> kosul, int ms = 5000)
-    {
-        var son = DateTime.UtcNow.AddMilliseconds(ms);
-        while (DateTime.UtcNow < son)
+        [ModuleInitializer]
+        internal static void Kur()
         {
-            if (kosul()) return true;
-            Thread.Sleep(50);
+            Directory.CreateDirectory(Klasor);
+            Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", Path.Combine(Klasor, "config"));
+            Environment.SetEnvironmentVariable("RENTAZA_SERVER_URL", "ws://127.0.0.1:18080/ws");
         }
-        return kosul();
-    }
 
-    /// <summary>Bir işi STA iş parçacığında çalıştırır (pano, pencereler).</summary>
-    public static T Sta<T>(Func<T> is_)
-    {
-        T sonuc = default!;
-        Exception? hata = null;
-        var t = new Thread(() => { try { sonuc = is_(); } catch (Exception e) { hata = e; } });
-        t.SetApartmentState(ApartmentState.STA);
-        t.Start();
-        t.Join();
-        if (hata is not null) throw hata;
-        return sonuc;
+        public static string YeniKlasor()
+        {
+            var k = Path.Combine(Klasor, Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(k);
+            return k;
+        }
+
+        /// <summary>Koşul doğru olana dek bekler (en çok ms).</summary>
+        public static bool Bekle(Func<bool> kosul, int ms = 5000)
+        {
+            var son = DateTime.UtcNow.AddMilliseconds(ms);
+            while (DateTime.UtcNow < son)
+            {
+                if (kosul()) return true;
+                Thread.Sleep(50);
+            }
+            return kosul();
+        }
+
+        /// <summary>Bir işi STA iş parçacığında çalıştırır (pano, pencereler).</summary>
+        public static T Sta<T>(Func<T> is_)
+        {
+            T sonuc = default!;
+            Exception? hata = null;
+            var t = new Thread(() => { try { sonuc = is_(); } catch (Exception e) { hata = e; } });
+            t.SetApartmentState(ApartmentState.STA);
+            t.Start();
+            t.Join();
+            if (hata is not null) throw hata;
+            return sonuc;
+        }
     }
+}
+
+namespace System.Runtime.CompilerServices
+{
+    // Kütüphanelerin iç kopyaları birden çok olduğundan testler kendi tanımını kullanır.
+    [AttributeUsage(AttributeTargets.Method, Inherited = false)]
+    sealed class ModuleInitializerAttribute : Attribute { }
 }

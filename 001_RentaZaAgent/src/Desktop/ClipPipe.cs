@@ -57,7 +57,7 @@ internal static class ClipPipe
     /// at least 28 bytes.
     /// </summary>
     public static (Guid clipId, int index, long offset, ReadOnlyMemory<byte> data) DecodeClipData(byte[] body) =>
-        (new Guid(body.AsSpan(0, 16)), BinaryPrimitives.ReadInt32LittleEndian(body.AsSpan(16)),
+        (new Guid(body.AsSpan(0, 16).ToArray()), BinaryPrimitives.ReadInt32LittleEndian(body.AsSpan(16)),
          BinaryPrimitives.ReadInt64LittleEndian(body.AsSpan(20)), body.AsMemory(28));
 
     private static byte[] Compose(byte[] json, byte[]? tail)
@@ -76,6 +76,6 @@ internal static class ClipPipe
         int n = BinaryPrimitives.ReadInt32LittleEndian(body);
         // Returns a null tail when nothing follows the JSON, so an empty tail and a missing tail
         // decode the same way.
-        return (body[4..(4 + n)], body.Length > 4 + n ? body[(4 + n)..] : null);
+        return (body.AsSpan(4, n).ToArray(), body.Length > 4 + n ? body.AsSpan(4 + n).ToArray() : null);
     }
 }

@@ -34,9 +34,9 @@ public interface IDesktopChannel : IDisposable
     void SetAudio(bool on);
     bool SetPrivacy(bool on, string byName, int mode);
     bool PrivacyActive { get; }
-    public bool MetinGirisi => false;
-    public bool SifreAlani => false;
-    public int MetinTikSayaci => 0;
+    bool MetinGirisi { get; }
+    bool SifreAlani { get; }
+    int MetinTikSayaci { get; }
 
     int CursorShape { get; }
     bool IcerikKaydirir { get; }
