@@ -1,3 +1,4 @@
+using RentaZa.Agent.Desktop;
 using RentaZa.Agent.Transfer;
 
 namespace RentaZa.Agent;
@@ -10,6 +11,10 @@ public static class Program
         string? deger = args.Length > 1 ? args[1] : null;
         switch (kip)
         {
+            case "--pano-yardimci" when deger is not null:
+                return PanoYardimcisi.YardimciCalistir(deger);
+            case "--elevated-worker" when deger is not null:
+                return ElevatedWorker.Calistir(deger);
             case "--transfer-ui" when deger is not null:
                 return AktarimBildirimi.YardimciCalistir(deger);
             case "--fix-acl":
