@@ -221,7 +221,8 @@ namespace Vortice.MediaFoundation
             var (w, h) = Boyut(Cikis);
             if (!Cikis.GetBlobSizeVarMi()) Cikis.SetBlob(Anahtar.SequenceHeader, [0, 0, 0, 1, 0x67, (byte)(w >> 8), (byte)w, (byte)(h >> 8), (byte)h]);
             int gop = _codecApi.Degerler.TryGetValue(Anahtar.GopSize, out var g) ? Convert.ToInt32(g) : 0;
-            anahtarKare = _kare == 0 || (gop > 0 && _kare % gop == 0) || _codecApi.Degerler.Remove(Anahtar.ForceKeyFrame);
+            bool zorla = _codecApi.Degerler.Remove(Anahtar.ForceKeyFrame);
+            anahtarKare = zorla || _kare == 0 || (gop > 0 && _kare % gop == 0);
             _kare++;
             cikis = new byte[8 + nv12.Length];
             BinaryPrimitives.WriteInt32LittleEndian(cikis, w);

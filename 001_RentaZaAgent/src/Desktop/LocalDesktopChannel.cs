@@ -112,7 +112,7 @@ public sealed class LocalDesktopChannel : IDesktopChannel
         lock (_kilit)
         {
             var aday = _adaylar.FirstOrDefault(a => a.Index == index);
-            if (aday.Genislik <= 0 || aday.Index == _etkin.Index) return;
+            if (aday.Genislik <= 0) return;
             _etkin = aday;
             _gdi?.SetRegion(aday.X, aday.Y, aday.Genislik, aday.Yukseklik);
             _hizli?.SetSource(aday.X, aday.Y, aday.Genislik, aday.Yukseklik);

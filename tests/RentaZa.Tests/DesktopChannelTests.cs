@@ -1,0 +1,154 @@
+using System.Drawing;
+using System.IO.Pipes;
+using System.Text;
+using System.Windows.Forms;
+using RentaZa.Agent.Approval;
+using RentaZa.Agent.Desktop;
+using RentaZa.Core.Protocol;
+using RentaZa.Core.Wire;
+using RentaZa.Media;
+using Xunit;
+using WinClipboard = System.Windows.Forms.Clipboard;
+
+namespace RentaZa.Tests;
+
+[Collection("Ekran")]
+public class DesktopChannelTests
+{
+    static LocalDesktopChannel Kanal()
+    {
+        LocalDesktopChannel.DisableDesktopDuplication = false;
+        LocalDesktopChannel.GpuTamamenKapali = false;
+        VideoEncoderFactory.DisableHardware = false;
+        var k = new LocalDesktopChannel(isSecureDesktop: false);
+        k.Start();
+        return k;
+    }
+
+    [Fact]
+    public void A3_Channel_lists_the_screen_sends_tiles_and_reselects()
+    {
+        using var k = Kanal();
+        var ekran = Screen.PrimaryScreen!.Bounds;
+        var m = Assert.Single(k.Monitors);
+        Assert.Equal((ekran.Width, ekran.Height, true), (m.Width, m.Height, m.Primary));
+        Assert.Equal((ekran.Width, ekran.Height), (k.Width, k.Height));
+        var karo = Assert.Single(k.Poll(70, forceFull: true));
+        using (var img = Image.FromStream(new MemoryStream(karo.Jpeg))) Assert.Equal(ekran.Size, img.Size);
+        var nesil = k.Generation;
+        k.SelectMonitor(m.Index);
+        Assert.Equal(nesil + 1, k.Generation);
+        k.SelectMonitor(99);
+        Assert.Equal(nesil + 1, k.Generation);
+    }
+
+    [Fact]
+    public void A4_Video_path_starts_with_a_key_frame_and_waits_for_acks()
+    {
+        using var k = Kanal();
+        Assert.Empty(k.PollVideo(forceKey: true));
+        k.SetCodec(true);
+        Assert.True(k.H264);
+        var ilk = Assert.Single(k.PollVideo(forceKey: false, forceCapture: true));
+        Assert.True(ilk.KeyFrame);
+        Assert.Equal((k.Width & ~1, k.Height & ~1), (ilk.Width, ilk.Height));
+        var ikinci = Assert.Single(k.PollVideo(forceKey: false, forceCapture: true));
+        Assert.False(ikinci.KeyFrame);
+        Assert.Empty(k.PollVideo(forceKey: true, forceCapture: true));
+        k.NotifyFrameConsumed();
+        Assert.True(Assert.Single(k.PollVideo(forceKey: true, forceCapture: true)).KeyFrame);
+        using var dec = new H264Decoder(ilk.Width, ilk.Height);
+        Assert.Equal(ilk.Width * ilk.Height * 3 / 2, Assert.Single(dec.Decode(ilk.Data)).Length);
+    }
+
+    [Fact]
+    public void A13_Worker_bridge_carries_monitors_tiles_and_commands()
+    {
+        Assert.False(ElevationRequest.IsteManuel());
+        ElevationRequest.Iste("regedit");
+        Assert.False(ElevationRequest.Uygulanabilir());
+
+        var ad = "RentaZaIsciTest_" + Guid.NewGuid().ToString("N");
+        using var boru = new NamedPipeServerStream(ad, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var isci = Task.Run(() => ElevatedWorker.Calistir(ad));
+        boru.WaitForConnection();
+        var vekil = new ElevatedDesktopChannel(new PipeLink(boru));
+        vekil.Start();
+        Assert.True(TestOrtam.Bekle(() => vekil.Monitors.Count == 1));
+        Assert.Equal(Screen.PrimaryScreen!.Bounds.Width, vekil.Width);
+        Assert.True(TestOrtam.Bekle(() => vekil.Poll(70, false).Count > 0));
+
+        var nesil = vekil.Generation;
+        vekil.SelectMonitor(vekil.ActiveMonitor);
+        Assert.True(TestOrtam.Bekle(() => vekil.Generation > nesil));
+
+        vekil.SetCodec(true);
+        IReadOnlyList<VideoPacket> paketler = [];
+        Assert.True(TestOrtam.Bekle(() => (paketler = vekil.PollVideo(forceKey: true)).Count > 0));
+        Assert.True(paketler[0].KeyFrame);
+
+        vekil.Dispose();
+        Assert.True(isci.Wait(5000));
+        Assert.Equal(0, isci.Result);
+    }
+
+    [Fact]
+    public void A16_Clipboard_helper_applies_text_and_answers_applied()
+    {
+        var ad = "RentaZaPanoTest_" + Guid.NewGuid().ToString("N");
+        using var boru = new NamedPipeServerStream(ad, PipeDirection.InOut, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous);
+        var yardimci = Task.Run(() => PanoYardimcisi.YardimciCalistir(ad));
+        boru.WaitForConnection();
+        var link = new PipeLink(boru);
+        var clipId = Guid.NewGuid().ToString();
+        link.WriteAsync(PipeMsg.ClipApply, ClipPipe.EncodeApply(new ClipboardAnnounceMessage { ClipId = clipId, Kind = "text" }, Encoding.UTF8.GetBytes("yardımcıdan"))).Wait();
+        (PipeMsg Type, byte[] Body)? m;
+        do m = link.ReadAsync().Result; while (m is { Type: not PipeMsg.ClipApplied });
+        Assert.Equal(clipId, Encoding.UTF8.GetString(m!.Value.Body));
+        Assert.Equal("yardımcıdan", TestOrtam.Sta(WinClipboard.GetText));
+        link.Dispose();
+        Assert.True(yardimci.Wait(5000));
+        Assert.Equal(0, yardimci.Result);
+    }
+
+    [Fact]
+    public void A17_Drop_writes_pulled_files_into_the_target_folder()
+    {
+        using var k = Kanal();
+        var icerik = Enumerable.Range(0, 70_000).Select(i => (byte)i).ToArray();
+        var clip = Guid.NewGuid();
+        k.ClipboardPullRequested += r => k.FeedClipData(clip, r.Index, r.Offset, icerik.AsMemory((int)r.Offset, r.Length));
+        var hedef = TestOrtam.YeniKlasor();
+        Assert.Equal(hedef, LocalDesktopChannel.HedefKlasoruCoz(hedef));
+        Assert.NotEqual(Path.Combine(hedef, "yok"), LocalDesktopChannel.HedefKlasoruCoz(Path.Combine(hedef, "yok")));
+        k.DropFiles(new DropFilesMessage
+        {
+            TargetFolder = hedef,
+            Announce = new ClipboardAnnounceMessage { ClipId = clip.ToString(), Kind = "files", Files = [new() { Name = "rapor.bin", Size = icerik.Length }] },
+        });
+        var yol = Path.Combine(hedef, "rapor.bin");
+        Assert.True(TestOrtam.Bekle(() => File.Exists(yol) && new FileInfo(yol).Length == icerik.Length));
+        Assert.True(TestOrtam.Bekle(() => { try { return File.ReadAllBytes(yol).SequenceEqual(icerik); } catch (IOException) { return false; } }));
+    }
+
+    [Fact]
+    public void A18_Privacy_window_covers_the_screen_until_turned_off()
+    {
+        using var k = Kanal();
+        Assert.True(k.SetPrivacy(true, "Destek", 0));
+        Assert.True(k.PrivacyActive);
+        var pencere = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.BackColor == Color.Black);
+        Assert.NotNull(pencere);
+        Assert.Contains("Destek is connected", pencere!.Controls[0].Text);
+        Assert.True(k.SetPrivacy(false, "Destek", 0));
+        Assert.False(k.PrivacyActive);
+    }
+
+    [Fact]
+    public async Task Approval_prompt_refuses_when_time_runs_out()
+    {
+        var once = DateTime.UtcNow;
+        Assert.False(await new LocalApprovalPrompt().RequestAsync("Ziyaretçi", 1));
+        Assert.True(DateTime.UtcNow - once >= TimeSpan.FromSeconds(0.9));
+    }
+}
