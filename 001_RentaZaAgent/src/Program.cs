@@ -1,3 +1,6 @@
+using System.Diagnostics;
+using System.ServiceProcess;
+using RentaZa.Agent.Approval;
 using RentaZa.Agent.Desktop;
 using RentaZa.Agent.Transfer;
 
@@ -19,9 +22,122 @@ public static class Program
                 return AktarimBildirimi.YardimciCalistir(deger);
             case "--fix-acl":
                 return AgentConfig.ErisimiOnar() ? 0 : 1;
+            case "--install":
+                return Kur();
+            case "--service":
+                ServiceBase.Run(new AjanServisi());
+                return 0;
+            case "--elevated-restart" when int.TryParse(deger, out var pid):
+                // Yükseltme öncesi süreç kapanana dek (en çok 10 sn) beklenir.
+                try { using var eski = Process.GetProcessById(pid); eski.WaitForExit(10_000); } catch { }
+                break;
         }
+        using var cts = new CancellationTokenSource();
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
+        return Calistir(cts.Token, konsol: true);
+    }
+
+    /// <summary>Ajanı iptal edilene dek çalıştırır.</summary>
+    internal static int Calistir(CancellationToken dis, bool konsol)
+    {
         var config = AgentConfig.LoadOrCreate();
-        Console.WriteLine($"Cihaz kimliği: {config.DeviceId}  Tek kullanımlık şifre: {config.GetPassword()}");
+        AjanDil.Dil = config.Language;
+
+        // Temiz kapanmama koruması: iki kez üst üste temiz kapanmadıysa GPU güvenli mod.
+        config.UncleanShutdownCount++;
+        if (config.UncleanShutdownCount >= 2) config.GpuSafeMode = true;
+        try { config.Save(); } catch { }
+        LocalDesktopChannel.DxgiSiyah = () =>
+        {
+            config.DesktopDuplicationBlack = true;
+            config.DesktopDuplicationBlackUtc = DateTime.UtcNow;
+            config.DesktopDuplicationBlackSurum = "1.19.89";
+            try { config.Save(); } catch { }
+        };
+
+        Console.WriteLine($"Cihaz kimliği: {config.DeviceId}");
+        Console.WriteLine($"Tek kullanımlık şifre: {config.GetPassword()}");
+        Console.WriteLine($"Sunucu: {config.ServerUrl}");
+
+        var client = new AgentClient(config);
+        client.ConnectionChanged += bagli => Console.WriteLine(bagli ? "[durum] çevrimiçi" : "[durum] çevrimdışı");
+        client.IncomingSessionsChanged += adlar => Console.WriteLine($"[oturumlar] {adlar.Count}: {string.Join(", ", adlar)}");
+        client.FileActivity += (tur, ad, yol) => Console.WriteLine($"[dosya] {tur}: {ad} ({yol})");
+
+        using var cts = CancellationTokenSource.CreateLinkedTokenSource(dis);
+        ElevationRequest.KapatmaIsteği = () => cts.Cancel();
+        if (konsol) new Thread(() => KonsolOku(client, cts.Token)) { IsBackground = true, Name = "RentaZaKonsol" }.Start();
+
+        client.RunAsync(cts.Token).GetAwaiter().GetResult();
+
+        config.UncleanShutdownCount = 0;
+        try { config.Save(); } catch { }
+        Console.WriteLine("Ajan durdu.");
         return 0;
+    }
+
+    // Ev sahibinin komutları: sohbet <metin>, sohbet-ac, kapat, yetki.
+    private static void KonsolOku(AgentClient client, CancellationToken ct)
+    {
+        string? satir;
+        while (!ct.IsCancellationRequested && (satir = Console.ReadLine()) is not null)
+        {
+            satir = satir.Trim();
+            try
+            {
+                if (satir.StartsWith("sohbet ", StringComparison.Ordinal)) client.SohbetYayinla(satir.Substring(7)).Wait();
+                else if (satir == "sohbet-ac") client.SohbetiAc();
+                else if (satir == "kapat") client.CloseIncomingSessionsAsync().Wait();
+                else if (satir == "yetki") Console.WriteLine(ElevationRequest.IsteManuel() ? "Yetki istendi." : "Yetki istemi uygulanamaz.");
+                else if (satir.Length > 0) Console.WriteLine("Komutlar: sohbet <metin> | sohbet-ac | kapat | yetki");
+            }
+            catch (Exception ex) { Console.WriteLine("Komut hatası: " + ex.Message); }
+        }
+    }
+
+    // Kurulumcunun çağırdığı kip: Windows hizmetini kaydeder ve başlatır.
+    private static int Kur()
+    {
+        var exe = Path.Combine(AppContext.BaseDirectory, "RentaZaAgent.exe");
+        int kod = Sc($"create RentaZaAgent binPath= \"\\\"{exe}\\\" --service\" start= auto");
+        if (kod != 0) return kod;
+        return Sc("start RentaZaAgent");
+    }
+
+    private static int Sc(string args)
+    {
+        try
+        {
+            using var p = Process.Start(new ProcessStartInfo("sc.exe", args) { UseShellExecute = false, CreateNoWindow = true })!;
+            p.WaitForExit();
+            return p.ExitCode;
+        }
+        catch (Exception ex)
+        {
+            Console.WriteLine("sc.exe çalıştırılamadı: " + ex.Message);
+            return 1;
+        }
+    }
+}
+
+/// <summary>Windows hizmeti: OnStart ajanı çalıştırır, OnStop iptal eder.</summary>
+internal sealed class AjanServisi : ServiceBase
+{
+    private CancellationTokenSource? _cts;
+    private Task? _gorev;
+
+    public AjanServisi() => ServiceName = "RentaZaAgent";
+
+    protected override void OnStart(string[] args)
+    {
+        _cts = new CancellationTokenSource();
+        var token = _cts.Token;
+        _gorev = Task.Run(() => Program.Calistir(token, konsol: false));
+    }
+
+    protected override void OnStop()
+    {
+        _cts?.Cancel();
+        try { _gorev?.Wait(15_000); } catch { }
     }
 }
