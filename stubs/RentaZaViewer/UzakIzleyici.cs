@@ -281,7 +281,9 @@ public sealed class UzakIzleyici : IDisposable
         if (_cerez is null || string.IsNullOrEmpty(UdpRelayHost)) return false;
         _udp = new UdpClient(new IPEndPoint(IPAddress.Any, 0));
         _udpRelay = new IPEndPoint(IPAddress.Parse(UdpRelayHost), UdpRelayPort);
+        // Çerezle relay'e bağlanılır, sonra ajana o yoldan bir Heartbeat gider: ajan UDP yolunu açar.
         UdpGonder(_udpRelay, []);
+        UdpGonder(_udpRelay, [(byte)PeerType.Heartbeat, .. _sifre!.Encrypt([])]);
         _ = Task.Run(() =>
         {
             while (!_cts.IsCancellationRequested)
@@ -315,6 +317,9 @@ public sealed class UzakIzleyici : IDisposable
         yuk.CopyTo(d, 16);
         _udp!.Send(d, d.Length, hedef);
     }
+
+    /// <summary>Yalnız sunucu bağlantısını kapatır (doğrudan hat sürer).</summary>
+    public void SunucuyuKapat() => _conn.DisposeAsync().Wait(3000);
 
     public void Dispose()
     {

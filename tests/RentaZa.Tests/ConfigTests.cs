@@ -3,6 +3,7 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using RentaZa.Agent;
 using RentaZa.Core.Security;
+using RentaZa.Viewer;
 using Xunit;
 
 namespace RentaZa.Tests;

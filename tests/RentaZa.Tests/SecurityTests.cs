@@ -4,6 +4,7 @@ using Org.BouncyCastle.Crypto.Digests;
 using Org.BouncyCastle.Math;
 using Org.BouncyCastle.Security;
 using RentaZa.Core.Security;
+using RentaZa.Viewer;
 using Xunit;
 
 namespace RentaZa.Tests;

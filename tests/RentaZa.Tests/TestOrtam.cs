@@ -13,7 +13,16 @@ namespace RentaZa.Tests
         {
             Directory.CreateDirectory(Klasor);
             Environment.SetEnvironmentVariable("RENTAZA_CONFIG_DIR", Path.Combine(Klasor, "config"));
-            Environment.SetEnvironmentVariable("RENTAZA_SERVER_URL", "ws://127.0.0.1:18080/ws");
+            Environment.SetEnvironmentVariable("RENTAZA_SERVER_URL", $"ws://127.0.0.1:{BosPort()}/ws");
+        }
+
+        public static int BosPort()
+        {
+            var l = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            l.Start();
+            int p = ((System.Net.IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return p;
         }
 
         public static string YeniKlasor()

@@ -49,6 +49,8 @@ public sealed class AgentSession : IDisposable
     private readonly string? _udpHost;
     private readonly int _udpPort;
     private readonly string? _karsiGenelIp;
+    private volatile IPEndPoint? _udpRelay;
+    // UDP yolu, viewer'dan o yoldan geçerli bir yük gelince açılır.
     private volatile IPEndPoint? _udpHedef;
     private volatile IPEndPoint? _delikAdayi;
     private Timer? _udpZamanlayici;
@@ -521,9 +523,8 @@ public sealed class AgentSession : IDisposable
             var adres = Dns.GetHostAddresses(_udpHost).First(a => a.AddressFamily == AddressFamily.InterNetwork);
             _udpOturumlari[new Guid(_cerez)] = this;
             UdpDinle();
-            var relay = new IPEndPoint(adres, _udpPort);
-            _udpZamanlayici = new Timer(_ => UdpGonder(relay, []), null, 0, 10_000);
-            _udpHedef = relay;
+            _udpRelay = new IPEndPoint(adres, _udpPort);
+            _udpZamanlayici = new Timer(_ => UdpGonder(_udpRelay, []), null, 0, 10_000);
         }
         catch (Exception ex) { CaptureLog.Write($"Oturum {_sid}: UDP relay kurulamadı: {ex.Message.Split('\n')[0]}"); }
     }
@@ -561,8 +562,13 @@ public sealed class AgentSession : IDisposable
     private void UdpAlindi(IPEndPoint kimden, byte[] yuk)
     {
         if (!Isle(yuk)) return;
+        if (kimden.Equals(_udpRelay))
+        {
+            if (_udpHedef is null) Console.WriteLine($"[udp] oturum {_sid}: UDP relay yolu açık.");
+            _udpHedef ??= kimden;
+        }
         // Delik açıldı: geçerli yük doğrudan karşı uçtan geldi, UDP artık oraya gider.
-        if (_delikAdayi is { } aday && aday.Address.Equals(kimden.Address) && !kimden.Equals(_udpHedef))
+        else if (_delikAdayi is { } aday && aday.Address.Equals(kimden.Address) && !kimden.Equals(_udpHedef))
         {
             _udpHedef = kimden;
             Console.WriteLine($"[udp] oturum {_sid}: delik açıldı → {kimden}");

@@ -125,9 +125,10 @@ public sealed class ClipboardHost : IDisposable
                 return ("i:" + Ozet(png), Yeni("image", png));
             }
         }
-        if (WinClipboard.ContainsText())
+        // Boş metin duyurulmaz.
+        if (WinClipboard.ContainsText() && WinClipboard.GetText() is { Length: > 0 } metin)
         {
-            var b = Encoding.UTF8.GetBytes(WinClipboard.GetText());
+            var b = Encoding.UTF8.GetBytes(metin);
             return ("t:" + Ozet(b), Yeni("text", b));
         }
         return ("", null);

@@ -1,0 +1,276 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Windows.Forms;
+using RentaZa.Agent;
+using RentaZa.Agent.Approval;
+using RentaZa.Agent.Desktop;
+using RentaZa.Core.Protocol;
+using RentaZa.Core.Wire;
+using RentaZa.Media;
+using RentaZa.Viewer;
+using Xunit;
+
+namespace RentaZa.Tests;
+
+[Collection("Ayar")]
+public class AgentSessionTests : IDisposable
+{
+    readonly RelayOrtami _relay = new();
+    public void Dispose() => _relay.Dispose();
+
+    static UzakIzleyici Bagla(CalisanAjan ajan, string? parola = null, bool duz = false, string ad = "viewer") =>
+        UzakIzleyici.BaglanAsync(RelayOrtami.Url, ajan.Config.DeviceId, parola ?? ajan.Pin, duz, ad).GetAwaiter().GetResult();
+
+    sealed class RetEden : IApprovalPrompt
+    {
+        public string? Soran;
+        public Task<bool> RequestAsync(string fromName, int timeoutSeconds) { Soran = fromName; return Task.FromResult(false); }
+    }
+
+    [Fact]
+    public void A1_Agent_registers_reconnects_and_follows_an_identity_change()
+    {
+        using var ajan = new CalisanAjan();
+        Assert.True(TestOrtam.Bekle(() => _relay.Gunluk.Contains($"ajan kaydoldu: {ajan.Config.DeviceId}")));
+
+        _relay.Durdur();
+        Assert.True(TestOrtam.Bekle(() => !ajan.Client.IsOnline));
+        _relay.Baslat();
+        Assert.True(TestOrtam.Bekle(() => ajan.Client.IsOnline, 15_000));
+        Assert.True(TestOrtam.Bekle(() => _relay.Gunluk.Contains($"ajan kaydoldu: {ajan.Config.DeviceId}"), 5000));
+
+        // Başka bir süreç diskteki kimliği değiştirir: ajan yeni kimlikle yeniden bağlanır.
+        var disk = AgentConfig.LoadOrCreate();
+        KlonAyrimi.Zorla(disk);
+        Assert.True(TestOrtam.Bekle(() => _relay.Gunluk.Contains($"ajan kaydoldu: {disk.DeviceId}"), 20_000));
+        Assert.Equal(disk.DeviceId, ajan.Config.DeviceId);
+    }
+
+    [Fact]
+    public async Task A2_Srp_pin_and_permanent_password_refusals_legacy_and_approval()
+    {
+        var config = CalisanAjan.YeniConfig();
+        config.SetPermanentPassword("kalici-sifre");
+        config.Save();
+        using (var ajan = new CalisanAjan(config))
+        {
+            var gec = UzakIzleyici.BaglanAsync(RelayOrtami.Url, config.DeviceId, ajan.Pin, kanitGecikmesi: TimeSpan.FromSeconds(26));
+
+            using (var pin = Bagla(ajan)) Assert.True(pin.Kabul && pin.M2Dogru);
+            using (var kalici = Bagla(ajan, "kalici-sifre")) Assert.True(kalici.Kabul && kalici.M2Dogru);
+            using (var yanlis = Bagla(ajan, "000000")) Assert.Equal((false, "wrong-password"), (yanlis.Kabul, yanlis.RetNedeni));
+            using (var bozuk = await UzakIzleyici.BaglanAsync(RelayOrtami.Url, config.DeviceId, ajan.Pin, bozukA: "bozuk*A"))
+                Assert.Equal((false, "wrong-password"), (bozuk.Kabul, bozuk.RetNedeni));
+            using (var duz = Bagla(ajan, duz: true)) Assert.True(duz.Kabul);
+            using (var duzYanlis = Bagla(ajan, "000000", duz: true)) Assert.Equal("wrong-password", duzYanlis.RetNedeni);
+
+            using var gecikmis = await gec;
+            Assert.Equal((false, "wrong-password"), (gecikmis.Kabul, gecikmis.RetNedeni));
+        }
+
+        config.UnattendedAllowed = false;
+        var onay = new RetEden();
+        using (var ajan = new CalisanAjan(config, onay))
+        using (var v = Bagla(ajan, ad: "Ayşe"))
+        {
+            Assert.Equal((false, "rejected"), (v.Kabul, v.RetNedeni));
+            Assert.Equal("Ayşe", onay.Soran);
+        }
+    }
+
+    [Fact]
+    public void A3_A7_A14_Viewer_gets_the_screen_chats_and_runs_file_operations()
+    {
+        using var ajan = new CalisanAjan();
+        using var v = Bagla(ajan);
+        var (_, _, monitorler) = InfoCodec.Decode(v.Al(PeerType.Info)!);
+        Assert.Equal(Screen.PrimaryScreen!.Bounds.Width, Assert.Single(monitorler).Width);
+        var karo = DesktopGovde.KaroOku(v.Al(PeerType.Tile)!);
+        using (var img = System.Drawing.Image.FromStream(new MemoryStream(karo.Jpeg))) Assert.Equal(karo.Width, img.Width);
+
+        v.GonderJson(PeerType.Chat, new ChatMessage { From = "Destek", Text = "merhaba" });
+        Assert.True(TestOrtam.Bekle(() => Application.OpenForms.Cast<Form>().Any(f => f.Text == AjanDil.T("Chat_Title"))));
+        ajan.Client.SohbetYayinla("size de merhaba").Wait();
+        Assert.Equal("size de merhaba", RentaZaJson.Deserialize<ChatMessage>(v.Al(PeerType.Chat)!).Text);
+
+        var klasor = Path.Combine(TestOrtam.YeniKlasor(), "uzaktan");
+        v.GonderJson(PeerType.FileOpRequest, new FileOpRequestMessage { OpId = "k1", Op = "mkdir", Path = klasor });
+        var yanit = RentaZaJson.Deserialize<FileOpResponseMessage>(v.Al(PeerType.FileOpResponse)!);
+        Assert.True(yanit.Ok);
+        Assert.Equal("k1", yanit.OpId);
+        Assert.True(Directory.Exists(klasor));
+        Assert.True(TestOrtam.Bekle(() => { lock (ajan.Dosya) return ajan.Dosya.Contains(("fileop-mkdir", "uzaktan", klasor)); }));
+        v.GonderJson(PeerType.FileOpRequest, new FileOpRequestMessage { OpId = "k2", Op = "mkdir", Path = klasor });
+        Assert.Equal("exists", RentaZaJson.Deserialize<FileOpResponseMessage>(v.Al(PeerType.FileOpResponse)!).Error);
+    }
+
+    [Fact]
+    public async Task A6_A8_A19_Session_lifecycle_notifications_and_direct_link()
+    {
+        using var ajan = new CalisanAjan();
+        int Oturum() => ajan.Client.ActiveIncomingSessionCount;
+
+        // Relay'den SessionClosed.
+        using (var v = Bagla(ajan))
+        {
+            Assert.Equal(1, Oturum());
+            await v.DenetimGonderAsync(ControlType.SessionClosed, new SessionClosedMessage { SessionId = v.SessionId.ToString(), Reason = "viewer-ended" });
+            Assert.True(TestOrtam.Bekle(() => Oturum() == 0));
+        }
+
+        // İki viewer'a bildirim, sonra yerelden kapatma.
+        using (var v1 = Bagla(ajan))
+        using (var v2 = Bagla(ajan))
+        {
+            await ajan.Client.BildirTumOturumlaraAsync("elevation-upgraded", "Yönetici yetkisi etkinleştirildi.");
+            foreach (var v in new[] { v1, v2 })
+                Assert.Equal("elevation-upgraded", RentaZaJson.Deserialize<NotifyMessage>(v.Al(PeerType.Notify)!).Tur);
+            await ajan.Client.CloseIncomingSessionsAsync();
+            Assert.Equal(0, Oturum());
+            Assert.True(TestOrtam.Bekle(() => v1.KapanmaNedeni == "local-ended" && v2.KapanmaNedeni == "local-ended"));
+        }
+
+        // Doğrudan hat: oturumu taşır, viewer'ın sunucudan kopması oturumu kapatmaz; hat da susunca 30 sn taraması kapatır.
+        var p2p = Bagla(ajan);
+        Assert.True(p2p.DogrudanBaglan());
+        p2p.Bosalt(PeerType.Tile);
+        p2p.Gonder(PeerType.ForceCapture, []);
+        Assert.NotNull(p2p.Al(PeerType.Tile));
+        Assert.Equal("direct", p2p.Yol[PeerType.Tile]);
+        p2p.SunucuyuKapat();
+        Assert.True(TestOrtam.Bekle(() => _relay.Gunluk.Contains($"viewer koptu: oturum {p2p.SessionId}")));
+        Thread.Sleep(1000);
+        Assert.Equal(1, Oturum());
+        p2p.Dispose();
+        Assert.True(TestOrtam.Bekle(() => Oturum() == 0, 50_000));
+
+        // Relay düşünce yalnız relay üzerindeki oturumlar kapanır.
+        using (var v = Bagla(ajan))
+        {
+            _relay.Durdur();
+            Assert.True(TestOrtam.Bekle(() => Oturum() == 0));
+        }
+        Assert.True(TestOrtam.Bekle(() => { lock (ajan.OturumDegisimleri) return ajan.OturumDegisimleri.Count(l => l.Count == 0) >= 4; }));
+    }
+
+    [Fact]
+    public async Task A9_Relayed_wake_on_lan_sends_the_magic_packet()
+    {
+        using var alici = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+        Environment.SetEnvironmentVariable("RENTAZA_WOL_HEDEF", "127.0.0.1:" + ((IPEndPoint)alici.Client.LocalEndPoint!).Port);
+        try
+        {
+            using var ajan = new CalisanAjan();
+            using var v = await UzakIzleyici.SunucuyaBaglanAsync(RelayOrtami.Url);
+            await v.DenetimGonderAsync(ControlType.WakeOnLan, new WakeOnLanMessage { TargetDeviceId = ajan.Config.DeviceId, MacAddress = "10:20:30:40:50:60" });
+            alici.Client.ReceiveTimeout = 10_000;
+            IPEndPoint? uzak = null;
+            var paket = alici.Receive(ref uzak);
+            Assert.Equal(new byte[] { 0x10, 0x20, 0x30, 0x40, 0x50, 0x60 }, paket.Skip(6).Take(6));
+        }
+        finally { Environment.SetEnvironmentVariable("RENTAZA_WOL_HEDEF", null); }
+    }
+
+    [Fact]
+    public async Task A10_Id_cloned_error_gives_a_new_identity_and_reconnects()
+    {
+        var config = CalisanAjan.YeniConfig();
+        var eskiId = config.DeviceId;
+        // Aynı kimlik başka bir makinede çevrimiçi.
+        using var ws = await SoketKurucu.BaglanAsync(RelayOrtami.Url, false, default);
+        var kopya = new RentaZaConnection(ws);
+        await kopya.SendControlAsync(ControlType.Hello, new HelloMessage
+        {
+            Role = ClientRole.AgentHost, DeviceId = config.DeviceId, AuthKey = config.AuthKey, MachineStamp = "baska-makine",
+        }, default);
+        Assert.True(TestOrtam.Bekle(() => _relay.Gunluk.Contains($"ajan kaydoldu: {eskiId}")));
+
+        using var ajan = new CalisanAjan(config);
+        Assert.True(TestOrtam.Bekle(() => ajan.Config.DeviceId != eskiId && _relay.Gunluk.Contains($"ajan kaydoldu: {ajan.Config.DeviceId}"), 15_000));
+        Assert.Equal(ajan.Config.DeviceId, AgentConfig.LoadOrCreate().DeviceId);
+        using var v = Bagla(ajan);
+        Assert.True(v.Kabul && v.M2Dogru);
+    }
+}
+
+[Collection("Ayar")]
+public class StartupPolicyTests
+{
+    [Fact]
+    public void A11_Safe_mode_policy_and_encoder_watchdog_are_kept_in_the_config()
+    {
+        var c = CalisanAjan.YeniConfig();
+        // Sürüm affı: güvenli mod ve sayaç sıfırlanır, el ile olmayan kapatma otomatik sayılır.
+        c.GuvenliModAfSurumu = "1.0";
+        c.GpuSafeMode = true;
+        c.UncleanShutdownCount = 3;
+        c.DisableHardwareEncoding = true;
+        _ = new AgentClient(c);
+        Assert.Equal((false, 0, true, "1.19.89"), (c.GpuSafeMode, c.UncleanShutdownCount, c.HardwareAutoDisabled, c.GuvenliModAfSurumu));
+        Assert.False(VideoEncoderFactory.DisableHardware);
+        Assert.False(LocalDesktopChannel.DisableDesktopDuplication);
+
+        // Kalıcı güvenli mod: GPU yolları kapalı.
+        c.GpuSafeMode = true;
+        c.UncleanShutdownCount = 2;
+        _ = new AgentClient(c);
+        Assert.True(LocalDesktopChannel.DisableDesktopDuplication && LocalDesktopChannel.GpuTamamenKapali && VideoEncoderFactory.DisableHardware);
+
+        // Geçici güvenli mod: bu açılışta yeniden denenir.
+        c.UncleanShutdownCount = 1;
+        _ = new AgentClient(c);
+        Assert.False(c.GpuSafeMode);
+        Assert.False(LocalDesktopChannel.GpuTamamenKapali);
+
+        // Eski DXGI-siyah kaydı silinir, tazesi DXGI'yi kapatır.
+        c.DesktopDuplicationBlack = true;
+        c.DesktopDuplicationBlackUtc = DateTime.UtcNow.AddHours(-7);
+        c.DesktopDuplicationBlackSurum = "1.19.89";
+        _ = new AgentClient(c);
+        Assert.False(c.DesktopDuplicationBlack);
+        Assert.False(LocalDesktopChannel.DisableDesktopDuplication);
+        c.DesktopDuplicationBlack = true;
+        c.DesktopDuplicationBlackUtc = DateTime.UtcNow;
+        c.DesktopDuplicationBlackSurum = "1.19.89";
+        _ = new AgentClient(c);
+        Assert.True(LocalDesktopChannel.DisableDesktopDuplication);
+
+        // Bekçinin olayları ayara yazılır.
+        c.DisableHardwareEncoding = false;
+        c.HardwareAutoDisabled = false;
+        var onceki = VideoEncoderFactory.KodlayiciYap;
+        try
+        {
+            VideoEncoderFactory.DisableHardware = false;
+            VideoEncoderFactory.KodlayiciYap = (w, h, _, _, _) => new SabitKodlayici(VideoEncoderFactory.DisableHardware);
+            using (var enc = VideoEncoderFactory.Create(64, 48, 30, 1000, false))
+            {
+                enc.Encode(new byte[64 * 48 * 3 / 2]);
+                Thread.Sleep(1700);
+                enc.Encode(new byte[64 * 48 * 3 / 2]);
+            }
+            Assert.True(AgentConfig.LoadOrCreate().DisableHardwareEncoding);
+            Assert.True(c.HardwareAutoDisabled);
+        }
+        finally
+        {
+            VideoEncoderFactory.KodlayiciYap = onceki;
+            VideoEncoderFactory.DisableHardware = false;
+            LocalDesktopChannel.DisableDesktopDuplication = false;
+            LocalDesktopChannel.GpuTamamenKapali = false;
+        }
+    }
+
+    sealed class SabitKodlayici(bool paketVer) : IVideoEncoder
+    {
+        public int Width => 64;
+        public int Height => 48;
+        public string Ayarlar => "";
+        public List<EncodedPacket> Encode(byte[] nv12) => paketVer ? [new EncodedPacket(nv12, true)] : [];
+        public List<EncodedPacket> DrainReady() => [];
+        public void ForceKeyFrame() { }
+        public bool BitHiziniAyarla(int bitrate) => true;
+        public void Dispose() { }
+    }
+}
