@@ -6,6 +6,7 @@ using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
 using System.Text;
 using RentaZa.Agent.Desktop;
+using RentaZa.Core.Clipboard;
 using RentaZa.Core.Protocol;
 using RentaZa.Core.Wire;
 using RentaZa.Media;
@@ -85,12 +86,46 @@ public static class Program
                 v.Gonder(PeerType.ElevationRequest, []);
                 Console.WriteLine("elevation requested");
             }
+            if (Tek("--privacy") is { } gizlilik)
+            {
+                v.GonderJson(PeerType.SetPrivacy, new PrivacyRequest { On = gizlilik == "on", ByName = "viewer" });
+                var d = v.Al(PeerType.PrivacyState);
+                Console.WriteLine(d is null ? "privacy: no answer" : $"privacy: {(d[0] != 0 ? "on" : "off")}");
+            }
+            if (Tek("--freeze") is { } dondur)
+            {
+                v.Gonder(PeerType.SetFreeze, [dondur == "on" ? (byte)1 : (byte)0]);
+                Console.WriteLine("freeze: " + dondur);
+            }
+            if (a.ContainsKey("--audio"))
+            {
+                v.Gonder(PeerType.SetAudio, [1]);
+                var pcm = v.Al(PeerType.AudioPcm, 5000);
+                Console.WriteLine(pcm is null ? "audio: nothing captured" : $"audio: {pcm.Length} bytes of PCM");
+            }
+            if (Tek("--clip-text") is { } pano)
+            {
+                v.Gonder(PeerType.ClipApply, ClipPipe.EncodeApply(new ClipboardAnnounceMessage { ClipId = Guid.NewGuid().ToString(), Kind = "text" }, Encoding.UTF8.GetBytes(pano)));
+                Console.WriteLine("clipboard text sent: " + pano);
+            }
+            if (a.ContainsKey("--winlist"))
+            {
+                v.Gonder(PeerType.WinListResolve, BitConverter.GetBytes(1));
+                var r = v.Al(PeerType.WinListResolved);
+                Console.WriteLine(r is null ? "winlist: no answer" : "winlist: " + DesktopGovde.YanitOku(r).Metin);
+            }
+            if (Tek("--drop") is { } birak) Birak(v, birak, Tek("--to"));
+            if (Tek("--upload") is { } yukle) Aktarim.Yukle(v, yukle, Tek("--to"));
+            if (Tek("--download") is { } indir) Aktarim.Indir(v, indir, Tek("--out") ?? ".");
             if (a.ContainsKey("--video")) Video(v, Tek("--out") ?? ".");
             else if (Tek("--frames") is { } kare) Kareler(v, int.Parse(kare), Tek("--out") ?? ".");
             if (Tek("--wait") is { } bekle) Thread.Sleep(int.Parse(bekle) * 1000);
             var notlar = new List<string>();
             while (v.Al(PeerType.Chat, 0) is { } c) notlar.Add("chat from agent: " + Encoding.UTF8.GetString(c));
             while (v.Al(PeerType.Notify, 0) is { } n) notlar.Add("notify: " + Encoding.UTF8.GetString(n));
+            while (v.Al(PeerType.ClipCapture, 0) is { } c) notlar.Add("agent clipboard: " + PanoMetni(c));
+            if (a.ContainsKey("--udp") || a.ContainsKey("--direct"))
+                notlar.Add("paths: " + string.Join(", ", v.Yol.Select(y => $"{y.Key}={y.Value}")));
             notlar.ForEach(Console.WriteLine);
             if (v.KapanmaNedeni is { } neden) Console.WriteLine("session closed: " + neden);
             return 0;
@@ -100,6 +135,36 @@ public static class Program
             Console.WriteLine("error: " + ex.Message);
             return 1;
         }
+    }
+
+    private static string PanoMetni(byte[] govde)
+    {
+        var (ann, eager) = ClipPipe.DecodeApply(govde);
+        return ann.Kind == "files" ? "files " + string.Join(", ", ann.Files.Select(f => f.Name)) : $"{ann.Kind} {(ann.Kind == "text" ? Encoding.UTF8.GetString(eager ?? []) : $"{eager?.Length} bytes")}";
+    }
+
+    // Dosyayı ajan ekranının ortasına bırakır: önce hedef klasör sorulur, sonra parçalar istendikçe verilir.
+    private static void Birak(UzakIzleyici v, string dosya, string? hedef)
+    {
+        v.Gonder(PeerType.DropResolve, DesktopGovde.Istek(32768, 32768, 7));
+        var r = v.Al(PeerType.DropResolved);
+        Console.WriteLine(r is null ? "drop target: no answer" : $"drop target: '{DesktopGovde.YanitOku(r).Metin}'");
+        var clip = Guid.NewGuid();
+        var veri = File.ReadAllBytes(dosya);
+        v.GonderJson(PeerType.DropFiles, new DropFilesMessage
+        {
+            TargetFolder = hedef ?? (r is null ? null : DesktopGovde.YanitOku(r).Metin),
+            Announce = new ClipboardAnnounceMessage { ClipId = clip.ToString(), Kind = "files", Files = [new() { Name = Path.GetFileName(dosya), Size = veri.Length }] },
+        });
+        long gonderilen = 0;
+        while (gonderilen < veri.Length && v.Al(PeerType.ClipPull) is { } istek)
+        {
+            var q = RentaZaJson.Deserialize<ClipRequestMessage>(istek);
+            int n = (int)Math.Min(q.Length, veri.Length - q.Offset);
+            v.Gonder(PeerType.ClipData, ClipPipe.EncodeClipData(clip, q.Index, q.Offset, veri.AsMemory((int)q.Offset, n)));
+            gonderilen = q.Offset + n;
+        }
+        Console.WriteLine($"drop: {gonderilen} of {veri.Length} bytes pulled");
     }
 
     // Karolar JPEG olarak kaydedilir, birleşik ekran PNG olarak.

@@ -65,6 +65,7 @@ public sealed class UzakIzleyici : IDisposable
     public string? UdpRelayHost { get; private set; }
     public int UdpRelayPort { get; private set; }
     public bool DogrudanHatta => _dogrudan is not null;
+    public int UdpPort => _udp is null ? 0 : ((IPEndPoint)_udp.Client.LocalEndPoint!).Port;
     /// <summary>Bir türün en son hangi yoldan geldiği: "relay", "udp-relay", "udp-direct", "direct".</summary>
     public ConcurrentDictionary<PeerType, string> Yol { get; } = new();
 
@@ -306,7 +307,7 @@ public sealed class UzakIzleyici : IDisposable
                 catch { return; }
             }
         });
-        if (delik) GonderJson(PeerType.UdpEndpoint, new UdpEndpointMessage { Port = ((IPEndPoint)_udp.Client.LocalEndPoint!).Port });
+        if (delik) GonderJson(PeerType.UdpEndpoint, new UdpEndpointMessage { Port = UdpPort });
         return true;
     }
 

@@ -65,7 +65,7 @@ public class DriverStatusTests
     }
 }
 
-[Collection("Ekran")]
+[Collection("Ayar")]
 public class TransferWindowTests
 {
     static T Alan<T>(string ad) => (T)typeof(AktarimBildirimi).Assembly.GetType("RentaZa.Agent.Transfer.AktarimPenceresi")!
@@ -96,10 +96,7 @@ public class TransferWindowTests
     }
 }
 
-[CollectionDefinition("Ekran", DisableParallelization = true)]
-public class EkranKoleksiyonu { }
-
-[Collection("Ekran")]
+[Collection("Ayar")]
 public class CaptureTests
 {
     [Fact]

@@ -9,6 +9,7 @@ using WinClipboard = System.Windows.Forms.Clipboard;
 
 namespace RentaZa.Tests;
 
+[Collection("Ayar")]
 public class ClipboardTests
 {
     [Fact]
@@ -78,7 +79,7 @@ public class ClipboardTests
         var uygulandi = new ManualResetEventSlim();
         host.Apply(new ClipboardAnnounceMessage { ClipId = Guid.NewGuid().ToString(), Kind = "text" }, Encoding.UTF8.GetBytes("uzaktan gelen"), null, uygulandi.Set);
         Assert.True(uygulandi.Wait(5000));
-        Assert.Equal("uzaktan gelen", TestOrtam.Sta(WinClipboard.GetText));
+        Assert.Equal("uzaktan gelen", TestOrtam.PanoMetni());
         Thread.Sleep(1500);
         lock (yakalanan) Assert.Empty(yakalanan);
 
@@ -90,6 +91,7 @@ public class ClipboardTests
     }
 }
 
+[Collection("Ayar")]
 public class WakeOnLanTests
 {
     [Fact]

@@ -12,7 +12,7 @@ using WinClipboard = System.Windows.Forms.Clipboard;
 
 namespace RentaZa.Tests;
 
-[Collection("Ekran")]
+[Collection("Ayar")]
 public class DesktopChannelTests
 {
     static LocalDesktopChannel Kanal()
@@ -105,7 +105,7 @@ public class DesktopChannelTests
         (PipeMsg Type, byte[] Body)? m;
         do m = link.ReadAsync().Result; while (m is { Type: not PipeMsg.ClipApplied });
         Assert.Equal(clipId, Encoding.UTF8.GetString(m!.Value.Body));
-        Assert.Equal("yardımcıdan", TestOrtam.Sta(WinClipboard.GetText));
+        Assert.Equal("yardımcıdan", TestOrtam.PanoMetni());
         link.Dispose();
         Assert.True(yardimci.Wait(5000));
         Assert.Equal(0, yardimci.Result);

@@ -3,7 +3,7 @@ using Xunit;
 
 namespace RentaZa.Tests;
 
-[Collection("Kodlayici")]
+[Collection("Ayar")]
 public class MediaTests
 {
     static byte[] Kare(int w, int h, int tohum) => Enumerable.Range(0, w * h * 3 / 2).Select(i => (byte)(i * 31 + tohum)).ToArray();

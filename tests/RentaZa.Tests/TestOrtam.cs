@@ -44,6 +44,13 @@ namespace RentaZa.Tests
             return kosul();
         }
 
+        /// <summary>Panodaki metin; Mono'nun panosu sahibi gitmiş bir seçimde hata verirse null.</summary>
+        public static string? PanoMetni()
+        {
+            try { return Sta(System.Windows.Forms.Clipboard.GetText); }
+            catch (NullReferenceException) { return null; }
+        }
+
         /// <summary>Bir işi STA iş parçacığında çalıştırır (pano, pencereler).</summary>
         public static T Sta<T>(Func<T> is_)
         {

@@ -115,7 +115,7 @@ public sealed class SharedScreen
     private void Dongu()
     {
         int sonNesil = -1, sonImlec = -1;
-        bool? sonGizlilik = null;
+        bool sonGizlilik = false;
         while (true)
         {
             var aboneler = Aboneler();

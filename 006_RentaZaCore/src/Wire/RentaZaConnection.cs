@@ -22,7 +22,8 @@ public sealed class RentaZaConnection
     {
         var veri = Codec.EncodeFrame(frame);
         await _gonderKilidi.WaitAsync(ct).ConfigureAwait(false);
-        try { await _ws.SendAsync(new ArraySegment<byte>(veri), WebSocketMessageType.Binary, true, ct).ConfigureAwait(false); }
+        // Süren bir gönderimi iptal etmek bütün soketi düşürür; iptal yalnız sıra beklerken geçerlidir.
+        try { await _ws.SendAsync(new ArraySegment<byte>(veri), WebSocketMessageType.Binary, true, CancellationToken.None).ConfigureAwait(false); }
         finally { _gonderKilidi.Release(); }
     }
 
