@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Reflection;
 using RentaZa.Agent;
 
 namespace RentaZa.Tests;
@@ -77,5 +78,9 @@ sealed class CalisanAjan : IDisposable
     {
         _cts.Cancel();
         _gorev.Wait(10_000);
+        // Süreç bitmediği için paylaşılan ekranın kanalı (ve pano izleyicisi) burada bırakılır.
+        const BindingFlags Ozel = BindingFlags.NonPublic | BindingFlags.Instance;
+        var ekran = typeof(AgentClient).GetField("_shared", Ozel)!.GetValue(Client);
+        (typeof(RentaZa.Agent.Desktop.SharedScreen).GetField("_kanal", Ozel)!.GetValue(ekran) as IDisposable)?.Dispose();
     }
 }

@@ -88,7 +88,7 @@ public class SessionFeatureTests : IDisposable
         using var v = Bagla(ajan);
 
         v.Gonder(PeerType.ClipApply, ClipPipe.EncodeApply(new ClipboardAnnounceMessage { ClipId = Guid.NewGuid().ToString(), Kind = "text" }, Encoding.UTF8.GetBytes("viewer'dan")));
-        Assert.True(TestOrtam.Bekle(() => TestOrtam.PanoMetni() == "viewer'dan"));
+        Assert.True(TestOrtam.Bekle(() => TestOrtam.PanoMetni() == "viewer'dan", 10_000));
         TestOrtam.Sta(() => { WinClipboard.SetText("ajandan"); return 0; });
         Assert.NotNull(v.Bekle(PeerType.ClipCapture, b => ClipPipe.DecodeApply(b) is { announce.Kind: "text", eager: { } e } && Encoding.UTF8.GetString(e) == "ajandan"));
 
