@@ -243,7 +243,7 @@ public class StartupPolicyTests
         try
         {
             VideoEncoderFactory.DisableHardware = false;
-            VideoEncoderFactory.KodlayiciYap = (w, h, _, _, _) => new SabitKodlayici(VideoEncoderFactory.DisableHardware);
+            VideoEncoderFactory.KodlayiciYap = (w, h, _, _, _) => new MediaTests.SessizKodlayici(VideoEncoderFactory.DisableHardware);
             using (var enc = VideoEncoderFactory.Create(64, 48, 30, 1000, false))
             {
                 enc.Encode(new byte[64 * 48 * 3 / 2]);
@@ -260,17 +260,5 @@ public class StartupPolicyTests
             LocalDesktopChannel.DisableDesktopDuplication = false;
             LocalDesktopChannel.GpuTamamenKapali = false;
         }
-    }
-
-    sealed class SabitKodlayici(bool paketVer) : IVideoEncoder
-    {
-        public int Width => 64;
-        public int Height => 48;
-        public string Ayarlar => "";
-        public List<EncodedPacket> Encode(byte[] nv12) => paketVer ? [new EncodedPacket(nv12, true)] : [];
-        public List<EncodedPacket> DrainReady() => [];
-        public void ForceKeyFrame() { }
-        public bool BitHiziniAyarla(int bitrate) => true;
-        public void Dispose() { }
     }
 }

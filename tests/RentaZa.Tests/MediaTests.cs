@@ -27,7 +27,7 @@ public class MediaTests
         Assert.False(Assert.Single(enc.Encode(Kare(64, 48, 4))).KeyFrame);
     }
 
-    sealed class SessizKodlayici(bool paketVer) : IVideoEncoder
+    internal sealed class SessizKodlayici(bool paketVer) : IVideoEncoder
     {
         public int Width => 64;
         public int Height => 48;
