@@ -2,6 +2,7 @@
 // What the Polyfill package lacks and the first commit uses on net48.
 using System.Diagnostics;
 using System.IO.Pipes;
+using System.Reflection;
 
 static class RentaZaPolyfills
 {
@@ -10,6 +11,9 @@ static class RentaZaPolyfills
     extension(Environment)
     {
         public static long TickCount64 => Saat.ElapsedMilliseconds;
+        public static int ProcessId => Process.GetCurrentProcess().Id;
+        // Polyfill's version names the host process, which under Mono is the mono binary.
+        public static string? ProcessPath => Assembly.GetEntryAssembly()?.Location;
     }
 
     extension(nint)

@@ -270,8 +270,9 @@ namespace RentaZa.Kur
                 Font = new Font("Segoe UI", 9f),
                 ForeColor = MetinAna,
                 BackColor = Color.Transparent,
-                AutoSize = true,
-                Location = new Point(28, 300),
+                // Sabit genişlik: uzun dillerde metin kaydırılır, İptal düğmesinin üstüne taşmaz.
+                Size = new Size(Width - 28 - 98 - 8 - 88 - 8 - 28, 34),
+                Location = new Point(28, 294),
                 Cursor = Cursors.Hand
             };
 
@@ -487,7 +488,8 @@ namespace RentaZa.Kur
                 AutoSize = true,
                 BackColor = Color.Transparent
             };
-            // The label is AutoSize, so the first SizeChanged places it against the right edge.
+            // AutoSize etiketin boyu burada belli: bir kez şimdi, sonra her boy değişiminde sağa yaslanır.
+            site.Left = Width - site.Width - 26;
             site.SizeChanged += (_, _) => site.Left = Width - site.Width - 26;
             site.Top = 12;
             alt.Controls.Add(telif);
