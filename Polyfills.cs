@@ -12,8 +12,8 @@ static class RentaZaPolyfills
     {
         public static long TickCount64 => Saat.ElapsedMilliseconds;
         public static int ProcessId => Process.GetCurrentProcess().Id;
-        // Polyfill's version names the host process, which under Mono is the mono binary.
-        public static string? ProcessPath => Assembly.GetEntryAssembly()?.Location;
+        // Polyfill's version names the host process, which under Mono is the mono binary: the program is the entry assembly.
+        public static string? ProcessPath => Assembly.GetEntryAssembly()?.Location ?? Process.GetCurrentProcess().MainModule?.FileName;
     }
 
     extension(nint)

@@ -28,13 +28,24 @@ public static class Program
                 ServiceBase.Run(new AjanServisi());
                 return 0;
             case "--elevated-restart" when int.TryParse(deger, out var pid):
-                // Yükseltme öncesi süreç kapanana dek (en çok 10 sn) beklenir.
-                try { using var eski = Process.GetProcessById(pid); eski.WaitForExit(10_000); } catch { }
+                EskiSureciBekle(pid);
                 break;
         }
         using var cts = new CancellationTokenSource();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; cts.Cancel(); };
         return Calistir(cts.Token, konsol: true);
+    }
+
+    // Yükseltme öncesi süreç kapanana dek (en çok 10 sn) beklenir; Mono'da WaitForExit çocuk olmayan süreci beklemez.
+    internal static void EskiSureciBekle(int pid)
+    {
+        try
+        {
+            using var eski = Process.GetProcessById(pid);
+            var sure = Stopwatch.StartNew();
+            while (!eski.HasExited && sure.ElapsedMilliseconds < 10_000) Thread.Sleep(100);
+        }
+        catch { }
     }
 
     /// <summary>Ajanı iptal edilene dek çalıştırır.</summary>
@@ -47,13 +58,9 @@ public static class Program
         config.UncleanShutdownCount++;
         if (config.UncleanShutdownCount >= 2) config.GpuSafeMode = true;
         try { config.Save(); } catch { }
-        LocalDesktopChannel.DxgiSiyah = () =>
-        {
-            config.DesktopDuplicationBlack = true;
-            config.DesktopDuplicationBlackUtc = DateTime.UtcNow;
-            config.DesktopDuplicationBlackSurum = "1.19.89";
-            try { config.Save(); } catch { }
-        };
+        DxgiSiyahKaydet(config);
+        // Konsol çalışması etkileşimli sayılır: aktarım penceresi bu süreçte açılır.
+        if (konsol) { AktarimBildirimi.Etkilesimli = true; AktarimPenceresi.YardimciKipiAc(); }
 
         Console.WriteLine($"Cihaz kimliği: {config.DeviceId}");
         Console.WriteLine($"Tek kullanımlık şifre: {config.GetPassword()}");
@@ -75,6 +82,15 @@ public static class Program
         Console.WriteLine("Ajan durdu.");
         return 0;
     }
+
+    /// <summary>DXGI'nin siyah kare verdiği ayara yazılır (ajan ve yükseltilmiş işçi aynı yoldan).</summary>
+    internal static void DxgiSiyahKaydet(AgentConfig config) => LocalDesktopChannel.DxgiSiyah = () =>
+    {
+        config.DesktopDuplicationBlack = true;
+        config.DesktopDuplicationBlackUtc = DateTime.UtcNow;
+        config.DesktopDuplicationBlackSurum = "1.19.89";
+        try { config.Save(); } catch { }
+    };
 
     // Ev sahibinin komutları: sohbet <metin>, sohbet-ac, kapat, yetki.
     private static void KonsolOku(AgentClient client, CancellationToken ct)

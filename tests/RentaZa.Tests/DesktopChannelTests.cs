@@ -93,6 +93,20 @@ public class DesktopChannelTests
     }
 
     [Fact]
+    public async Task A13_Elevation_gives_up_on_a_worker_that_never_connects()
+    {
+        // Testlerde ProcessPath test sunucusudur: "--elevated-worker" ile başlar ama boruya bağlanmaz.
+        bool yukseltildi = false;
+        RemoteElevation.KanalYukseltici = _ => yukseltildi = true;
+        var sure = System.Diagnostics.Stopwatch.StartNew();
+        var gorev = RemoteElevation.ElevateViaLocalUacInPlaceAsync();
+        Assert.Same(gorev, await Task.WhenAny(gorev, Task.Delay(30_000)));
+        Assert.Equal((false, false), gorev.Result);
+        Assert.InRange(sure.ElapsedMilliseconds, 14_500, 30_000);
+        Assert.False(yukseltildi);
+    }
+
+    [Fact]
     public void A16_Clipboard_helper_applies_text_and_answers_applied()
     {
         var ad = "RentaZaPanoTest_" + Guid.NewGuid().ToString("N");

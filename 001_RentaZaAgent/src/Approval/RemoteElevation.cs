@@ -35,7 +35,12 @@ public static class RemoteElevation
     /// <summary>Yükseltme gereksiz: süreç zaten yönetici ya da işçi köprüsü kurulu.</summary>
     public static bool UacHazirMi() => SurecYukseltilmis || _kopruAcik;
 
-    internal static void KopruKapandi() => _kopruAcik = false;
+    /// <summary>İşçi köprüsü koptu: paylaşılan ekran yeniden bu sürecin kendi kanalına döner.</summary>
+    internal static void KopruKapandi()
+    {
+        _kopruAcik = false;
+        KanalYukseltici?.Invoke(() => new LocalDesktopChannel(isSecureDesktop: false));
+    }
 
     public static async Task<(bool yukseltildi, bool iptalEdildi)> ElevateViaLocalUacInPlaceAsync()
     {
@@ -58,8 +63,11 @@ public static class RemoteElevation
             {
                 return (false, true);
             }
-            using (var zaman = new CancellationTokenSource(TimeSpan.FromSeconds(15)))
-                await boru.WaitForConnectionAsync(zaman.Token);
+            // Mono WaitForConnectionAsync'te iptal belirtecini dinlemez: 15 sn sınırı ayrıca beklenir.
+            var baglanti = boru.WaitForConnectionAsync();
+            if (await Task.WhenAny(baglanti, Task.Delay(TimeSpan.FromSeconds(15))) != baglanti)
+                throw new TimeoutException("İşçi 15 sn içinde bağlanmadı.");
+            await baglanti;
             var link = new PipeLink(boru);
             boru = null;
             _kopruAcik = true;

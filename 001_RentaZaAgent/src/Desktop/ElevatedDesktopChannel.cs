@@ -65,7 +65,8 @@ public sealed class ElevatedDesktopChannel : IDesktopChannel
             try { Isle(tur, govde); }
             catch (Exception ex) { Diagnostics.CaptureLog.Write($"İşçi mesajı işlenemedi ({tur}): {ex.Message.Split('\n')[0]}"); }
         }
-        RemoteElevation.KopruKapandi();
+        // Kanalı biz bırakmadıysak işçi öldü.
+        if (!_cts.IsCancellationRequested) RemoteElevation.KopruKapandi();
         foreach (var t in _bekleyen.Values) t.TrySetResult("");
     }
 
@@ -80,13 +81,14 @@ public sealed class ElevatedDesktopChannel : IDesktopChannel
             case PipeMsg.Tile:
                 lock (_kilit)
                 {
+                    _h264 = false;   // işçi karo gönderiyorsa kodlayıcısı yok ya da karo kipinde
                     _karolar.Add(DesktopGovde.KaroOku(govde));
                     // Kimse okumuyorsa birikim atılır, işçiden tam kare istenir.
                     if (_karolar.Count > KaroSiniri) { _karolar.Clear(); Yaz(PipeMsg.ForceCapture); }
                 }
                 break;
             case PipeMsg.Video:
-                lock (_kilit) _videolar.Add(DesktopGovde.VideoOku(govde));
+                lock (_kilit) { _h264 = true; _videolar.Add(DesktopGovde.VideoOku(govde)); }
                 break;
             case PipeMsg.Parca:
                 lock (_kilit) _parcalar.Add(DesktopGovde.KaroOku(govde));

@@ -4,6 +4,7 @@ using System.Text;
 using RentaZa.Agent.Diagnostics;
 using RentaZa.Core.Protocol;
 using RentaZa.Core.Wire;
+using RentaZa.Media;
 
 namespace RentaZa.Agent.Desktop;
 
@@ -22,6 +23,12 @@ public static class ElevatedWorker
             using var boru = new NamedPipeClientStream(".", pipe, PipeDirection.InOut, PipeOptions.Asynchronous);
             boru.Connect(15000);
             using var link = new PipeLink(boru);
+            // Ajanın ayarındaki GPU anahtarları işçide de geçerli: güvenli mod ya da DXGI-siyah → yalnız GDI.
+            var config = AgentConfig.LoadOrCreate();
+            LocalDesktopChannel.DisableDesktopDuplication = config.GpuSafeMode || config.DesktopDuplicationBlack;
+            LocalDesktopChannel.GpuTamamenKapali = config.GpuSafeMode;
+            VideoEncoderFactory.DisableHardware = config.DisableHardwareEncoding || config.GpuSafeMode;
+            Program.DxgiSiyahKaydet(config);
             using var kanal = new LocalDesktopChannel(isSecureDesktop: false);
             using var cts = new CancellationTokenSource();
             kanal.Start();

@@ -24,9 +24,9 @@ internal static class AktarimBildirimi
 {
     /// <summary>
     /// When the process itself runs in a user session, the window is shown in-process and the pipe
-    /// path is never used.
+    /// path is never used. A console run sets it too (Mono reports every process as non-interactive).
     /// </summary>
-    private static readonly bool Etkilesimli = Environment.UserInteractive;
+    internal static bool Etkilesimli = Environment.UserInteractive;
 
     public static void IptalGeriCagirmasiniAyarla(Action<string>? geriCagirma)
     {
