@@ -22,6 +22,7 @@ public static class AjanDil
     private static readonly Dictionary<string, string> Tr = new()
     {
         ["Chat_Title"] = "RentaZa Sohbet",
+        ["Privacy_Connected"] = "{0} bağlı",
         ["Chat_Header"] = "Uzak bağlantı sohbeti",
         ["Chat_Send"] = "Gönder",
         ["Chat_Peer"] = "Karşı taraf",
@@ -58,6 +59,7 @@ public static class AjanDil
     private static readonly Dictionary<string, string> En = new()
     {
         ["Chat_Title"] = "RentaZa Chat",
+        ["Privacy_Connected"] = "{0} is connected",
         ["Chat_Header"] = "Remote session chat",
         ["Chat_Send"] = "Send",
         ["Chat_Peer"] = "Remote user",

@@ -124,6 +124,9 @@ public static class Program
             while (v.Al(PeerType.Chat, 0) is { } c) notlar.Add("chat from agent: " + Encoding.UTF8.GetString(c));
             while (v.Al(PeerType.Notify, 0) is { } n) notlar.Add("notify: " + Encoding.UTF8.GetString(n));
             while (v.Al(PeerType.ClipCapture, 0) is { } c) notlar.Add("agent clipboard: " + PanoMetni(c));
+            int bolge = 0;
+            while (v.Al(PeerType.Parca, 0) is not null) bolge++;
+            if (a.ContainsKey("--video")) notlar.Add($"region tiles: {bolge}");
             if (a.ContainsKey("--udp") || a.ContainsKey("--direct"))
                 notlar.Add("paths: " + string.Join(", ", v.Yol.Select(y => $"{y.Key}={y.Value}")));
             notlar.ForEach(Console.WriteLine);

@@ -106,6 +106,39 @@ public class AgentSessionTests : IDisposable
     }
 
     [Fact]
+    public void A4_A18_What_a_session_set_on_the_shared_screen_ends_with_the_last_session()
+    {
+        using var ajan = new CalisanAjan();
+        using (var v = Bagla(ajan))
+        {
+            v.Gonder(PeerType.SetCodec, [1]);
+            Assert.NotNull(v.Al(PeerType.Video));
+            v.GonderJson(PeerType.SetPrivacy, new PrivacyRequest { On = true, ByName = "viewer", Mode = 1 });
+            Assert.Equal(1, v.Al(PeerType.PrivacyState)![0]);
+        }
+        Assert.True(TestOrtam.Bekle(() => ajan.Client.ActiveIncomingSessionCount == 0));
+        Assert.True(TestOrtam.Bekle(() => !Application.OpenForms.Cast<Form>().Any(f => f.BackColor == System.Drawing.Color.Black)));
+        using var v2 = Bagla(ajan);
+        Assert.NotNull(v2.Al(PeerType.Tile));
+    }
+
+    [Fact]
+    public void A4_Key_frame_asked_while_two_packets_wait_comes_after_the_ack()
+    {
+        using var ajan = new CalisanAjan();
+        using var v = Bagla(ajan);
+        v.Gonder(PeerType.SetCodec, [1]);
+        Assert.NotNull(v.Al(PeerType.Video));
+        v.Gonder(PeerType.ForceCapture, []);
+        Assert.NotNull(v.Al(PeerType.Video));
+        v.Gonder(PeerType.ForceKey, []);
+        Thread.Sleep(500);
+        v.Gonder(PeerType.VideoAck, []);
+        var paket = v.Al(PeerType.Video, 3000);
+        Assert.True(paket is not null && DesktopGovde.VideoOku(paket).KeyFrame);
+    }
+
+    [Fact]
     public async Task A6_A8_A19_Session_lifecycle_notifications_and_direct_link()
     {
         using var ajan = new CalisanAjan();

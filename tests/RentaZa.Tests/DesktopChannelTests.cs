@@ -62,6 +62,16 @@ public class DesktopChannelTests
     }
 
     [Fact]
+    public void A4_Dxgi_regions_are_given_once_for_each_frame()
+    {
+        using var k = Kanal();
+        k.SetCodec(true);
+        Assert.Single(k.PollVideo(forceKey: true));
+        Assert.NotEmpty(k.CekParca());
+        Assert.Empty(k.CekParca());
+    }
+
+    [Fact]
     public void A13_Worker_bridge_carries_monitors_tiles_and_commands()
     {
         Assert.False(ElevationRequest.IsteManuel());

@@ -96,6 +96,7 @@ public sealed class ElevatedDesktopChannel : IDesktopChannel
             case PipeMsg.CursorShape: CursorShape = DesktopGovde.IntOku(govde); break;
             case PipeMsg.PrivacyState: PrivacyActive = govde.Length > 0 && govde[0] != 0; break;
             case PipeMsg.AudioPcm: AudioCaptured?.Invoke(govde); break;
+            case PipeMsg.InputBlocked: ElevationRequest.Iste(Encoding.UTF8.GetString(govde)); break;
             case PipeMsg.ClipCapture: ClipboardCaptured?.Invoke(ClipPipe.DecodeCapture(govde)); break;
             case PipeMsg.ClipPull: ClipboardPullRequested?.Invoke(RentaZaJson.Deserialize<ClipRequestMessage>(govde)); break;
             case PipeMsg.DropResolved or PipeMsg.SelectionResolved or PipeMsg.WinListResolved:

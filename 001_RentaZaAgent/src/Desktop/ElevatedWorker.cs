@@ -34,6 +34,7 @@ public static class ElevatedWorker
             kanal.Start();
             void Yaz(PipeMsg tur, byte[] govde) =>
                 _ = link.WriteAsync(tur, govde, cts.Token).ContinueWith(t => { if (t.IsFaulted) cts.Cancel(); }, TaskContinuationOptions.OnlyOnFaulted);
+            LocalDesktopChannel.GirisEngeli = ad => Yaz(PipeMsg.InputBlocked, Encoding.UTF8.GetBytes(ad));
             kanal.AudioCaptured += pcm => Yaz(PipeMsg.AudioPcm, pcm);
             kanal.ClipboardCaptured += c => Yaz(PipeMsg.ClipCapture, ClipPipe.EncodeCapture(c));
             kanal.ClipboardPullRequested += r => Yaz(PipeMsg.ClipPull, RentaZaJson.Serialize(r));
@@ -84,9 +85,9 @@ public static class ElevatedWorker
                 }
                 if (kanal.H264)
                 {
-                    bool anahtar = d.AnahtarKare, yakala = d.Yakalama, kozmetik = d.KozmetikKare;
-                    d.AnahtarKare = d.Yakalama = d.KozmetikKare = false;
-                    foreach (var p in kanal.PollVideo(anahtar, yakala, kozmetik)) yaz(PipeMsg.Video, DesktopGovde.Video(p));
+                    var paketler = kanal.PollVideo(d.AnahtarKare, d.Yakalama, d.KozmetikKare);
+                    if (paketler.Count > 0) d.AnahtarKare = d.Yakalama = d.KozmetikKare = false;
+                    foreach (var p in paketler) yaz(PipeMsg.Video, DesktopGovde.Video(p));
                     foreach (var t in kanal.CekParca()) yaz(PipeMsg.Parca, DesktopGovde.Karo(t));
                 }
                 else

@@ -1,3 +1,4 @@
+using System.Collections.Concurrent;
 using System.Diagnostics;
 using System.Windows.Forms;
 using NAudio.CoreAudioApi;
@@ -28,6 +29,8 @@ public sealed class LocalDesktopChannel : IDesktopChannel
     public static volatile bool GpuTamamenKapali;
     /// <summary>DXGI 3 sn boyunca kapkara kare verince çağrılır (Program ayara yazar).</summary>
     public static Action? DxgiSiyah;
+    /// <summary>Windows girişi reddedince engelleyen uygulamanın adıyla çağrılır; işçi bunu boruya iter.</summary>
+    public static Action<string> GirisEngeli = ElevationRequest.Iste;
 
     // Girişi engelleyen yükseltilmiş uygulama (yükseltmeye kadar yeniden sorulmaz).
     private static string? _engelleyen;
@@ -60,6 +63,7 @@ public sealed class LocalDesktopChannel : IDesktopChannel
     private bool _hizliBozuk;
     private DesktopDuplication? _dxgi;
     private long _siyahBaslangic = -1;
+    private bool _yeniBolge;
     private IVideoEncoder? _kodlayici;
     private bool _h264Istendi;
     private bool _akici;
@@ -137,6 +141,7 @@ public sealed class LocalDesktopChannel : IDesktopChannel
             _h264Istendi = h264;
             if (!h264) { KodlayiciyiBirak(); return; }
             _kodlayiciYapilabilir = true;
+            _bekleyenPaket = 0;
         }
     }
 
@@ -185,7 +190,11 @@ public sealed class LocalDesktopChannel : IDesktopChannel
             if (_kodlayici is null || _kodlayici.Width != (w & ~1) || _kodlayici.Height != (h & ~1))
             {
                 KodlayiciyiBirak();
-                try { _kodlayici = VideoEncoderFactory.Create(w, h, Fps, _bitHizi, _akici); }
+                try
+                {
+                    _kodlayici = VideoEncoderFactory.Create(w, h, Fps, _bitHizi, _akici);
+                    CaptureLog.Write("H.264 kodlayıcı: " + _kodlayici.Ayarlar);
+                }
                 catch (Exception ex)
                 {
                     _kodlayiciYapilabilir = false;
@@ -210,7 +219,9 @@ public sealed class LocalDesktopChannel : IDesktopChannel
     {
         lock (_kilit)
         {
-            if (_dxgi is null || !_dxgi.BolgeBilgisiVar) return [];
+            // Bölgeler yalnız henüz verilmemiş bir kare için döner.
+            if (_dxgi is null || !_dxgi.BolgeBilgisiVar || !_yeniBolge) return [];
+            _yeniBolge = false;
             var liste = new List<ScreenTile>();
             foreach (var b in _dxgi.SonBolgeler)
             {
@@ -261,10 +272,15 @@ public sealed class LocalDesktopChannel : IDesktopChannel
     {
         try
         {
-            _dxgi ??= new DesktopDuplication(_etkin.CihazAdi);
+            if (_dxgi is null)
+            {
+                _dxgi = new DesktopDuplication(_etkin.CihazAdi);
+                CaptureLog.Write("DXGI: " + _dxgi.Envanter);
+            }
             var doku = _dxgi.CaptureGpu(0, zorla, out bool kayip);
             if (kayip) { _dxgi.Recreate(); return null; }
             if (doku is null) return null;
+            _yeniBolge = !_dxgi.SonKareOnbellekten;
             var bgra = _dxgi.BolgeOku(0, 0, _dxgi.Width, _dxgi.Height, out int stride);
             if (bgra is null) return null;
             IcerikKaydirir = false;
@@ -340,6 +356,8 @@ public sealed class LocalDesktopChannel : IDesktopChannel
         if (e is null) return;
         var girdiler = Girdiler(e);
         if (girdiler.Length == 0) return;
+        // Yapıştırma, yardımcının son pano yazımını geçmesin.
+        if (e.Kind is InputKind.Key or InputKind.Text) _kopru?.BekleSonYazim();
         try
         {
             if (Native.SendInput((uint)girdiler.Length, girdiler, System.Runtime.InteropServices.Marshal.SizeOf<Native.INPUT>()) == 0)
@@ -361,7 +379,7 @@ public sealed class LocalDesktopChannel : IDesktopChannel
         catch { }
         if (_engelleyen == ad) return;
         _engelleyen = ad;
-        ElevationRequest.Iste(ad);
+        GirisEngeli(ad);
     }
 
     private Native.INPUT[] Girdiler(InputEvent e)
@@ -403,14 +421,24 @@ public sealed class LocalDesktopChannel : IDesktopChannel
         }
     }
 
-    public void SetFreezeInput(bool on)
+    // BlockInput(false) yalnız BlockInput(true)'yu çağıran iş parçacığında geçer: hepsi tek iş parçacığında.
+    private static readonly BlockingCollection<Action> Dondurucu = DondurucuKur();
+
+    private static BlockingCollection<Action> DondurucuKur()
+    {
+        var kuyruk = new BlockingCollection<Action>();
+        new Thread(() => { foreach (var is_ in kuyruk.GetConsumingEnumerable()) is_(); }) { IsBackground = true, Name = "RentaZaGirisDondurma" }.Start();
+        return kuyruk;
+    }
+
+    public void SetFreezeInput(bool on) => Dondurucu.Add(() =>
     {
         try
         {
             if (!Native.BlockInput(on)) CaptureLog.Write($"Giriş dondurma ({on}) uygulanamadı.");
         }
         catch (Exception ex) { HataBirKez("giriş dondurulamadı", ex); }
-    }
+    });
 
     public void SysCommand(string cmd)
     {
@@ -419,9 +447,9 @@ public sealed class LocalDesktopChannel : IDesktopChannel
             bool ok = cmd switch
             {
                 "lock" => Native.LockWorkStation(),
-                "logoff" => Native.ExitWindowsEx(Native.EWX_LOGOFF, 0),
-                "restart" => Native.ExitWindowsEx(Native.EWX_REBOOT | Native.EWX_FORCEIFHUNG, 0),
-                "shutdown" => Native.ExitWindowsEx(Native.EWX_POWEROFF | Native.EWX_FORCEIFHUNG, 0),
+                "logoff" => Native.KapatmaYetkisiAc() && Native.ExitWindowsEx(Native.EWX_LOGOFF, 0),
+                "restart" => Native.KapatmaYetkisiAc() && Native.ExitWindowsEx(Native.EWX_REBOOT | Native.EWX_FORCEIFHUNG, 0),
+                "shutdown" => Native.KapatmaYetkisiAc() && Native.ExitWindowsEx(Native.EWX_POWEROFF | Native.EWX_FORCEIFHUNG, 0),
                 "ctrl-alt-del" => Sas(),
                 _ => false,
             };
@@ -539,7 +567,7 @@ public sealed class LocalDesktopChannel : IDesktopChannel
                 };
                 form.Controls.Add(new Label
                 {
-                    Text = $"{kim} is connected", Dock = DockStyle.Fill, ForeColor = System.Drawing.Color.Gray,
+                    Text = AjanDil.T("Privacy_Connected", kim), Dock = DockStyle.Fill, ForeColor = System.Drawing.Color.Gray,
                     TextAlign = System.Drawing.ContentAlignment.MiddleCenter, Font = new System.Drawing.Font("Segoe UI", 20f),
                 });
                 form.Shown += (_, _) =>
@@ -573,8 +601,16 @@ public sealed class LocalDesktopChannel : IDesktopChannel
         {
             _kopru.Captured += c => ClipboardCaptured?.Invoke(c);
             _kopru.PullRequested += r => ClipboardPullRequested?.Invoke(r);
+            // Yardımcı ölürse süreç içi panoya dönülür.
+            _kopru.Oldu += SurecIcindePano;
             return;
         }
+        SurecIcindePano();
+    }
+
+    private void SurecIcindePano()
+    {
+        _kopru = null;
         _cekici = new ClipPullBroker(r => { ClipboardPullRequested?.Invoke(r); return Task.CompletedTask; });
         try
         {

@@ -19,6 +19,9 @@ public sealed class SharedScreen
     private Thread? _dongu;
     private volatile bool _tamKare = true, _anahtarKare, _yakalama, _kozmetik;
     private volatile int _kalite = 70;
+    // Yükseltmede yeni kanala yeniden uygulanır.
+    private int _maxBoyut;
+    private PrivacyRequest? _gizlilik;
 
     public SharedScreen(Func<IDesktopChannel> fabrika) => _fabrika = fabrika;
 
@@ -66,6 +69,8 @@ public sealed class SharedScreen
         try { eski?.Dispose(); } catch { }
         Isit();
         if (h264) Kanal.SetCodec(true);
+        if (_maxBoyut > 0) Kanal.SetMaxDimension(_maxBoyut);
+        if (_gizlilik is { } g) Kanal.SetPrivacy(true, g.ByName, g.Mode);
         SesAyarla();
         TamKareIste();
         AnahtarKareIste();
@@ -89,8 +94,22 @@ public sealed class SharedScreen
 
     public void AboneligiBirak(AgentSession s)
     {
-        lock (_kilit) _aboneler.Remove(s);
+        bool son;
+        lock (_kilit) { _aboneler.Remove(s); son = _aboneler.Count == 0; }
         SesAyarla();
+        if (!son) return;
+        // Son oturum gitti: oturumların kanalda bıraktıkları (video, gizlilik, dondurma) geri alınır.
+        var k = Kanal;
+        k.SetCodec(false);
+        GizlilikAyarla(new PrivacyRequest());
+        k.SetFreezeInput(false);
+    }
+
+    /// <summary>Gizliliği kanala uygular ve hatırlar; dönen değer gizliliğin açık olduğu.</summary>
+    public bool GizlilikAyarla(PrivacyRequest p)
+    {
+        _gizlilik = p.On ? p : null;
+        return Kanal.SetPrivacy(p.On, p.ByName, p.Mode) && p.On;
     }
 
     private AgentSession[] Aboneler()
@@ -106,6 +125,7 @@ public sealed class SharedScreen
     public void KaliteAyarla(int jpegKalite, int maxBoyut)
     {
         _kalite = Math.Max(1, Math.Min(100, jpegKalite));
+        _maxBoyut = maxBoyut;
         Kanal.SetMaxDimension(maxBoyut);
     }
 
@@ -138,9 +158,9 @@ public sealed class SharedScreen
                 }
                 if (k.H264)
                 {
-                    bool anahtar = _anahtarKare, yakala = _yakalama, kozmetik = _kozmetik;
-                    _anahtarKare = _yakalama = _kozmetik = false;
-                    var paketler = k.PollVideo(anahtar, yakala, kozmetik);
+                    // İstekler bir paket gerçekten çıkana dek (akış denetimi beklerken de) durur.
+                    var paketler = k.PollVideo(_anahtarKare, _yakalama, _kozmetik);
+                    if (paketler.Count > 0) _anahtarKare = _yakalama = _kozmetik = false;
                     var parcalar = k.CekParca();
                     foreach (var a in aboneler) a.VideoGonder(paketler, parcalar);
                 }

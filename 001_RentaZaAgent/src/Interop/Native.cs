@@ -84,6 +84,27 @@ internal static class Native
     [DllImport("user32.dll")] public static extern nint GetForegroundWindow();
     [DllImport("user32.dll", SetLastError = true)] public static extern bool LockWorkStation();
     [DllImport("user32.dll", SetLastError = true)] public static extern bool ExitWindowsEx(uint flags, uint reason);
+
+    // ExitWindowsEx için süreç belirtecinde SeShutdownPrivilege açılır.
+    [StructLayout(LayoutKind.Sequential, Pack = 4)]
+    public struct TOKEN_PRIVILEGES { public uint PrivilegeCount; public long Luid; public uint Attributes; }
+    public const uint TOKEN_ADJUST_PRIVILEGES = 0x20, TOKEN_QUERY = 0x8, SE_PRIVILEGE_ENABLED = 0x2;
+    [DllImport("kernel32.dll")] public static extern nint GetCurrentProcess();
+    [DllImport("advapi32.dll", SetLastError = true)] public static extern bool OpenProcessToken(nint process, uint access, out nint token);
+    [DllImport("advapi32.dll", SetLastError = true, CharSet = CharSet.Unicode)] public static extern bool LookupPrivilegeValue(string? system, string name, out long luid);
+    [DllImport("advapi32.dll", SetLastError = true)] public static extern bool AdjustTokenPrivileges(nint token, bool disableAll, ref TOKEN_PRIVILEGES state, uint length, nint previous, nint returnLength);
+
+    public static bool KapatmaYetkisiAc()
+    {
+        if (!OpenProcessToken(GetCurrentProcess(), TOKEN_ADJUST_PRIVILEGES | TOKEN_QUERY, out var belirtec)) return false;
+        try
+        {
+            var tp = new TOKEN_PRIVILEGES { PrivilegeCount = 1, Attributes = SE_PRIVILEGE_ENABLED };
+            return LookupPrivilegeValue(null, "SeShutdownPrivilege", out tp.Luid)
+                && AdjustTokenPrivileges(belirtec, false, ref tp, 0, 0, 0) && Marshal.GetLastWin32Error() == 0;
+        }
+        finally { NativeSession.CloseHandle(belirtec); }
+    }
     [DllImport("user32.dll", SetLastError = true)] public static extern bool SetWindowDisplayAffinity(nint hWnd, uint affinity);
     [DllImport("sas.dll")] public static extern void SendSAS(bool asUser);
 }

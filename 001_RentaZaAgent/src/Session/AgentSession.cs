@@ -219,9 +219,7 @@ public sealed class AgentSession : IDisposable
             case PeerType.SetFreeze: k.SetFreezeInput(govde[0] != 0); break;
             case PeerType.SysCommand: k.SysCommand(Encoding.UTF8.GetString(govde)); break;
             case PeerType.SetPrivacy:
-                var p = RentaZaJson.Deserialize<PrivacyRequest>(govde);
-                k.SetPrivacy(p.On, p.ByName, p.Mode);
-                GizlilikGonder(k.PrivacyActive);
+                GizlilikGonder(_ekran.GizlilikAyarla(RentaZaJson.Deserialize<PrivacyRequest>(govde)));
                 break;
             case PeerType.SetAudio:
                 SesIstiyor = govde[0] != 0;
