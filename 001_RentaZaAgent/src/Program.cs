@@ -2,7 +2,10 @@ using System.Diagnostics;
 using System.ServiceProcess;
 using RentaZa.Agent.Approval;
 using RentaZa.Agent.Desktop;
+using RentaZa.Agent.Diagnostics;
+using RentaZa.Agent.Surucu;
 using RentaZa.Agent.Transfer;
+using RentaZa.Core.Clipboard;
 
 namespace RentaZa.Agent;
 
@@ -53,6 +56,7 @@ public static class Program
     {
         var config = AgentConfig.LoadOrCreate();
         AjanDil.Dil = config.Language;
+        ClipboardSync.Log = ShellDrop.Log = CaptureLog.Write;
 
         // Temiz kapanmama koruması: iki kez üst üste temiz kapanmadıysa GPU güvenli mod.
         config.UncleanShutdownCount++;
@@ -65,6 +69,8 @@ public static class Program
         Console.WriteLine($"Cihaz kimliği: {config.DeviceId}");
         Console.WriteLine($"Tek kullanımlık şifre: {config.GetPassword()}");
         Console.WriteLine($"Sunucu: {config.ServerUrl}");
+        Console.WriteLine(MonitorSurucu.DurumMetni());
+        Console.WriteLine(SesSurucu.DurumMetni());
 
         var client = new AgentClient(config);
         client.ConnectionChanged += bagli => Console.WriteLine(bagli ? "[durum] çevrimiçi" : "[durum] çevrimdışı");

@@ -122,6 +122,8 @@ sealed class Relay(int udpPort)
         }
         catch { }
         await Koptu(b);
+        // Kapanan bağlantının soketi bırakılır (yoksa CLOSE-WAIT'te kalır).
+        b.Ws.Dispose();
     }
 
     async Task Isle(Baglanti b, byte[] veri)

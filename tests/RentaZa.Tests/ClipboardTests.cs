@@ -1,11 +1,9 @@
 using System.Net;
 using System.Net.Sockets;
-using System.Text;
 using RentaZa.Core;
 using RentaZa.Core.Clipboard;
 using RentaZa.Core.Protocol;
 using Xunit;
-using WinClipboard = System.Windows.Forms.Clipboard;
 
 namespace RentaZa.Tests;
 
@@ -66,28 +64,6 @@ public class ClipboardTests
         Assert.True(sonuc2.Task.Wait(5000));
         Assert.NotEqual(0, sonuc2.Task.Result);
         Assert.False(File.Exists(Path.Combine(hedef2, "klasor", "buyuk.bin")));
-    }
-
-    [Fact]
-    public void A16_Clipboard_host_applies_without_echo_and_captures_foreign_text()
-    {
-        var yakalanan = new List<ClipboardCapture>();
-        using var host = new ClipboardHost(isElevatedProcess: false);
-        host.Captured += c => { lock (yakalanan) yakalanan.Add(c); };
-        Thread.Sleep(1200);
-
-        var uygulandi = new ManualResetEventSlim();
-        host.Apply(new ClipboardAnnounceMessage { ClipId = Guid.NewGuid().ToString(), Kind = "text" }, Encoding.UTF8.GetBytes("uzaktan gelen"), null, uygulandi.Set);
-        Assert.True(uygulandi.Wait(5000));
-        Assert.Equal("uzaktan gelen", TestOrtam.PanoMetni());
-        Thread.Sleep(1500);
-        lock (yakalanan) Assert.Empty(yakalanan);
-
-        TestOrtam.Sta(() => { WinClipboard.SetText("yerelde kopyalandı"); return 0; });
-        Assert.True(TestOrtam.Bekle(() => { lock (yakalanan) return yakalanan.Count > 0; }));
-        var c = yakalanan[0];
-        Assert.Equal("text", c.Announce.Kind);
-        Assert.Equal("yerelde kopyalandı", Encoding.UTF8.GetString(c.EagerData!));
     }
 }
 

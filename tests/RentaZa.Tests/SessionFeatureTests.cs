@@ -9,7 +9,6 @@ using RentaZa.Core.Protocol;
 using RentaZa.Core.Wire;
 using RentaZa.Viewer;
 using Xunit;
-using WinClipboard = System.Windows.Forms.Clipboard;
 
 namespace RentaZa.Tests;
 
@@ -87,9 +86,14 @@ public class SessionFeatureTests : IDisposable
         using var ajan = new CalisanAjan();
         using var v = Bagla(ajan);
 
+        // Başka bir programın kopyaladığı metin, ajan panoya yazmadan önce ve sonra.
+        Thread.Sleep(1200);
+        TestOrtam.DisaridanKopyala("dışarıdan");
+        Assert.NotNull(v.Bekle(PeerType.ClipCapture, b => ClipPipe.DecodeApply(b) is { announce.Kind: "text", eager: { } e } && Encoding.UTF8.GetString(e) == "dışarıdan"));
         v.Gonder(PeerType.ClipApply, ClipPipe.EncodeApply(new ClipboardAnnounceMessage { ClipId = Guid.NewGuid().ToString(), Kind = "text" }, Encoding.UTF8.GetBytes("viewer'dan")));
         Assert.True(TestOrtam.Bekle(() => TestOrtam.PanoMetni() == "viewer'dan", 10_000));
-        TestOrtam.Sta(() => { WinClipboard.SetText("ajandan"); return 0; });
+        Assert.Null(v.Bekle(PeerType.ClipCapture, b => Encoding.UTF8.GetString(ClipPipe.DecodeApply(b).eager ?? []) == "viewer'dan", 1500));
+        TestOrtam.DisaridanKopyala("ajandan");
         Assert.NotNull(v.Bekle(PeerType.ClipCapture, b => ClipPipe.DecodeApply(b) is { announce.Kind: "text", eager: { } e } && Encoding.UTF8.GetString(e) == "ajandan"));
 
         // Dosya panosu ve bırakma: ajan parçaları 64 KiB'lık isteklerle çeker.

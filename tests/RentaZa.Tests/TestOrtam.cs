@@ -51,6 +51,16 @@ namespace RentaZa.Tests
             catch (NullReferenceException) { return null; }
         }
 
+        /// <summary>Metni başka bir süreç (xclip) panoya kopyalar.</summary>
+        public static void DisaridanKopyala(string metin)
+        {
+            using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip", "-selection clipboard") { UseShellExecute = false, RedirectStandardInput = true })!;
+            var b = System.Text.Encoding.UTF8.GetBytes(metin);
+            p.StandardInput.BaseStream.Write(b, 0, b.Length);
+            p.StandardInput.Close();
+            p.WaitForExit();
+        }
+
         /// <summary>Bir işi STA iş parçacığında çalıştırır (pano, pencereler).</summary>
         public static T Sta<T>(Func<T> is_)
         {

@@ -60,7 +60,13 @@ public sealed class ClipboardHost : IDisposable
             else if (ann.Kind == "text")
             {
                 var metin = Encoding.UTF8.GetString(eager ?? []);
-                if (metin.Length > 0) WinClipboard.SetText(metin); else WinClipboard.Clear();
+                if (metin.Length == 0) { WinClipboard.Clear(); return; }
+                // Yalnız metin biçimleri: SetText'in eklediği "System.String" biçimiyle Mono başka
+                // programların panodaki metnini bir daha okuyamaz.
+                var veri = new System.Windows.Forms.DataObject();
+                veri.SetData(System.Windows.Forms.DataFormats.UnicodeText, false, metin);
+                veri.SetData(System.Windows.Forms.DataFormats.Text, false, metin);
+                WinClipboard.SetDataObject(veri, true);
             }
         }, applied));
     }
@@ -106,18 +112,23 @@ public sealed class ClipboardHost : IDisposable
         if (!ilk && yakalama is not null) Captured?.Invoke(yakalama);
     }
 
+    // Önce metin; bir biçimin okunamaması ötekileri ve yoklamayı durdurmaz.
     private (string Imza, ClipboardCapture? Yakalama) Oku(bool yakala)
     {
-        if (WinClipboard.ContainsFileDropList())
+        // Boş metin duyurulmaz.
+        if (Dene(() => WinClipboard.ContainsText() ? WinClipboard.GetText() : null) is { Length: > 0 } metin)
         {
-            var yollar = WinClipboard.GetFileDropList().Cast<string>().ToArray();
+            var b = Encoding.UTF8.GetBytes(metin);
+            return ("t:" + Ozet(b), Yeni("text", b));
+        }
+        if (Dene(() => WinClipboard.ContainsFileDropList() ? WinClipboard.GetFileDropList().Cast<string>().ToArray() : null) is { Length: > 0 } yollar)
+        {
             var imza = "f:" + string.Join("|", yollar);
             return (imza, yakala ? DosyaYakala(yollar) : null);
         }
-        if (WinClipboard.ContainsImage())
+        if (Dene(() => WinClipboard.ContainsImage() ? WinClipboard.GetImage() : null) is { } img)
         {
-            using var img = WinClipboard.GetImage();
-            if (img is not null)
+            using (img)
             {
                 using var ms = new MemoryStream();
                 img.Save(ms, ImageFormat.Png);
@@ -125,13 +136,22 @@ public sealed class ClipboardHost : IDisposable
                 return ("i:" + Ozet(png), Yeni("image", png));
             }
         }
-        // Boş metin duyurulmaz.
-        if (WinClipboard.ContainsText() && WinClipboard.GetText() is { Length: > 0 } metin)
-        {
-            var b = Encoding.UTF8.GetBytes(metin);
-            return ("t:" + Ozet(b), Yeni("text", b));
-        }
         return ("", null);
+    }
+
+    private string? _sonHata;
+
+    // Aynı hata her yoklamada yeniden yazılmaz.
+    private T? Dene<T>(Func<T?> oku) where T : class
+    {
+        try { return oku(); }
+        catch (Exception ex)
+        {
+            var hata = ex.GetType().Name + ": " + ex.Message.Split('\n')[0];
+            if (hata != _sonHata) ClipboardSync.Log?.Invoke("pano okunamadı: " + hata);
+            _sonHata = hata;
+            return null;
+        }
     }
 
     private static ClipboardCapture Yeni(string tur, byte[] veri) => new()
