@@ -14,13 +14,10 @@ public static class VideoEncoderFactory
     internal const int BeklemeMs = 1500;
     private static int _kanitlandi;
 
-    // Testlerin iç kodlayıcıyı değiştirebildiği dikiş.
-    internal static Func<int, int, int, int, bool, IVideoEncoder> KodlayiciYap = (w, h, fps, bitrate, akici) => new H264Encoder(w, h, fps, bitrate, akici);
-
     public static IVideoEncoder Create(int width, int height, int fps, int bitrate, bool akici)
     {
-        var kodlayici = KodlayiciYap(width, height, fps, bitrate, akici);
-        return DisableHardware ? kodlayici : new Bekci(kodlayici, () => KodlayiciYap(width, height, fps, bitrate, akici));
+        var kodlayici = new H264Encoder(width, height, fps, bitrate, akici);
+        return DisableHardware ? kodlayici : new Bekci(kodlayici, () => new H264Encoder(width, height, fps, bitrate, akici));
     }
 
     private sealed class Bekci(IVideoEncoder ic, Func<IVideoEncoder> yazilimYap) : IVideoEncoder

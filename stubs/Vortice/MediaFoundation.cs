@@ -2,6 +2,8 @@
 // "software" H.264 encoder and one decoder. The encoder's output sample is [int W][int H][NV12],
 // marked CleanPoint on the first frame, after CODECAPI_AVEncVideoForceKeyFrame and every GOP; the
 // decoder turns it back into NV12. Both answer NEED_MORE_INPUT when they hold nothing.
+// With RENTAZA_STUB_HW_STALL=1 the "hardware" encoder takes input and never gives output, as a GPU
+// encoder that stalls does.
 using System;
 using System.Buffers.Binary;
 using System.Collections.Generic;
@@ -139,7 +141,8 @@ namespace Vortice.MediaFoundation
         {
             bool donanim = (flags & EnumFlagHardware) != 0;
             if (category == TransformCategoryGuids.VideoEncoder && outputType?.GuidSubtype == VideoFormatGuids.H264)
-                return [new IMFActivate(donanim ? "H.264 donanım kodlayıcı" : "H.264 yazılım kodlayıcı", () => new KodlayiciDonusum())];
+                return [new IMFActivate(donanim ? "H.264 donanım kodlayıcı" : "H.264 yazılım kodlayıcı",
+                    () => new KodlayiciDonusum(donanim && Environment.GetEnvironmentVariable("RENTAZA_STUB_HW_STALL") == "1"))];
             if (category == TransformCategoryGuids.VideoDecoder && inputType?.GuidSubtype == VideoFormatGuids.H264 && !donanim)
                 return [new IMFActivate("H.264 çözücü", () => new CozucuDonusum())];
             return [];
@@ -209,7 +212,7 @@ namespace Vortice.MediaFoundation
         }
     }
 
-    internal sealed class KodlayiciDonusum : IMFTransform
+    internal sealed class KodlayiciDonusum(bool takili) : IMFTransform
     {
         private readonly ICodecAPI _codecApi = new();
         private long _kare;
@@ -218,6 +221,14 @@ namespace Vortice.MediaFoundation
 
         protected override Result Uret(byte[] nv12, out byte[] cikis, out bool anahtarKare)
         {
+            if (takili)
+            {
+                // Takılan kodlayıcı: girişi alır, hiç çıkış vermez.
+                Bekleyen.Clear();
+                cikis = null;
+                anahtarKare = false;
+                return new Result(Anahtar.NeedMoreInput);
+            }
             var (w, h) = Boyut(Cikis);
             if (!Cikis.GetBlobSizeVarMi()) Cikis.SetBlob(Anahtar.SequenceHeader, [0, 0, 0, 1, 0x67, (byte)(w >> 8), (byte)w, (byte)(h >> 8), (byte)h]);
             int gop = _codecApi.Degerler.TryGetValue(Anahtar.GopSize, out var g) ? Convert.ToInt32(g) : 0;

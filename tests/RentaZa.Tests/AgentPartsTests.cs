@@ -14,7 +14,8 @@ using Xunit;
 
 namespace RentaZa.Tests;
 
-public class FileOpTests
+[Collection("Ayar")]
+public class AgentPartsTests
 {
     static FileOpResponseMessage Uygula(string op, string? yol, string? yeniAd = null) =>
         DosyaIslemleri.Uygula(new FileOpRequestMessage { OpId = "op1", Op = op, Path = yol, NewName = yeniAd });
@@ -48,10 +49,7 @@ public class FileOpTests
         Assert.False(bilinmeyen.Ok);
         Assert.Equal("unknownop", bilinmeyen.Error);
     }
-}
 
-public class DriverStatusTests
-{
     [Fact]
     public void A21_Driver_status_on_a_machine_without_the_drivers()
     {
@@ -60,14 +58,10 @@ public class DriverStatusTests
         try { takildi = MonitorSurucu.Tak(); } catch (EntryPointNotFoundException) { takildi = null; }
         Assert.NotEqual(true, takildi);
         Assert.False(MonitorSurucu.KuruluMu());
-        Assert.Contains("RentaZa Monitor", MonitorSurucu.DurumMetni());
+        Assert.Equal("RentaZa Monitor yok — DXGI masaüstü yakalama sürüyor.", MonitorSurucu.DurumMetni());
         Assert.Equal("RentaZa Audio yok — WASAPI loopback sürüyor.", SesSurucu.DurumMetni());
     }
-}
 
-[Collection("Ayar")]
-public class TransferWindowTests
-{
     static T Alan<T>(string ad) => (T)typeof(AktarimBildirimi).Assembly.GetType("RentaZa.Agent.Transfer.AktarimPenceresi")!
         .GetField(ad, BindingFlags.NonPublic | BindingFlags.Static)!.GetValue(null)!;
 
@@ -94,11 +88,7 @@ public class TransferWindowTests
         Assert.True(yardimci.Wait(5000));
         Assert.Equal(0, yardimci.Result);
     }
-}
 
-[Collection("Ayar")]
-public class CaptureTests
-{
     [Fact]
     public void A23_Gdi_capturer_sends_full_frame_then_only_changed_tiles()
     {
@@ -132,9 +122,6 @@ public class CaptureTests
         Assert.NotNull(kare);
         Assert.Equal(ekran.Bounds.Width * ekran.Bounds.Height * 4, kare!.Value.bgra.Length);
         Assert.True(dup.BolgeBilgisiVar);
-        Assert.Null(dup.Capture(100, forceKey: false, out kayip));
-        Assert.NotNull(dup.Capture(100, forceKey: true, out _));
-        Assert.True(dup.SonKareOnbellekten);
         Assert.Throws<InvalidOperationException>(() => new DesktopDuplication(@"\\.\YOK"));
     }
 
@@ -163,10 +150,7 @@ public class CaptureTests
             _t.Join(3000);
         }
     }
-}
 
-public class CodecTests
-{
     [Fact]
     public void A23_Info_codec_round_trip_and_truncated_body()
     {

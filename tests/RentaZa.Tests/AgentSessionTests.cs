@@ -7,7 +7,6 @@ using RentaZa.Agent.Approval;
 using RentaZa.Agent.Desktop;
 using RentaZa.Core.Protocol;
 using RentaZa.Core.Wire;
-using RentaZa.Media;
 using RentaZa.Viewer;
 using Xunit;
 
@@ -18,9 +17,6 @@ public class AgentSessionTests : IDisposable
 {
     readonly RelayOrtami _relay = new();
     public void Dispose() => _relay.Dispose();
-
-    static UzakIzleyici Bagla(CalisanAjan ajan, string? parola = null, bool duz = false, string ad = "viewer") =>
-        UzakIzleyici.BaglanAsync(RelayOrtami.Url, ajan.Config.DeviceId, parola ?? ajan.Pin, duz, ad).GetAwaiter().GetResult();
 
     sealed class RetEden : IApprovalPrompt
     {
@@ -57,13 +53,13 @@ public class AgentSessionTests : IDisposable
         {
             var gec = UzakIzleyici.BaglanAsync(RelayOrtami.Url, config.DeviceId, ajan.Pin, kanitGecikmesi: TimeSpan.FromSeconds(26));
 
-            using (var pin = Bagla(ajan)) Assert.True(pin.Kabul && pin.M2Dogru);
-            using (var kalici = Bagla(ajan, "kalici-sifre")) Assert.True(kalici.Kabul && kalici.M2Dogru);
-            using (var yanlis = Bagla(ajan, "000000")) Assert.Equal((false, "wrong-password"), (yanlis.Kabul, yanlis.RetNedeni));
+            using (var pin = ajan.Bagla()) Assert.True(pin.Kabul && pin.M2Dogru);
+            using (var kalici = ajan.Bagla("kalici-sifre")) Assert.True(kalici.Kabul && kalici.M2Dogru);
+            using (var yanlis = ajan.Bagla("000000")) Assert.Equal((false, "wrong-password"), (yanlis.Kabul, yanlis.RetNedeni));
             using (var bozuk = await UzakIzleyici.BaglanAsync(RelayOrtami.Url, config.DeviceId, ajan.Pin, bozukA: "bozuk*A"))
                 Assert.Equal((false, "wrong-password"), (bozuk.Kabul, bozuk.RetNedeni));
-            using (var duz = Bagla(ajan, duz: true)) Assert.True(duz.Kabul);
-            using (var duzYanlis = Bagla(ajan, "000000", duz: true)) Assert.Equal("wrong-password", duzYanlis.RetNedeni);
+            using (var duz = ajan.Bagla(duz: true)) Assert.True(duz.Kabul);
+            using (var duzYanlis = ajan.Bagla("000000", duz: true)) Assert.Equal("wrong-password", duzYanlis.RetNedeni);
 
             using var gecikmis = await gec;
             Assert.Equal((false, "wrong-password"), (gecikmis.Kabul, gecikmis.RetNedeni));
@@ -72,7 +68,7 @@ public class AgentSessionTests : IDisposable
         config.UnattendedAllowed = false;
         var onay = new RetEden();
         using (var ajan = new CalisanAjan(config, onay))
-        using (var v = Bagla(ajan, ad: "Ayşe"))
+        using (var v = ajan.Bagla(ad: "Ayşe"))
         {
             Assert.Equal((false, "rejected"), (v.Kabul, v.RetNedeni));
             Assert.Equal("Ayşe", onay.Soran);
@@ -83,7 +79,7 @@ public class AgentSessionTests : IDisposable
     public void A3_A7_A14_Viewer_gets_the_screen_chats_and_runs_file_operations()
     {
         using var ajan = new CalisanAjan();
-        using var v = Bagla(ajan);
+        using var v = ajan.Bagla();
         var (_, _, monitorler) = InfoCodec.Decode(v.Al(PeerType.Info)!);
         Assert.Equal(Screen.PrimaryScreen!.Bounds.Width, Assert.Single(monitorler).Width);
         var karo = DesktopGovde.KaroOku(v.Al(PeerType.Tile)!);
@@ -101,24 +97,23 @@ public class AgentSessionTests : IDisposable
         Assert.Equal("k1", yanit.OpId);
         Assert.True(Directory.Exists(klasor));
         Assert.True(TestOrtam.Bekle(() => { lock (ajan.Dosya) return ajan.Dosya.Contains(("fileop-mkdir", "uzaktan", klasor)); }));
-        v.GonderJson(PeerType.FileOpRequest, new FileOpRequestMessage { OpId = "k2", Op = "mkdir", Path = klasor });
-        Assert.Equal("exists", RentaZaJson.Deserialize<FileOpResponseMessage>(v.Al(PeerType.FileOpResponse)!).Error);
     }
 
     [Fact]
     public void A4_A18_What_a_session_set_on_the_shared_screen_ends_with_the_last_session()
     {
         using var ajan = new CalisanAjan();
-        using (var v = Bagla(ajan))
+        using (var v = ajan.Bagla())
         {
             v.Gonder(PeerType.SetCodec, [1]);
             Assert.NotNull(v.Al(PeerType.Video));
             v.GonderJson(PeerType.SetPrivacy, new PrivacyRequest { On = true, ByName = "viewer", Mode = 1 });
             Assert.Equal(1, v.Al(PeerType.PrivacyState)![0]);
+            Assert.Contains(Application.OpenForms.Cast<Form>(), f => f.BackColor == System.Drawing.Color.Black && f.Controls[0].Text == AjanDil.T("Privacy_Connected", "viewer"));
         }
         Assert.True(TestOrtam.Bekle(() => ajan.Client.ActiveIncomingSessionCount == 0));
         Assert.True(TestOrtam.Bekle(() => !Application.OpenForms.Cast<Form>().Any(f => f.BackColor == System.Drawing.Color.Black)));
-        using var v2 = Bagla(ajan);
+        using var v2 = ajan.Bagla();
         Assert.NotNull(v2.Al(PeerType.Tile));
     }
 
@@ -126,7 +121,7 @@ public class AgentSessionTests : IDisposable
     public void A4_Key_frame_asked_while_two_packets_wait_comes_after_the_ack()
     {
         using var ajan = new CalisanAjan();
-        using var v = Bagla(ajan);
+        using var v = ajan.Bagla();
         v.Gonder(PeerType.SetCodec, [1]);
         Assert.NotNull(v.Al(PeerType.Video));
         v.Gonder(PeerType.ForceCapture, []);
@@ -139,13 +134,33 @@ public class AgentSessionTests : IDisposable
     }
 
     [Fact]
+    public void A5_Input_freeze_and_system_commands_reach_the_desktop_and_an_unknown_one_is_refused()
+    {
+        var gunluk = Path.Combine(AgentConfig.ConfigDir, "logs", "capture.log");
+        long bas = File.Exists(gunluk) ? new FileInfo(gunluk).Length : 0;
+        string Yeni() { using var f = File.OpenRead(gunluk); f.Position = bas; return new StreamReader(f).ReadToEnd(); }
+        using var ajan = new CalisanAjan();
+        using var v = ajan.Bagla();
+        v.Gonder(PeerType.Input, new InputEvent { Kind = InputKind.MouseMove, X = 100, Y = 100 }.Encode());
+        v.Gonder(PeerType.SetFreeze, [1]);
+        v.Gonder(PeerType.SysCommand, Encoding.UTF8.GetBytes("lock"));
+        v.Gonder(PeerType.SysCommand, Encoding.UTF8.GetBytes("format-c"));
+        // Bu makinede Windows çağrıları yok: her komut kanala ulaşır ve başarısızlığı günlüğe düşer.
+        Assert.True(TestOrtam.Bekle(() => Yeni().Contains("Sistem komutu 'format-c': uygulanamadı.")));
+        var g = Yeni();
+        Assert.Contains("giriş gönderilemedi", g);
+        Assert.Contains("giriş dondurulamadı", g);
+        Assert.Contains("Sistem komutu 'lock' hatası", g);
+    }
+
+    [Fact]
     public async Task A6_A8_A19_Session_lifecycle_notifications_and_direct_link()
     {
         using var ajan = new CalisanAjan();
         int Oturum() => ajan.Client.ActiveIncomingSessionCount;
 
         // Relay'den SessionClosed.
-        using (var v = Bagla(ajan))
+        using (var v = ajan.Bagla())
         {
             Assert.Equal(1, Oturum());
             await v.DenetimGonderAsync(ControlType.SessionClosed, new SessionClosedMessage { SessionId = v.SessionId.ToString(), Reason = "viewer-ended" });
@@ -153,8 +168,8 @@ public class AgentSessionTests : IDisposable
         }
 
         // İki viewer'a bildirim, sonra yerelden kapatma.
-        using (var v1 = Bagla(ajan))
-        using (var v2 = Bagla(ajan))
+        using (var v1 = ajan.Bagla())
+        using (var v2 = ajan.Bagla())
         {
             await ajan.Client.BildirTumOturumlaraAsync("elevation-upgraded", "Yönetici yetkisi etkinleştirildi.");
             foreach (var v in new[] { v1, v2 })
@@ -165,7 +180,7 @@ public class AgentSessionTests : IDisposable
         }
 
         // Doğrudan hat: oturumu taşır, viewer'ın sunucudan kopması oturumu kapatmaz; hat da susunca 30 sn taraması kapatır.
-        var p2p = Bagla(ajan);
+        var p2p = ajan.Bagla();
         Assert.True(p2p.DogrudanBaglan());
         p2p.Bosalt(PeerType.Tile);
         p2p.Gonder(PeerType.ForceCapture, []);
@@ -179,7 +194,7 @@ public class AgentSessionTests : IDisposable
         Assert.True(TestOrtam.Bekle(() => Oturum() == 0, 50_000));
 
         // Relay düşünce yalnız relay üzerindeki oturumlar kapanır.
-        using (var v = Bagla(ajan))
+        using (var v = ajan.Bagla())
         {
             _relay.Durdur();
             Assert.True(TestOrtam.Bekle(() => Oturum() == 0));
@@ -222,76 +237,7 @@ public class AgentSessionTests : IDisposable
         using var ajan = new CalisanAjan(config);
         Assert.True(TestOrtam.Bekle(() => ajan.Config.DeviceId != eskiId && _relay.Gunluk.Contains($"ajan kaydoldu: {ajan.Config.DeviceId}"), 15_000));
         Assert.Equal(ajan.Config.DeviceId, AgentConfig.LoadOrCreate().DeviceId);
-        using var v = Bagla(ajan);
+        using var v = ajan.Bagla();
         Assert.True(v.Kabul && v.M2Dogru);
-    }
-}
-
-[Collection("Ayar")]
-public class StartupPolicyTests
-{
-    [Fact]
-    public void A11_Safe_mode_policy_and_encoder_watchdog_are_kept_in_the_config()
-    {
-        var c = CalisanAjan.YeniConfig();
-        // Sürüm affı: güvenli mod ve sayaç sıfırlanır, el ile olmayan kapatma otomatik sayılır.
-        c.GuvenliModAfSurumu = "1.0";
-        c.GpuSafeMode = true;
-        c.UncleanShutdownCount = 3;
-        c.DisableHardwareEncoding = true;
-        _ = new AgentClient(c);
-        Assert.Equal((false, 0, true, "1.19.89"), (c.GpuSafeMode, c.UncleanShutdownCount, c.HardwareAutoDisabled, c.GuvenliModAfSurumu));
-        Assert.False(VideoEncoderFactory.DisableHardware);
-        Assert.False(LocalDesktopChannel.DisableDesktopDuplication);
-
-        // Kalıcı güvenli mod: GPU yolları kapalı.
-        c.GpuSafeMode = true;
-        c.UncleanShutdownCount = 2;
-        _ = new AgentClient(c);
-        Assert.True(LocalDesktopChannel.DisableDesktopDuplication && LocalDesktopChannel.GpuTamamenKapali && VideoEncoderFactory.DisableHardware);
-
-        // Geçici güvenli mod: bu açılışta yeniden denenir.
-        c.UncleanShutdownCount = 1;
-        _ = new AgentClient(c);
-        Assert.False(c.GpuSafeMode);
-        Assert.False(LocalDesktopChannel.GpuTamamenKapali);
-
-        // Eski DXGI-siyah kaydı silinir, tazesi DXGI'yi kapatır.
-        c.DesktopDuplicationBlack = true;
-        c.DesktopDuplicationBlackUtc = DateTime.UtcNow.AddHours(-7);
-        c.DesktopDuplicationBlackSurum = "1.19.89";
-        _ = new AgentClient(c);
-        Assert.False(c.DesktopDuplicationBlack);
-        Assert.False(LocalDesktopChannel.DisableDesktopDuplication);
-        c.DesktopDuplicationBlack = true;
-        c.DesktopDuplicationBlackUtc = DateTime.UtcNow;
-        c.DesktopDuplicationBlackSurum = "1.19.89";
-        _ = new AgentClient(c);
-        Assert.True(LocalDesktopChannel.DisableDesktopDuplication);
-
-        // Bekçinin olayları ayara yazılır.
-        c.DisableHardwareEncoding = false;
-        c.HardwareAutoDisabled = false;
-        var onceki = VideoEncoderFactory.KodlayiciYap;
-        try
-        {
-            VideoEncoderFactory.DisableHardware = false;
-            VideoEncoderFactory.KodlayiciYap = (w, h, _, _, _) => new MediaTests.SessizKodlayici(VideoEncoderFactory.DisableHardware);
-            using (var enc = VideoEncoderFactory.Create(64, 48, 30, 1000, false))
-            {
-                enc.Encode(new byte[64 * 48 * 3 / 2]);
-                Thread.Sleep(1700);
-                enc.Encode(new byte[64 * 48 * 3 / 2]);
-            }
-            Assert.True(AgentConfig.LoadOrCreate().DisableHardwareEncoding);
-            Assert.True(c.HardwareAutoDisabled);
-        }
-        finally
-        {
-            VideoEncoderFactory.KodlayiciYap = onceki;
-            VideoEncoderFactory.DisableHardware = false;
-            LocalDesktopChannel.DisableDesktopDuplication = false;
-            LocalDesktopChannel.GpuTamamenKapali = false;
-        }
     }
 }

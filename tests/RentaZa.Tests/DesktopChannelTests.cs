@@ -1,4 +1,3 @@
-using System.Drawing;
 using System.IO.Pipes;
 using System.Text;
 using System.Windows.Forms;
@@ -8,7 +7,6 @@ using RentaZa.Core.Protocol;
 using RentaZa.Core.Wire;
 using RentaZa.Media;
 using Xunit;
-using WinClipboard = System.Windows.Forms.Clipboard;
 
 namespace RentaZa.Tests;
 
@@ -26,15 +24,13 @@ public class DesktopChannelTests
     }
 
     [Fact]
-    public void A3_Channel_lists_the_screen_sends_tiles_and_reselects()
+    public void A3_Channel_lists_the_screen_and_reselects()
     {
         using var k = Kanal();
         var ekran = Screen.PrimaryScreen!.Bounds;
         var m = Assert.Single(k.Monitors);
         Assert.Equal((ekran.Width, ekran.Height, true), (m.Width, m.Height, m.Primary));
         Assert.Equal((ekran.Width, ekran.Height), (k.Width, k.Height));
-        var karo = Assert.Single(k.Poll(70, forceFull: true));
-        using (var img = Image.FromStream(new MemoryStream(karo.Jpeg))) Assert.Equal(ekran.Size, img.Size);
         var nesil = k.Generation;
         k.SelectMonitor(m.Index);
         Assert.Equal(nesil + 1, k.Generation);
@@ -133,39 +129,6 @@ public class DesktopChannelTests
         link.Dispose();
         Assert.True(yardimci.Wait(5000));
         Assert.Equal(0, yardimci.Result);
-    }
-
-    [Fact]
-    public void A17_Drop_writes_pulled_files_into_the_target_folder()
-    {
-        using var k = Kanal();
-        var icerik = Enumerable.Range(0, 70_000).Select(i => (byte)i).ToArray();
-        var clip = Guid.NewGuid();
-        k.ClipboardPullRequested += r => k.FeedClipData(clip, r.Index, r.Offset, icerik.AsMemory((int)r.Offset, r.Length));
-        var hedef = TestOrtam.YeniKlasor();
-        Assert.Equal(hedef, LocalDesktopChannel.HedefKlasoruCoz(hedef));
-        Assert.NotEqual(Path.Combine(hedef, "yok"), LocalDesktopChannel.HedefKlasoruCoz(Path.Combine(hedef, "yok")));
-        k.DropFiles(new DropFilesMessage
-        {
-            TargetFolder = hedef,
-            Announce = new ClipboardAnnounceMessage { ClipId = clip.ToString(), Kind = "files", Files = [new() { Name = "rapor.bin", Size = icerik.Length }] },
-        });
-        var yol = Path.Combine(hedef, "rapor.bin");
-        Assert.True(TestOrtam.Bekle(() => File.Exists(yol) && new FileInfo(yol).Length == icerik.Length));
-        Assert.True(TestOrtam.Bekle(() => { try { return File.ReadAllBytes(yol).SequenceEqual(icerik); } catch (IOException) { return false; } }));
-    }
-
-    [Fact]
-    public void A18_Privacy_window_covers_the_screen_until_turned_off()
-    {
-        using var k = Kanal();
-        Assert.True(k.SetPrivacy(true, "Destek", 0));
-        Assert.True(k.PrivacyActive);
-        var pencere = Application.OpenForms.Cast<Form>().FirstOrDefault(f => f.BackColor == Color.Black);
-        Assert.NotNull(pencere);
-        Assert.Contains("Destek is connected", pencere!.Controls[0].Text);
-        Assert.True(k.SetPrivacy(false, "Destek", 0));
-        Assert.False(k.PrivacyActive);
     }
 
     [Fact]

@@ -27,53 +27,27 @@ public class MediaTests
         Assert.False(Assert.Single(enc.Encode(Kare(64, 48, 4))).KeyFrame);
     }
 
-    internal sealed class SessizKodlayici(bool paketVer) : IVideoEncoder
-    {
-        public int Width => 64;
-        public int Height => 48;
-        public string Ayarlar => paketVer ? "yazılım" : "donanım (sessiz)";
-        public List<EncodedPacket> Encode(byte[] nv12) => paketVer ? [new EncodedPacket(nv12, true)] : [];
-        public List<EncodedPacket> DrainReady() => [];
-        public void ForceKeyFrame() { }
-        public bool BitHiziniAyarla(int bitrate) => true;
-        public void Dispose() { }
-    }
-
     [Fact]
-    public void V2_Silent_hardware_encoder_is_replaced_by_software()
+    public void V2_Stalled_hardware_encoder_is_replaced_by_software()
     {
-        var onceki = VideoEncoderFactory.KodlayiciYap;
-        int kapandi = 0, kanitlandi = 0;
-        Action kapat = () => kapandi++, kanit = () => kanitlandi++;
+        int kapandi = 0;
+        Action kapat = () => kapandi++;
         VideoEncoderFactory.HardwareDisabled += kapat;
-        VideoEncoderFactory.HardwareProved += kanit;
+        Environment.SetEnvironmentVariable("RENTAZA_STUB_HW_STALL", "1");
         try
         {
             VideoEncoderFactory.DisableHardware = false;
-            VideoEncoderFactory.KodlayiciYap = (_, _, _, _, _) => new SessizKodlayici(VideoEncoderFactory.DisableHardware);
             using var enc = VideoEncoderFactory.Create(64, 48, 30, 1_000_000, false);
             Assert.Empty(enc.Encode(Kare(64, 48, 1)));
-            Thread.Sleep(VideoEncoderFactory.BeklemeMs + 200);
-            Assert.Single(enc.Encode(Kare(64, 48, 2)));
+            Thread.Sleep(1700);
+            Assert.True(Assert.Single(enc.Encode(Kare(64, 48, 2))).KeyFrame);
             Assert.Equal(1, kapandi);
             Assert.True(VideoEncoderFactory.DisableHardware);
-            Assert.Equal("yazılım", enc.Ayarlar);
-
-            VideoEncoderFactory.DisableHardware = false;
-            VideoEncoderFactory.KodlayiciYap = (_, _, _, _, _) => new SessizKodlayici(true);
-            using var iyi = VideoEncoderFactory.Create(64, 48, 30, 1_000_000, false);
-            iyi.Encode(Kare(64, 48, 1));
-            iyi.Encode(Kare(64, 48, 2));
-            using var ikinci = VideoEncoderFactory.Create(64, 48, 30, 1_000_000, false);
-            ikinci.Encode(Kare(64, 48, 3));
-            Assert.Equal(1, kanitlandi);
-            Assert.Equal(1, kapandi);
         }
         finally
         {
             VideoEncoderFactory.HardwareDisabled -= kapat;
-            VideoEncoderFactory.HardwareProved -= kanit;
-            VideoEncoderFactory.KodlayiciYap = onceki;
+            Environment.SetEnvironmentVariable("RENTAZA_STUB_HW_STALL", null);
             VideoEncoderFactory.DisableHardware = false;
         }
     }

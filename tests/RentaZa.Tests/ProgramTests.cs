@@ -30,6 +30,13 @@ public class ProgramTests
     }
 
     [Fact]
+    public void A22_Fix_acl_returns_its_exit_code()
+    {
+        // Bu makinede Windows ACL'i yok: onarım başarısız, çıkış kodu 1.
+        Assert.Equal(1, Program.Main(["--fix-acl"]));
+    }
+
+    [Fact]
     public void A15_A22_Console_run_shows_the_transfer_window_and_counts_unclean_starts()
     {
         var config = CalisanAjan.YeniConfig();

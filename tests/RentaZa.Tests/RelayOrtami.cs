@@ -1,10 +1,8 @@
 using System.Diagnostics;
-using System.Reflection;
-using RentaZa.Agent;
 
 namespace RentaZa.Tests;
 
-/// <summary>Testlerin başlattığı relay stand-in'i (RENTAZA_SERVER_URL'deki portta) ve bir ajan.</summary>
+/// <summary>Testlerin başlattığı relay stand-in'i (RENTAZA_SERVER_URL'deki portta).</summary>
 sealed class RelayOrtami : IDisposable
 {
     public static readonly string Url = Environment.GetEnvironmentVariable("RENTAZA_SERVER_URL")!;
@@ -44,43 +42,4 @@ sealed class RelayOrtami : IDisposable
     }
 
     public void Dispose() => Durdur();
-}
-
-/// <summary>Süreç içinde çalışan bir AgentClient (RunAsync arka planda).</summary>
-sealed class CalisanAjan : IDisposable
-{
-    public readonly AgentConfig Config;
-    public readonly AgentClient Client;
-    readonly CancellationTokenSource _cts = new();
-    readonly Task _gorev;
-    public readonly List<IReadOnlyList<string>> OturumDegisimleri = [];
-    public readonly List<(string Tur, string Ad, string Yol)> Dosya = [];
-
-    public CalisanAjan(AgentConfig? config = null, RentaZa.Agent.Approval.IApprovalPrompt? onay = null)
-    {
-        Config = config ?? YeniConfig();
-        Client = new AgentClient(Config, approval: onay);
-        Client.IncomingSessionsChanged += l => { lock (OturumDegisimleri) OturumDegisimleri.Add(l); };
-        Client.FileActivity += (t, a, y) => { lock (Dosya) Dosya.Add((t, a, y)); };
-        _gorev = Task.Run(() => Client.RunAsync(_cts.Token));
-        if (!TestOrtam.Bekle(() => Client.IsOnline, 20_000)) throw new InvalidOperationException("Ajan çevrimiçi olmadı.");
-    }
-
-    public static AgentConfig YeniConfig()
-    {
-        foreach (var f in new[] { "agent.json", "agent.json.bak" }) File.Delete(Path.Combine(AgentConfig.ConfigDir, f));
-        return AgentConfig.LoadOrCreate();
-    }
-
-    public string Pin => Config.GetPassword();
-
-    public void Dispose()
-    {
-        _cts.Cancel();
-        _gorev.Wait(10_000);
-        // Süreç bitmediği için paylaşılan ekranın kanalı (ve pano izleyicisi) burada bırakılır.
-        const BindingFlags Ozel = BindingFlags.NonPublic | BindingFlags.Instance;
-        var ekran = typeof(AgentClient).GetField("_shared", Ozel)!.GetValue(Client);
-        (typeof(RentaZa.Agent.Desktop.SharedScreen).GetField("_kanal", Ozel)!.GetValue(ekran) as IDisposable)?.Dispose();
-    }
 }

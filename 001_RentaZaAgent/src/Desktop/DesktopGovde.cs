@@ -72,4 +72,36 @@ internal static class DesktopGovde
     }
 
     public static int IntOku(byte[] b) => BinaryPrimitives.ReadInt32LittleEndian(b);
+
+    /// <summary>
+    /// Oturumun ve işçinin ortak masaüstü komutları (PeerType ve PipeMsg kodları aynı); çözüm
+    /// yanıtları yanit'a gider; tanınmayan komut yok sayılır.
+    /// </summary>
+    public static void KomutUygula(IDesktopChannel k, PipeMsg tur, byte[] govde, Action<PipeMsg, byte[]> yanit)
+    {
+        switch (tur)
+        {
+            case PipeMsg.Input: k.SendInputPayload(govde); break;
+            case PipeMsg.SelectMonitor: k.SelectMonitor(IntOku(govde)); break;
+            case PipeMsg.SetCodec: k.SetCodec(govde.Length > 0 && govde[0] == 1); break;
+            case PipeMsg.VideoAck: k.NotifyFrameConsumed(); break;
+            case PipeMsg.SetKapasite: k.SetOlculenKapasite(BinaryPrimitives.ReadInt64LittleEndian(govde)); break;
+            case PipeMsg.SetAkici: k.SetAkiciHat(govde[0] != 0); break;
+            case PipeMsg.SetFreeze: k.SetFreezeInput(govde[0] != 0); break;
+            case PipeMsg.SysCommand: k.SysCommand(Encoding.UTF8.GetString(govde)); break;
+            case PipeMsg.ClipData when govde.Length >= 28:
+                var (cid, idx, off, veri) = ClipPipe.DecodeClipData(govde);
+                k.FeedClipData(cid, idx, off, veri);
+                break;
+            case PipeMsg.DropResolve or PipeMsg.SelectionResolve:
+                var (nx, ny, istek) = IstekOku(govde);
+                _ = Task.Run(async () => yanit(tur == PipeMsg.DropResolve ? PipeMsg.DropResolved : PipeMsg.SelectionResolved,
+                    Yanit(istek, tur == PipeMsg.DropResolve ? await k.ResolveDropTargetAsync(nx, ny) : await k.ResolveSelectionAsync(nx, ny))));
+                break;
+            case PipeMsg.WinListResolve:
+                int liste = IntOku(govde);
+                _ = Task.Run(async () => yanit(PipeMsg.WinListResolved, Yanit(liste, await k.ListOpenWindowsJsonAsync())));
+                break;
+        }
+    }
 }

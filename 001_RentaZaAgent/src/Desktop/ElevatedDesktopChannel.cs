@@ -15,7 +15,6 @@ namespace RentaZa.Agent.Desktop;
 /// </summary>
 public sealed class ElevatedDesktopChannel : IDesktopChannel
 {
-    private const int KaroSiniri = 400;
     private readonly PipeLink _link;
     private readonly CancellationTokenSource _cts = new();
     private readonly object _kilit = new();
@@ -83,8 +82,6 @@ public sealed class ElevatedDesktopChannel : IDesktopChannel
                 {
                     _h264 = false;   // işçi karo gönderiyorsa kodlayıcısı yok ya da karo kipinde
                     _karolar.Add(DesktopGovde.KaroOku(govde));
-                    // Kimse okumuyorsa birikim atılır, işçiden tam kare istenir.
-                    if (_karolar.Count > KaroSiniri) { _karolar.Clear(); Yaz(PipeMsg.ForceCapture); }
                 }
                 break;
             case PipeMsg.Video:

@@ -108,13 +108,6 @@ public static class ElevatedWorker
     {
         switch (tur)
         {
-            case PipeMsg.Input: kanal.SendInputPayload(govde); break;
-            case PipeMsg.SelectMonitor: kanal.SelectMonitor(DesktopGovde.IntOku(govde)); break;
-            case PipeMsg.SetCodec:
-                kanal.SetCodec(govde[0] != 0);
-                d.TamKare = d.AnahtarKare = true;
-                break;
-            case PipeMsg.VideoAck: kanal.NotifyFrameConsumed(); break;
             case PipeMsg.SetQuality:
                 d.Kalite = BinaryPrimitives.ReadInt32LittleEndian(govde);
                 kanal.SetMaxDimension(BinaryPrimitives.ReadInt32LittleEndian(govde.AsSpan(4)));
@@ -122,11 +115,7 @@ public static class ElevatedWorker
             case PipeMsg.ForceKey: d.AnahtarKare = true; break;
             case PipeMsg.ForceCapture: d.Yakalama = d.TamKare = true; break;
             case PipeMsg.ForceKeyCosmetic: d.KozmetikKare = true; break;
-            case PipeMsg.SetKapasite: kanal.SetOlculenKapasite(BinaryPrimitives.ReadInt64LittleEndian(govde)); break;
-            case PipeMsg.SetAkici: kanal.SetAkiciHat(govde[0] != 0); break;
             case PipeMsg.SetAudio: kanal.SetAudio(govde[0] != 0); break;
-            case PipeMsg.SetFreeze: kanal.SetFreezeInput(govde[0] != 0); break;
-            case PipeMsg.SysCommand: kanal.SysCommand(Encoding.UTF8.GetString(govde)); break;
             case PipeMsg.SetPrivacy:
                 var p = RentaZaJson.Deserialize<PrivacyRequest>(govde);
                 kanal.SetPrivacy(p.On, p.ByName, p.Mode);
@@ -135,19 +124,10 @@ public static class ElevatedWorker
                 var (ann, eager) = ClipPipe.DecodeApply(govde);
                 kanal.ApplyClipboard(ann, eager);
                 break;
-            case PipeMsg.ClipData when govde.Length >= 28:
-                var (cid, idx, off, veri) = ClipPipe.DecodeClipData(govde);
-                kanal.FeedClipData(cid, idx, off, veri);
-                break;
             case PipeMsg.DropFiles: kanal.DropFiles(RentaZaJson.Deserialize<DropFilesMessage>(govde)); break;
-            case PipeMsg.DropResolve or PipeMsg.SelectionResolve:
-                var (nx, ny, istek) = DesktopGovde.IstekOku(govde);
-                _ = Task.Run(async () => yaz(tur == PipeMsg.DropResolve ? PipeMsg.DropResolved : PipeMsg.SelectionResolved,
-                    DesktopGovde.Yanit(istek, tur == PipeMsg.DropResolve ? await kanal.ResolveDropTargetAsync(nx, ny) : await kanal.ResolveSelectionAsync(nx, ny))));
-                break;
-            case PipeMsg.WinListResolve:
-                int liste = DesktopGovde.IntOku(govde);
-                _ = Task.Run(async () => yaz(PipeMsg.WinListResolved, DesktopGovde.Yanit(liste, await kanal.ListOpenWindowsJsonAsync())));
+            default:
+                DesktopGovde.KomutUygula(kanal, tur, govde, yaz);
+                if (tur == PipeMsg.SetCodec) d.TamKare = d.AnahtarKare = true;
                 break;
         }
     }

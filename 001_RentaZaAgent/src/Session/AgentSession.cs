@@ -76,7 +76,6 @@ public sealed class AgentSession : IDisposable
         _karsiGenelIp = peerPublicIp;
     }
 
-    public Guid SessionId => _sid;
     /// <summary>Doğrudan hat açık: sunucu koparsa da oturum sürer.</summary>
     public bool P2pKalici => _dogrudan is not null;
     /// <summary>30 sn boyunca viewer'dan hiçbir şey gelmedi.</summary>
@@ -200,24 +199,12 @@ public sealed class AgentSession : IDisposable
         switch (tur)
         {
             case PeerType.Heartbeat: break;
-            case PeerType.Input: k.SendInputPayload(govde); break;
-            case PeerType.SelectMonitor: k.SelectMonitor(DesktopGovde.IntOku(govde)); break;
-            case PeerType.SetCodec:
-                k.SetCodec(govde.Length > 0 && govde[0] == 1);
-                _ekran.TamKareIste();
-                _ekran.AnahtarKareIste();
-                break;
-            case PeerType.VideoAck: k.NotifyFrameConsumed(); break;
             case PeerType.SetQuality:
                 _ekran.KaliteAyarla(BinaryPrimitives.ReadInt32LittleEndian(govde), BinaryPrimitives.ReadInt32LittleEndian(govde.AsSpan(4)));
                 break;
             case PeerType.ForceKey: _ekran.AnahtarKareIste(); _ekran.TamKareIste(); break;
             case PeerType.ForceCapture: _ekran.YakalamaIste(); _ekran.TamKareIste(); break;
             case PeerType.ForceKeyCosmetic: _ekran.KozmetikKareIste(); break;
-            case PeerType.SetKapasite: k.SetOlculenKapasite(BinaryPrimitives.ReadInt64LittleEndian(govde)); break;
-            case PeerType.SetAkici: k.SetAkiciHat(govde[0] != 0); break;
-            case PeerType.SetFreeze: k.SetFreezeInput(govde[0] != 0); break;
-            case PeerType.SysCommand: k.SysCommand(Encoding.UTF8.GetString(govde)); break;
             case PeerType.SetPrivacy:
                 GizlilikGonder(_ekran.GizlilikAyarla(RentaZaJson.Deserialize<PrivacyRequest>(govde)));
                 break;
@@ -231,26 +218,10 @@ public sealed class AgentSession : IDisposable
                 k.ApplyClipboard(ann, eager);
                 break;
             case PeerType.ClipPull: PanoParcasiGonder(RentaZaJson.Deserialize<ClipRequestMessage>(govde)); break;
-            case PeerType.ClipData when govde.Length >= 28:
-                var (cid, idx, off, veri) = ClipPipe.DecodeClipData(govde);
-                k.FeedClipData(cid, idx, off, veri);
-                break;
             case PeerType.DropFiles:
                 var dm = RentaZaJson.Deserialize<DropFilesMessage>(govde);
                 if (dm.Announce.ClipId is { } did) _karsiPanolari[did] = 0;
                 k.DropFiles(dm);
-                break;
-            case PeerType.DropResolve or PeerType.SelectionResolve:
-                var (nx, ny, istek) = DesktopGovde.IstekOku(govde);
-                _ = Task.Run(async () =>
-                {
-                    var metin = tur == PeerType.DropResolve ? await k.ResolveDropTargetAsync(nx, ny) : await k.ResolveSelectionAsync(nx, ny);
-                    Gonder(tur == PeerType.DropResolve ? PeerType.DropResolved : PeerType.SelectionResolved, DesktopGovde.Yanit(istek, metin));
-                });
-                break;
-            case PeerType.WinListResolve:
-                int liste = DesktopGovde.IntOku(govde);
-                _ = Task.Run(async () => Gonder(PeerType.WinListResolved, DesktopGovde.Yanit(liste, await k.ListOpenWindowsJsonAsync())));
                 break;
             case PeerType.Chat:
                 var sohbet = RentaZaJson.Deserialize<ChatMessage>(govde);
@@ -271,6 +242,11 @@ public sealed class AgentSession : IDisposable
             case PeerType.FilePause: AktarimBeklet(new Guid(govde.AsSpan(0, 16).ToArray()), govde[16] != 0, karsiyaBildir: false); break;
             case PeerType.FileRequest: GidenBaslat(RentaZaJson.Deserialize<FileRequestMessage>(govde)); break;
             case PeerType.UdpEndpoint: DelikAc(RentaZaJson.Deserialize<UdpEndpointMessage>(govde).Port); break;
+            default:
+                // Masaüstü komutları işçiyle ortak (kodlar PipeMsg ile aynı).
+                DesktopGovde.KomutUygula(k, (PipeMsg)tur, govde, (t, b) => Gonder((PeerType)t, b));
+                if (tur == PeerType.SetCodec) { _ekran.TamKareIste(); _ekran.AnahtarKareIste(); }
+                break;
         }
     }
 

@@ -68,7 +68,7 @@ public sealed class ClipboardHost : IDisposable
                 veri.SetData(System.Windows.Forms.DataFormats.Text, false, metin);
                 WinClipboard.SetDataObject(veri, true);
             }
-        }, applied));
+        }, applied, ann.Kind == "text" && eager is { Length: > 0 } ? "t:" + Ozet(eager) : null));
     }
 
     private void Sirala(Action is_)
@@ -76,13 +76,14 @@ public sealed class ClipboardHost : IDisposable
         try { _isler.Add(is_); } catch (InvalidOperationException) { }
     }
 
-    // Yazdıktan sonra panonun yeni imzası alınır ki kendi yazımımız yakalama sayılmasın.
-    private void Yaz(Action yazim, Action applied)
+    // Yazdıktan sonra panonun yeni imzası alınır ki kendi yazımımız yakalama sayılmasın. Metnin imzası
+    // yazılandan bilinir: hemen geri okumak pano sahipliği henüz geçmediyse eskisini verebilir.
+    private void Yaz(Action yazim, Action applied, string? imza = null)
     {
         try
         {
             yazim();
-            _sonImza = Oku(yakala: false).Imza;
+            _sonImza = imza ?? Oku(yakala: false).Imza;
         }
         catch (Exception ex) { ClipboardSync.Log?.Invoke("panoya yazılamadı: " + ex.Message); return; }
         try { applied(); } catch { }

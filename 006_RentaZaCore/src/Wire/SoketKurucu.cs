@@ -11,7 +11,6 @@ public static class SoketKurucu
         if (allowInsecureTls)
             ServicePointManager.ServerCertificateValidationCallback = (_, _, _, _) => true;
         var ws = new ClientWebSocket();
-        ws.Options.KeepAliveInterval = TimeSpan.FromSeconds(20);
         try
         {
             await ws.ConnectAsync(new Uri(url), ct).ConfigureAwait(false);
