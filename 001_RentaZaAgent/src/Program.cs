@@ -40,7 +40,7 @@ public static class Program
     }
 
     // Yükseltme öncesi süreç kapanana dek (en çok 10 sn) beklenir; Mono'da WaitForExit çocuk olmayan süreci beklemez.
-    internal static void EskiSureciBekle(int pid)
+    private static void EskiSureciBekle(int pid)
     {
         try
         {

@@ -30,7 +30,7 @@ public sealed class LocalDesktopChannel : IDesktopChannel
     /// <summary>DXGI 3 sn boyunca kapkara kare verince çağrılır (Program ayara yazar).</summary>
     public static Action? DxgiSiyah;
     /// <summary>Windows girişi reddedince engelleyen uygulamanın adıyla çağrılır; işçi bunu boruya iter.</summary>
-    public static Action<string> GirisEngeli = ElevationRequest.Iste;
+    internal static Action<string> GirisEngeli = ElevationRequest.Iste;
 
     // Girişi engelleyen yükseltilmiş uygulama (yükseltmeye kadar yeniden sorulmaz).
     private static string? _engelleyen;
