@@ -125,7 +125,7 @@ public class DesktopChannelTests
         (PipeMsg Type, byte[] Body)? m;
         do m = link.ReadAsync().Result; while (m is { Type: not PipeMsg.ClipApplied });
         Assert.Equal(clipId, Encoding.UTF8.GetString(m!.Value.Body));
-        Assert.Equal("yardımcıdan", TestOrtam.PanoMetni());
+        Assert.True(TestOrtam.Bekle(() => TestOrtam.PanoMetni() == "yardımcıdan"));
         link.Dispose();
         Assert.True(yardimci.Wait(5000));
         Assert.Equal(0, yardimci.Result);

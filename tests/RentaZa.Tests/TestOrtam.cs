@@ -44,11 +44,18 @@ namespace RentaZa.Tests
             return kosul();
         }
 
-        /// <summary>Panodaki metin; Mono'nun panosu sahibi gitmiş bir seçimde hata verirse null.</summary>
+        /// <summary>
+        /// Panodaki metni başka bir süreç (xclip) okur: Mono'nun panosu aynı süreçte iki iş parçacığından
+        /// birden kullanılamaz. Mono yazımın hemen ardından gelen isteği yanıtsız bırakabildiği için okuma
+        /// bir saniyede kesilir (null) ve çağıran yeniden dener.
+        /// </summary>
         public static string? PanoMetni()
         {
-            try { return Sta(System.Windows.Forms.Clipboard.GetText); }
-            catch (NullReferenceException) { return null; }
+            using var p = System.Diagnostics.Process.Start(new System.Diagnostics.ProcessStartInfo("xclip", "-selection clipboard -o") { UseShellExecute = false, RedirectStandardOutput = true, StandardOutputEncoding = new System.Text.UTF8Encoding(false) })!;
+            var okunan = p.StandardOutput.ReadToEndAsync();
+            if (p.WaitForExit(1000)) return okunan.Result;
+            p.Kill();
+            return null;
         }
 
         /// <summary>Metni başka bir süreç (xclip) panoya kopyalar.</summary>
