@@ -220,9 +220,15 @@ public sealed class AgentClient
             CloseRelaySessions();
 
             Console.WriteLine("3 sn sonra yeniden bağlanılıyor...");
-            // A cancelled delay counts as shutdown and ends the loop without another reconnect.
+            // A cancelled delay counts as shutdown: sessions close as above and the loop ends without
+            // another reconnect.
             try { await Task.Delay(3000, ct); }
-            catch { return; }
+            catch
+            {
+                CloseAllSessionsForced("stopped");
+                try { _direct.Dispose(); } catch { }
+                return;
+            }
         }
     }
 
@@ -528,8 +534,9 @@ public sealed class AgentClient
 
         foreach (var proof in msg.Proofs)
         {
-            // Proofs for slots the challenge did not offer are skipped.
-            if (!pending.Servers.TryGetValue(proof.SlotId, out var server)) continue;
+            // A slot is taken out when its first proof is tried, so each slot checks one proof at
+            // most; later proofs for it, and proofs for slots the challenge did not offer, are skipped.
+            if (!pending.Servers.Remove(proof.SlotId, out var server)) continue;
             BigInteger m1;
             try { m1 = SrpParams.FromBase64ToBigInteger(proof.ClientM1); }
             catch { continue; }

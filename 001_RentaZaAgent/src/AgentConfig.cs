@@ -207,7 +207,8 @@ public sealed class AgentConfig
         }
     }
 
-    // Config dizinini ve içindeki dosyaları Kullanıcılar için yazılabilir (Modify) yapar.
+    // Config dizinini ve içindeki dosyaları onarımı çalıştıran kullanıcı için yazılabilir (Modify) yapar;
+    // makinedeki diğer kullanıcılar yetki almaz.
     public static bool ErisimiOnar()
     {
         try
@@ -216,8 +217,8 @@ public sealed class AgentConfig
             Directory.CreateDirectory(dizin);
             var di = new DirectoryInfo(dizin);
             var dacl = di.GetAccessControl();
-            var kullanicilar = new SecurityIdentifier(WellKnownSidType.BuiltinUsersSid, null);
-            dacl.AddAccessRule(new FileSystemAccessRule(kullanicilar, FileSystemRights.Modify,
+            var kullanici = WindowsIdentity.GetCurrent().User!;
+            dacl.AddAccessRule(new FileSystemAccessRule(kullanici, FileSystemRights.Modify,
                 InheritanceFlags.ContainerInherit | InheritanceFlags.ObjectInherit, PropagationFlags.None, AccessControlType.Allow));
             di.SetAccessControl(dacl);
             foreach (var dosya in di.EnumerateFiles())
@@ -225,7 +226,7 @@ public sealed class AgentConfig
                 try
                 {
                     var dosyaAcl = dosya.GetAccessControl();
-                    dosyaAcl.AddAccessRule(new FileSystemAccessRule(kullanicilar, FileSystemRights.Modify, AccessControlType.Allow));
+                    dosyaAcl.AddAccessRule(new FileSystemAccessRule(kullanici, FileSystemRights.Modify, AccessControlType.Allow));
                     dosya.SetAccessControl(dosyaAcl);
                 }
                 catch { }

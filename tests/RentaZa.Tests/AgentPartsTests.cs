@@ -81,6 +81,10 @@ public class AgentPartsTests
         Assert.True(satirlar.Contains("k1"));
 
         yaz.WriteLine("""{"t":"bitti","id":"k1","ok":true}""");
+        // Aynı kimlikle yeni dosya, kart sıfırlaması pencere kuyruğunda beklerken biter: kart yine biter.
+        Alan<Form>("_form").BeginInvoke(new Action(() => Thread.Sleep(1000)));
+        yaz.WriteLine("""{"t":"basladi","id":"k1","ad":"ek.pdf","boyut":10,"gelen":true}""");
+        yaz.WriteLine("""{"t":"bitti","id":"k1","ok":true}""");
         Assert.True(TestOrtam.Bekle(() => Alan<Form?>("_form") is not { Visible: true }, 8000));
         Assert.Empty(satirlar);
 

@@ -6,6 +6,7 @@ using RentaZa.Agent;
 using RentaZa.Agent.Approval;
 using RentaZa.Agent.Desktop;
 using RentaZa.Core.Protocol;
+using RentaZa.Core.Security;
 using RentaZa.Core.Wire;
 using RentaZa.Viewer;
 using Xunit;
@@ -63,6 +64,26 @@ public class AgentSessionTests : IDisposable
 
             using var gecikmis = await gec;
             Assert.Equal((false, "wrong-password"), (gecikmis.Kabul, gecikmis.RetNedeni));
+
+            // Bir yuva bir kanıtı dener: yanlış parolanınki önce gelince aynı mesajdaki doğrusu sayılmaz.
+            using var ws = await SoketKurucu.BaglanAsync(RelayOrtami.Url, false, default);
+            var c = new RentaZaConnection(ws);
+            async Task<byte[]> Denetim(ControlType tur)
+            {
+                while (true)
+                    if ((await c.ReceiveFrameAsync(default))!.Value is { Channel: Channel.Control } f && Codec.PeekControlType(f.Payload) == tur) return f.Payload;
+            }
+            await c.SendControlAsync(ControlType.Hello, new HelloMessage { Role = ClientRole.Viewer }, default);
+            await Denetim(ControlType.Welcome);
+            var srp = new SrpIstemci();
+            await c.SendControlAsync(ControlType.Connect, new ConnectMessage { TargetDeviceId = config.DeviceId, FromName = "viewer", SrpA = SrpParams.ToBase64(srp.A) }, default);
+            var ch = Codec.DecodeControl<SrpChallengeMessage>(await Denetim(ControlType.SrpChallenge));
+            var yuva = ch.Slots.Single(y => y.SlotId == "pin");
+            var kanit = new SrpProofMessage { SessionId = ch.SessionId };
+            foreach (var parola in new[] { "000000", ajan.Pin })
+                kanit.Proofs.Add(new SrpSlotProof { SlotId = "pin", ClientM1 = SrpParams.ToBase64(srp.Kanit(Convert.FromBase64String(yuva.Salt), config.DeviceId, parola, SrpParams.FromBase64ToBigInteger(yuva.ServerB)).M1) });
+            await c.SendControlAsync(ControlType.SrpProof, kanit, default);
+            Assert.False(Codec.DecodeControl<ConnectAcceptMessage>(await Denetim(ControlType.ConnectAccept)).Accepted);
         }
 
         config.UnattendedAllowed = false;
@@ -193,12 +214,16 @@ public class AgentSessionTests : IDisposable
         p2p.Dispose();
         Assert.True(TestOrtam.Bekle(() => Oturum() == 0, 50_000));
 
-        // Relay düşünce yalnız relay üzerindeki oturumlar kapanır.
+        // Relay düşünce yalnız relay üzerindeki oturumlar kapanır; yeniden bağlanmayı beklerken duran ajan doğrudan hattakini de kapatır.
+        using var kalan = ajan.Bagla();
+        Assert.True(kalan.DogrudanBaglan());
         using (var v = ajan.Bagla())
         {
             _relay.Durdur();
-            Assert.True(TestOrtam.Bekle(() => Oturum() == 0));
+            Assert.True(TestOrtam.Bekle(() => Oturum() == 1));
         }
+        ajan.Durdur();
+        Assert.Equal(0, Oturum());
         Assert.True(TestOrtam.Bekle(() => { lock (ajan.OturumDegisimleri) return ajan.OturumDegisimleri.Count(l => l.Count == 0) >= 4; }));
     }
 

@@ -53,7 +53,7 @@ public sealed class GdiFastCapturer : IDisposable
     private void EnsureDib(int dw, int dh)
     {
         if (_dib != nint.Zero && dw == _dw && dh == _dh) return;
-        if (_dib != nint.Zero) Native.DeleteObject(_dib);
+        var eskiDib = _dib;
         _dw = dw; _dh = dh;
         var bmi = new Native.BITMAPINFO
         {
@@ -62,6 +62,8 @@ public sealed class GdiFastCapturer : IDisposable
         _dib = Native.CreateDIBSection(_memDc, ref bmi, 0, out _bits, nint.Zero, 0);
         // The DIB must be selected into the memory DC so StretchBlt draws into _bits.
         Native.SelectObject(_memDc, _dib);
+        // A DIB still selected into a DC cannot be deleted; the old one is out of it now.
+        if (eskiDib != nint.Zero) Native.DeleteObject(eskiDib);
     }
 
     /// FNV-1a 64 sabitleriyle, baytlar 8'erli ulong sözcükler olarak okunur (MemoryMarshal.Cast<byte,ulong>);
@@ -82,8 +84,9 @@ public sealed class GdiFastCapturer : IDisposable
 
     public void Dispose()
     {
-        if (_dib != nint.Zero) Native.DeleteObject(_dib);
+        // The DC goes first, so the DIB is no longer selected when it is deleted.
         if (_memDc != nint.Zero) Native.DeleteDC(_memDc);
+        if (_dib != nint.Zero) Native.DeleteObject(_dib);
         if (_screenDc != nint.Zero) Native.ReleaseDC(nint.Zero, _screenDc);
     }
 }

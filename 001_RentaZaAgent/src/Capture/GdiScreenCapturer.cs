@@ -113,7 +113,9 @@ public sealed class GdiScreenCapturer : IScreenCapturer, IDisposable
         }
         var ekranDc = GetDC(nint.Zero);
         if (ekranDc == nint.Zero) throw new System.ComponentModel.Win32Exception(Marshal.GetLastWin32Error());
-        var hedefDc = _graphics!.GetHdc();
+        nint hedefDc;
+        try { hedefDc = _graphics!.GetHdc(); }
+        catch { ReleaseDC(nint.Zero, ekranDc); throw; }
         try
         {
             // CaptureBlt is added to SrcCopy so the copy can include layered windows. The screen

@@ -23,6 +23,9 @@ internal sealed class ChatWindow
     private static readonly Color TheirName   = Color.FromArgb(147, 197, 253);// karşı tarafın adı
     private static readonly Color CipZemin    = Color.FromArgb(23, 34, 53);   // hızlı mesaj çipi
     private static readonly Color VurguMavi   = Color.FromArgb(37, 99, 235);  // gönder düğmesi
+    // Baloncuk yazıları her mesajda yeniden yaratılmasın diye bir kez kurulur.
+    private static readonly Font AdFont       = new("Segoe UI", 8.75f, FontStyle.Bold);
+    private static readonly Font MesajFont    = new("Segoe UI", 10f, FontStyle.Regular);
 
     private Form? _form;
     private RichTextBox? _log;
@@ -389,10 +392,10 @@ internal sealed class ChatWindow
         _log.SelectionBackColor = mine ? MineBg : TheirBg;
         _log.Select(start, adEnd - start);
         _log.SelectionColor = mine ? MineName : TheirName;
-        _log.SelectionFont  = new Font("Segoe UI", 8.75f, FontStyle.Bold);
+        _log.SelectionFont  = AdFont;
         _log.Select(adEnd, end - adEnd);
         _log.SelectionColor = Color.White;
-        _log.SelectionFont  = new Font("Segoe UI", 10f, FontStyle.Regular);
+        _log.SelectionFont  = MesajFont;
 
         // Collapses the selection to the end so the next append and the scroll start from the
         // bottom.

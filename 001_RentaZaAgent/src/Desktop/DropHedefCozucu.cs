@@ -162,6 +162,7 @@ internal static class DropHedefCozucu {
             long topDurum = top.ToInt64() & 0xFFFFFFFFL;
             long hwndDurum = hwnd.ToInt64() & 0xFFFFFFFFL;
             string? kapsayan = null;
+            string? basliktaki = null;
             string? ilkYol = null;
             string topBaslik = "";
             if (top != IntPtr.Zero) {
@@ -190,15 +191,16 @@ internal static class DropHedefCozucu {
                     || (hwnd != IntPtr.Zero && IsChild(hp, hwnd))
                     || (top != IntPtr.Zero && IsChild(top, hp));
                 if (eslesti) return yol;
-                // Üst pencere başlığı bu pencerenin konum adını/klasör adını taşıyorsa.
-                if (!string.IsNullOrEmpty(topBaslik)) {
+                // Üst pencere başlığı bu pencerenin konum adını/klasör adını taşıyorsa (sonraki bir
+                // pencerenin tutamak eşleşmesi önce gelir).
+                if (basliktaki == null && !string.IsNullOrEmpty(topBaslik)) {
                     string? konumAdi = null;
                     try { konumAdi = pencere.LocationName; } catch { }
                     string klasorAdi = "";
                     try { klasorAdi = Path.GetFileName(yol); } catch { }
                     if ((!string.IsNullOrEmpty(konumAdi) && topBaslik.Contains(konumAdi, StringComparison.OrdinalIgnoreCase))
                         || (!string.IsNullOrEmpty(klasorAdi) && topBaslik.Contains(klasorAdi, StringComparison.OrdinalIgnoreCase)))
-                        return yol;
+                        basliktaki = yol;
                 }
                 // İmleci kapsayan ilk görünür Explorer penceresi.
                 if (kapsayan == null && hp != IntPtr.Zero && IsWindowVisible(hp) && !IsIconic(hp)
@@ -206,6 +208,7 @@ internal static class DropHedefCozucu {
                     && px >= r0.Left && px < r0.Right && py >= r0.Top && py < r0.Bottom)
                     kapsayan = yol;
             }
+            if (basliktaki != null) return basliktaki;
             // If only one Explorer window is open and the window under the cursor has the Explorer
             // class, that window's folder is used.
             if (kapsayan == null && toplam == 1 && ilkYol != null) {

@@ -143,6 +143,10 @@ internal static class AktarimBildirimi
                 var pi = NativeSession.LaunchOnDesktop(token, komut, "winsta0\\Default");
                 NativeSession.CloseHandle(token);
                 if (pi is null) { boru.Dispose(); return; }
+                // The handles are closed at once: the helper is tracked by its id, and a failed
+                // wait below must not leak them.
+                NativeSession.CloseHandle(pi.Value.hProcess);
+                NativeSession.CloseHandle(pi.Value.hThread);
                 // If no helper connects within 15 seconds, the wait is cancelled. The exception is
                 // logged and cleanup runs in finally.
                 using var zAsim = new CancellationTokenSource(TimeSpan.FromSeconds(15));
@@ -166,8 +170,6 @@ internal static class AktarimBildirimi
                     foreach (var k in _bekleyenIlerleme.Values) yaz.WriteLine(k);
                     _bekleyenIlerleme.Clear();
                 }
-                NativeSession.CloseHandle(pi.Value.hProcess);
-                NativeSession.CloseHandle(pi.Value.hThread);
                 // Yardımcının geri çağırmaları (iptal/bekletme) burada okunup iletilir.
                 using var oku = new StreamReader(boru, Encoding.UTF8);
                 string? satir;

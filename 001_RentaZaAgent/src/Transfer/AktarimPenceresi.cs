@@ -39,6 +39,7 @@ namespace RentaZa.Agent.Transfer
             public IptalSimgesi Iptal = null!;
             public IptalSimgesi Beklet = null!;
             public ToolTip BekletIpucu = null!;
+            public ToolTip AdIpucu = null!;
             public long BaslangicTick;
             public long SonTick;
             public long SonBayt;
@@ -256,15 +257,16 @@ namespace RentaZa.Agent.Transfer
             if (s.Bitti || s.Beklemede == beklet) return;
             s.Beklemede = beklet;
             if (!beklet)
-            {
-                // Sürdürülünce hızı baştan ölçsün (duraklama süresi hıza katılmasın).
-                s.HizBps = 0;
-                // Rebasing the tick and byte count means the first sample after resume covers only
-                // time spent transferring. Otherwise a 10 s pause would drag the first speed
-                // sample toward zero.
-                s.SonTick = Environment.TickCount64;
-                s.SonBayt = s.Aktarilan;
-            }
+                lock (_kilit)   // Ilerleme aynı alanları kilit altında yazar
+                {
+                    // Sürdürülünce hızı baştan ölçsün (duraklama süresi hıza katılmasın).
+                    s.HizBps = 0;
+                    // Rebasing the tick and byte count means the first sample after resume covers only
+                    // time spent transferring. Otherwise a 10 s pause would drag the first speed
+                    // sample toward zero.
+                    s.SonTick = Environment.TickCount64;
+                    s.SonBayt = s.Aktarilan;
+                }
             s.Beklet.Beklemede = beklet;
             s.BekletIpucu.SetToolTip(s.Beklet, AjanDil.T(beklet ? "Ft_Resume" : "Ft_Pause"));
             s.Beklet.Invalidate();
@@ -287,7 +289,16 @@ namespace RentaZa.Agent.Transfer
                 // Aynı kimlikle satır zaten varsa yeni dosya için sıfırlayıp yeniden kullan.
                 if (_satirlar.TryGetValue(id, out var mevcut))
                 {
-                    Calistir(() => SatirDirilt(mevcut, dosyaAdi, toplamBayt, gelen));
+                    // The numbers are reset here under the lock, so a Bitti that comes before the
+                    // queued card reset is kept.
+                    mevcut.Ad = dosyaAdi; mevcut.Toplam = toplamBayt; mevcut.Gelen = gelen;
+                    mevcut.Bitti = false; mevcut.Basarili = false; mevcut.IptalEdiliyor = false; mevcut.Beklemede = false;
+                    mevcut.SonucMetni = null;
+                    // SonBayt is set to 0 so the first speed sample counts from the start of the new file,
+                    // not from the old row's byte count.
+                    mevcut.Aktarilan = 0; mevcut.CizilenOran = 0; mevcut.HizBps = 0; mevcut.SonBayt = 0;
+                    mevcut.BaslangicTick = mevcut.SonTick = Environment.TickCount64;
+                    Calistir(() => SatirDirilt(mevcut));
                     return;
                 }
                 var s = new Satir
@@ -343,16 +354,10 @@ namespace RentaZa.Agent.Transfer
             PencereBoyutunuAyarla();
         }
 
-        /// <summary>Aynı kimlikle YENİ bir aktarım geldiğinde: eski satırı sıfırlayıp tekrar kullan.</summary>
-        private static void SatirDirilt(Satir s, string dosyaAdi, long toplamBayt, bool gelen)
+        /// <summary>Aynı kimlikle YENİ bir aktarım geldiğinde (sayılar Basladi'da sıfırlandı): eski kartı tekrar kullan.</summary>
+        private static void SatirDirilt(Satir s)
         {
-            s.Ad = dosyaAdi; s.Toplam = toplamBayt; s.Gelen = gelen;
-            s.Bitti = false; s.Basarili = false; s.IptalEdiliyor = false; s.Beklemede = false;
-            s.SonucMetni = null;
-            // SonBayt is set to 0 so the first speed sample counts from the start of the new file,
-            // not from the old row's byte count.
-            s.Aktarilan = 0; s.CizilenOran = 0; s.HizBps = 0; s.SonBayt = 0;
-            s.BaslangicTick = s.SonTick = Environment.TickCount64;
+            s.AdIpucu.SetToolTip(s.Kap, s.Ad);
             s.Iptal.Visible = true; s.Iptal.Enabled = true;
             s.Beklet.Visible = true; s.Beklet.Enabled = true; s.Beklet.Beklemede = false;
             s.BekletIpucu.SetToolTip(s.Beklet, AjanDil.T("Ft_Pause"));
@@ -438,6 +443,9 @@ namespace RentaZa.Agent.Transfer
                 try
                 {
                     _form = FormKur();
+                    // The handle is made on this thread before the event is set, so Calistir from
+                    // any other thread queues to this thread's message loop.
+                    _ = _form.Handle;
                     hazir.Set();
                     // Blocks for the life of the window; the finally block clears _form and _liste
                     // once the loop exits, so the next Basladi builds a new window.
@@ -522,7 +530,8 @@ namespace RentaZa.Agent.Transfer
                         // Going from 0 to 1, the ratio is 0.25, 0.44, 0.58 and so on, reaching
                         // about 95% after 10 ticks (roughly 0.7 s).
                         s.CizilenOran += (hedef - s.CizilenOran) * 0.25;
-                        s.Kap.Invalidate();
+                        // A row whose card was never built (the window came too late) has no Kap.
+                        s.Kap?.Invalidate();
                     }
                     // The header summary and batch strip are repainted only while some transfer is
                     // moving, so an idle or all-paused window makes no repaint calls.
@@ -692,7 +701,10 @@ namespace RentaZa.Agent.Transfer
             _form.Location = new Point(alan.Right - _form.Width - 24, alan.Bottom - _form.Height - 24);
             // The region is rebuilt on every resize so the rounded clip always matches the current
             // height.
-            _form.Region = new Region(YuvarlakYol(new Rectangle(0, 0, _form.Width, _form.Height), 12));
+            using var yol = YuvarlakYol(new Rectangle(0, 0, _form.Width, _form.Height), 12);
+            var eskiBolge = _form.Region;
+            _form.Region = new Region(yol);
+            eskiBolge?.Dispose();
         }
 
         /// <summary>
@@ -728,8 +740,10 @@ namespace RentaZa.Agent.Transfer
                 _listeAcik = false;
                 Calistir(() =>
                 {
-                    // Removes the cards but does not dispose them or their ToolTips.
+                    // Removes the cards and disposes them with their buttons.
+                    var kartlar = _liste?.Controls.Cast<Control>().ToArray() ?? [];
                     _liste?.Controls.Clear();
+                    foreach (var k in kartlar) k.Dispose();
                     if (_listeDugme != null) _listeDugme.Visible = false;
                     _form?.Hide();
                 });
@@ -764,8 +778,8 @@ namespace RentaZa.Agent.Transfer
                 Tag = s,
             };
             // Dosya adı kısaltılırsa tam ad ipucunda okunabilsin.
-            var adIpucu = new ToolTip();
-            adIpucu.SetToolTip(s.Kap, s.Ad);
+            s.AdIpucu = new ToolTip();
+            s.AdIpucu.SetToolTip(s.Kap, s.Ad);
             // Panel does not expose DoubleBuffered publicly. Setting it through reflection stops
             // the 66 ms repaints of the card from flickering. If the lookup fails, nothing is set.
             typeof(Panel).GetProperty("DoubleBuffered", BindingFlags.Instance | BindingFlags.NonPublic)
@@ -867,7 +881,7 @@ namespace RentaZa.Agent.Transfer
             // outgoing.
             var renk = s.Bitti && !s.Basarili ? Hata : s.Beklemede ? Bekleme : (s.Gelen ? Gelen : Giden);
             // Bitince halka boş kalır; ortada sonuç işareti gösterilir.
-            double oran = s.Bitti ? 0 : (s.Toplam > 0 ? Math.Clamp((double)s.Aktarilan / s.Toplam, 0, 1) : 0);
+            double oran = s.Bitti ? 0 : s.CizilenOran;
 
             int halkaX = 16, halkaY = 19, halkaCap = 42;
             HalkaCiz(g, halkaX, halkaY, halkaCap, 4.2f, oran, renk, Oluk);

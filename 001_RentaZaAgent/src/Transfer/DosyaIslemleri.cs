@@ -75,8 +75,9 @@ internal static class DosyaIslemleri
         // A path with no parent, such as a bare root, cannot be renamed.
         if (string.IsNullOrEmpty(ustKlasor)) return Hata(i, "badpath");
         var yeni = Path.Combine(ustKlasor, yeniAd);
-        // An existing target is reported as "exists" instead of being overwritten.
-        if (Directory.Exists(yeni) || File.Exists(yeni)) return Hata(i, "exists");
+        // An existing target is reported as "exists" instead of being overwritten; the item itself
+        // under a name that differs only in letter case is not another target.
+        if ((Directory.Exists(yeni) || File.Exists(yeni)) && !string.Equals(eski, yeni, StringComparison.OrdinalIgnoreCase)) return Hata(i, "exists");
 
         if (Directory.Exists(eski)) Directory.Move(eski, yeni);
         else if (File.Exists(eski)) File.Move(eski, yeni);
