@@ -134,13 +134,13 @@ public static class EdidUretici
 
     private static void YazDetayliZaman(byte[] e, int o, MonitorKip kip)
     {
-        // Clock is in 10 kHz units; the preferred mode uses 14850 (148.5 MHz), other modes
-        // width*height*hertz/10000, e.g. 1280x720x60 gives 5529, with a floor of 1.
-        var clock = kip.Genislik == 1920 && kip.Yukseklik == 1080 && kip.Hertz == 60
-            ? 14850
-            : Math.Max(1, kip.Genislik * kip.Yukseklik * kip.Hertz / 10000);
         var dikeyBos = 45;
         var yatayBos = 280;
+        // Clock is in 10 kHz units; the preferred mode uses 14850 (148.5 MHz), other modes
+        // (width+blanking)*(height+blanking)*hertz/10000, e.g. 1280x720x60 gives 7160, with a floor of 1.
+        var clock = kip.Genislik == 1920 && kip.Yukseklik == 1080 && kip.Hertz == 60
+            ? 14850
+            : Math.Max(1, (kip.Genislik + yatayBos) * (kip.Yukseklik + dikeyBos) * kip.Hertz / 10000);
         e[o] = (byte)clock;
         e[o + 1] = (byte)(clock >> 8);
         e[o + 2] = (byte)(kip.Genislik & 0xFF);

@@ -20,6 +20,16 @@ public class MonitorTests
 
         Assert.Equal(edid, EdidUretici.CDizisindenOku(EdidUretici.CDizi()));
         Assert.True(EdidUretici.SaglamaGecerli(EdidUretici.Uret(new MonitorKip(1280, 720, 60))));
+
+        // Ayrıntılı zaman bloğu: saat (10 kHz birimi) etkin artı boş piksellere bölününce 60 Hz.
+        foreach (var kip in MonitorCihaz.Kipler)
+        {
+            var z = EdidUretici.Uret(kip).AsSpan(54);
+            int saat = z[0] | z[1] << 8;
+            int yatay = (z[2] | (z[4] >> 4) << 8) + (z[3] | (z[4] & 0xF) << 8);
+            int dikey = (z[5] | (z[7] >> 4) << 8) + (z[6] | (z[7] & 0xF) << 8);
+            Assert.Equal(60, Math.Round(saat * 10_000.0 / (yatay * dikey)));
+        }
     }
 
     static EkranAdayi Aday(int i, bool birincil) => new(i, 0, 0, 800, 600, birincil, "DISPLAY" + i, "Generic");
