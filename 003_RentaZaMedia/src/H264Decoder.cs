@@ -33,7 +33,7 @@ public sealed class H264Decoder : IDisposable
         inType.Set(MFInterop.MF_MT_FRAME_RATE, MFInterop.PackRatio(120, 1));
         inType.Set(MFInterop.MF_MT_INTERLACE_MODE, 2u);   // MFVideoInterlace_Progressive
         if (sequenceHeader != null && sequenceHeader.Length > 0)
-            inType.SetBlob(new Guid("3C36A14E-9B53-4BB7-BE14-9F11F27E4A48"), sequenceHeader); // MF_MT_MPEG_SEQUENCE_HEADER
+            inType.SetBlob(new Guid("3C036DE7-3AD0-4C9E-9216-EE6D6AC21CB3"), sequenceHeader); // MF_MT_MPEG_SEQUENCE_HEADER
         _mft.SetInputType(0, inType, 0);
 
         // Output setup may fail before the decoder has seen a sequence header; the stream-change

@@ -105,7 +105,7 @@ public sealed class H264Encoder : IVideoEncoder, IDisposable
         try
         {
             using var t = _mft.GetOutputCurrentType(0);
-            var key = new Guid("3C36A14E-9B53-4BB7-BE14-9F11F27E4A48"); // MF_MT_MPEG_SEQUENCE_HEADER
+            var key = new Guid("3C036DE7-3AD0-4C9E-9216-EE6D6AC21CB3"); // MF_MT_MPEG_SEQUENCE_HEADER
             // A zero blob size is turned into null so callers cannot mistake an empty header for a
             // real one.
             return t.GetBlobSize(key) > 0 ? t.GetBlob(key) : null;

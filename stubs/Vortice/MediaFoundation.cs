@@ -46,7 +46,7 @@ namespace Vortice.MediaFoundation
     {
         public static readonly Guid Subtype = new("f7e34c9a-42e8-4714-b74b-cb29d72c35e5");
         public static readonly Guid FrameSize = new("1652c33d-d6b2-4012-b834-72030849a37d");
-        public static readonly Guid SequenceHeader = new("3C36A14E-9B53-4BB7-BE14-9F11F27E4A48");
+        public static readonly Guid SequenceHeader = new("3c036de7-3ad0-4c9e-9216-ee6d6ac21cb3");
         public static readonly Guid CleanPoint = new("9cdf01d8-a0f0-43ba-b077-eaa06cbd728a");
         public static readonly Guid ForceKeyFrame = new("398c1b98-8353-475a-9ef2-8f265d260345");
         public static readonly Guid GopSize = new("95f31b26-95a4-41aa-9303-246a7fc6eef1");
