@@ -525,7 +525,10 @@ namespace RentaZa.Kur
             {
                 // This clips the borderless form to rounded corners. It is rebuilt on every resize
                 // because the details toggle changes Height.
-                Region = new Region(Yuvarlat(new Rectangle(0, 0, Width, Height), 14));
+                using var yol = Yuvarlat(new Rectangle(0, 0, Width, Height), 14);
+                var eskiBolge = Region;
+                Region = new Region(yol);
+                eskiBolge?.Dispose();
                 Invalidate();
             };
             Paint += (_, e) =>
