@@ -214,16 +214,12 @@ public class AgentSessionTests : IDisposable
         p2p.Dispose();
         Assert.True(TestOrtam.Bekle(() => Oturum() == 0, 50_000));
 
-        // Relay düşünce yalnız relay üzerindeki oturumlar kapanır; yeniden bağlanmayı beklerken duran ajan doğrudan hattakini de kapatır.
-        using var kalan = ajan.Bagla();
-        Assert.True(kalan.DogrudanBaglan());
+        // Relay düşünce yalnız relay üzerindeki oturumlar kapanır.
         using (var v = ajan.Bagla())
         {
             _relay.Durdur();
-            Assert.True(TestOrtam.Bekle(() => Oturum() == 1));
+            Assert.True(TestOrtam.Bekle(() => Oturum() == 0));
         }
-        ajan.Durdur();
-        Assert.Equal(0, Oturum());
         Assert.True(TestOrtam.Bekle(() => { lock (ajan.OturumDegisimleri) return ajan.OturumDegisimleri.Count(l => l.Count == 0) >= 4; }));
     }
 

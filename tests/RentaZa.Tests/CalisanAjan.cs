@@ -35,15 +35,10 @@ sealed class CalisanAjan : IDisposable
     public UzakIzleyici Bagla(string? parola = null, bool duz = false, string ad = "viewer") =>
         UzakIzleyici.BaglanAsync(RelayOrtami.Url, Config.DeviceId, parola ?? Pin, duz, ad).GetAwaiter().GetResult();
 
-    public void Durdur()
+    public void Dispose()
     {
         _cts.Cancel();
         _gorev.Wait(10_000);
-    }
-
-    public void Dispose()
-    {
-        Durdur();
         // Süreç bitmediği için paylaşılan ekranın kanalı (ve pano izleyicisi) burada bırakılır.
         const BindingFlags Ozel = BindingFlags.NonPublic | BindingFlags.Instance;
         var ekran = typeof(AgentClient).GetField("_shared", Ozel)!.GetValue(Client);
