@@ -10,7 +10,7 @@ namespace RentaZa.Agent.Surucu;
 /// </summary>
 public static class MonitorSurucu
 {
-    #region Win32 if\u015Fleci
+    #region Win32 işlevleri
 
     [DllImport("kernel32.dll", SetLastError = true, CharSet = CharSet.Unicode)]
     private static extern SafeFileHandle CreateFileW(string name, uint access, uint share,
@@ -76,18 +76,16 @@ public static class MonitorSurucu
     /// <summary>Sanal monitörü tak (kart görünür hale gelir).</summary>
     public static bool Tak()
     {
-        // 0x01 is the pipe command byte and 0x222004 the IOCTL code; both paths in Komut must
-        // receive the matching pair for the same action.
-        if (Komut(cmd: 0x01, 0x222004)) return true;
-        return false;
+        // 0x01 is the pipe command byte and MonitorIoctl.Tak the IOCTL code; both paths in Komut
+        // must receive the matching pair for the same action.
+        return Komut(cmd: 0x01, MonitorIoctl.Tak);
     }
 
     /// <summary>Sanal monitörü çıkar.</summary>
     public static bool Cikar()
     {
-        // 0x02 pairs with 0x222008 in the same way for unplugging.
-        if (Komut(cmd: 0x02, 0x222008)) return true;
-        return false;
+        // 0x02 pairs with MonitorIoctl.Cikar in the same way for unplugging.
+        return Komut(cmd: 0x02, MonitorIoctl.Cikar);
     }
 
     /// <summary>Tak sonrası PnP gecikmesi — kart DXGI adayı olana kadar örnekle.</summary>
@@ -132,7 +130,7 @@ public static class MonitorSurucu
     {
         // A fixed device name is tried first; every interface path found for the interface GUID is
         // tried after it.
-        if (IoctlYol(@"\\.\RentaZaMonitor", kod)) return true;
+        if (IoctlYol(MonitorIoctl.SembolikYol, kod)) return true;
         foreach (var yol in ArayuzYollari())
             if (IoctlYol(yol, kod)) return true;
         return false;
@@ -150,7 +148,7 @@ public static class MonitorSurucu
     private static bool BoruDene(byte komut)
     {
         // Share mode 0 requests exclusive access to the pipe.
-        using var h = CreateFileW(@"\\.\pipe\RentaZaMonitor", GenericReadWrite, 0, 0, OpenExisting, 0, 0);
+        using var h = CreateFileW(MonitorIoctl.BoruYol, GenericReadWrite, 0, 0, OpenExisting, 0, 0);
         if (h.IsInvalid) return false;
         byte[] gonder = { komut };
         // Exactly one byte must be written and one read back; a short write or read counts as
