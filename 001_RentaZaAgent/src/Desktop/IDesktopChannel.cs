@@ -1,4 +1,6 @@
 using System.Buffers.Binary;
+using RentaZa.Agent.Capture;
+using RentaZa.Core.Clipboard;
 using RentaZa.Core.Protocol;
 
 namespace RentaZa.Agent.Desktop;
@@ -17,15 +19,15 @@ public interface IDesktopChannel : IDisposable
 
     double UretimMs { get; }
     void SetCodec(bool h264);
-    System.Collections.Generic.IReadOnlyList<VideoPacket> PollVideo(bool forceKey, bool forceCapture = false, bool kozmetikKey = false);
-    System.Collections.Generic.IReadOnlyList<RentaZa.Agent.Capture.ScreenTile> CekParca();
+    IReadOnlyList<VideoPacket> PollVideo(bool forceKey, bool forceCapture = false, bool kozmetikKey = false);
+    IReadOnlyList<ScreenTile> CekParca();
 
     void NotifyFrameConsumed();
     void SetMaxDimension(int maxDimension);
     void SetOlculenKapasite(long bitSn);
     void SetAkiciHat(bool on);
 
-    System.Collections.Generic.IReadOnlyList<RentaZa.Agent.Capture.ScreenTile> Poll(int jpegQuality, bool forceFull);
+    IReadOnlyList<ScreenTile> Poll(int jpegQuality, bool forceFull);
 
     void SendInputPayload(ReadOnlyMemory<byte> innerInputPeerPayload);
 
@@ -45,11 +47,11 @@ public interface IDesktopChannel : IDisposable
 
     event Action<byte[]> AudioCaptured;
 
-    event Action<RentaZa.Core.Clipboard.ClipboardCapture>? ClipboardCaptured;
+    event Action<ClipboardCapture>? ClipboardCaptured;
 
-    event Action<RentaZa.Core.Protocol.ClipRequestMessage>? ClipboardPullRequested;
+    event Action<ClipRequestMessage>? ClipboardPullRequested;
 
-    void ApplyClipboard(RentaZa.Core.Protocol.ClipboardAnnounceMessage ann, byte[]? eagerData);
+    void ApplyClipboard(ClipboardAnnounceMessage ann, byte[]? eagerData);
 
     void FeedClipData(Guid clipId, int index, long offset, ReadOnlyMemory<byte> data);
 
@@ -70,8 +72,8 @@ public static class InfoCodec
     {
         // Layout is a 12-byte header (generation, active, count as little-endian int32) followed
         // by 21 bytes per monitor; for example, two monitors take 12 + 2 * 21 = 54 bytes.
-        var outputy = new byte[12 + monitors.Count * 21];
-        var span = outputy.AsSpan();
+        var output = new byte[12 + monitors.Count * 21];
+        var span = output.AsSpan();
         BinaryPrimitives.WriteInt32LittleEndian(span, generation);
         BinaryPrimitives.WriteInt32LittleEndian(span[4..], active);
         BinaryPrimitives.WriteInt32LittleEndian(span[8..], monitors.Count);
@@ -85,36 +87,36 @@ public static class InfoCodec
             BinaryPrimitives.WriteInt32LittleEndian(span[(offset + 16)..], monitor.Height);
             // The last byte of each record holds the primary flag as 0 or 1; Decode treats any
             // nonzero value as primary.
-            outputy[offset + 20] = monitor.Primary ? (byte)1 : (byte)0;
+            output[offset + 20] = monitor.Primary ? (byte)1 : (byte)0;
             offset += 21;
         }
-        return outputy;
+        return output;
     }
 
     public static (int Generation, int Active, List<MonitorInfo> Monitors) Decode(byte[] body)
     {
-        var valÖ = body.AsSpan();
+        var span = body.AsSpan();
         // Needs at least 12 bytes; a shorter body throws here because the header is read without a
         // length check.
-        int generation = BinaryPrimitives.ReadInt32LittleEndian(valÖ);
-        int active = BinaryPrimitives.ReadInt32LittleEndian(valÖ[4..]);
-        int dimdeProbleme = BinaryPrimitives.ReadInt32LittleEndian(valÖ[8..]);
+        int generation = BinaryPrimitives.ReadInt32LittleEndian(span);
+        int active = BinaryPrimitives.ReadInt32LittleEndian(span[4..]);
+        int count = BinaryPrimitives.ReadInt32LittleEndian(span[8..]);
         // Counts whole 21-byte records actually present, so a header count larger than the body
         // cannot make the list pre-allocate more than the data holds; a negative count gives zero
         // capacity.
-        int sigan = Math.Max(0, (body.Length - 12) / 21);
-        var list = new List<MonitorInfo>(Math.Clamp(dimdeProbleme, 0, sigan));
+        int records = Math.Max(0, (body.Length - 12) / 21);
+        var list = new List<MonitorInfo>(Math.Clamp(count, 0, records));
         // Stops at the header count or at the last complete record, whichever comes first, so a
         // short or truncated body yields fewer monitors instead of reading past the end.
-        for (int offset = 12, i = 0; i < dimdeProbleme && offset + 21 <= body.Length; offset += 21, i++)
+        for (int offset = 12, i = 0; i < count && offset + 21 <= body.Length; offset += 21, i++)
         {
             list.Add(new MonitorInfo
             {
-                Index = BinaryPrimitives.ReadInt32LittleEndian(valÖ[offset..]),
-                X = BinaryPrimitives.ReadInt32LittleEndian(valÖ[(offset + 4)..]),
-                Y = BinaryPrimitives.ReadInt32LittleEndian(valÖ[(offset + 8)..]),
-                Width = BinaryPrimitives.ReadInt32LittleEndian(valÖ[(offset + 12)..]),
-                Height = BinaryPrimitives.ReadInt32LittleEndian(valÖ[(offset + 16)..]),
+                Index = BinaryPrimitives.ReadInt32LittleEndian(span[offset..]),
+                X = BinaryPrimitives.ReadInt32LittleEndian(span[(offset + 4)..]),
+                Y = BinaryPrimitives.ReadInt32LittleEndian(span[(offset + 8)..]),
+                Width = BinaryPrimitives.ReadInt32LittleEndian(span[(offset + 12)..]),
+                Height = BinaryPrimitives.ReadInt32LittleEndian(span[(offset + 16)..]),
                 Primary = body[offset + 20] != 0,
             });
         }
