@@ -4,12 +4,16 @@ using System.Text.Json;
 using RentaZa.Agent.Desktop;
 using RentaZa.Agent.Direct;
 using RentaZa.Agent.Approval;
+using RentaZa.Agent.Interop;
+using RentaZa.Agent.Recording;
 using RentaZa.Agent.Session;
 using RentaZa.Core;
 using RentaZa.Core.Protocol;
 using RentaZa.Core.Security;
 using RentaZa.Core.Wire;
+using RentaZa.Core.Wire.Nat;
 using RentaZa.Media;
+using Org.BouncyCastle.Crypto.Agreement.Srp;
 using Org.BouncyCastle.Math;
 
 namespace RentaZa.Agent;
@@ -63,7 +67,7 @@ public sealed class AgentClient
         _desktopFactory = desktopFactory ?? (() => new LocalDesktopChannel(isSecureDesktop: false));
         _shared = new SharedScreen(_desktopFactory);
         // Yönetici yükseltmesi istenirse paylaşılan ekranın kanalını yükseltmek için.
-        RentaZa.Agent.Approval.RemoteElevation.KanalYukseltici = (Func<IDesktopChannel> yeniFabrika) => _shared.KanaliYukselt(yeniFabrika);
+        RemoteElevation.KanalYukseltici = yeniFabrika => _shared.KanaliYukselt(yeniFabrika);
         _approval = approval ?? new LocalApprovalPrompt();
 
         // Yazılım güncellendikten sonra GPU güvenli mod bir kez affedilir: donanım yolları bu sürümde yeniden denenir.
@@ -135,14 +139,14 @@ public sealed class AgentClient
         }
 
         // Süresi dolmuş oturum kayıtlarını temizle.
-        RentaZa.Agent.Recording.SessionRecorder.CleanupOldRecordings(_config.RecordingRetentionDays);
+        SessionRecorder.CleanupOldRecordings(_config.RecordingRetentionDays);
 
         // Bu istemci doğrudan TCP hedefi (P2P).
         _direct = new DirectListener(sid => _sessions.TryGetValue(sid, out var s) ? s : null);
         _direct.Start();
 
         // Yönetici yükseltme akışının bildirimleri tüm oturumlara iletilsin.
-        RentaZa.Agent.Approval.ElevationRequest.Bilgilendir = (tur, metin) => BildirTumOturumlaraAsync(tur, metin);
+        ElevationRequest.Bilgilendir = (tur, metin) => BildirTumOturumlaraAsync(tur, metin);
     }
 
     // ---- Donanım kodlama watchdog olayları ----
@@ -182,9 +186,9 @@ public sealed class AgentClient
     public async Task RunAsync(CancellationToken ct)
     {
         // Called once before the first server connection, ahead of the reconnect loop.
-        RentaZa.Core.Wire.Nat.NatUcu.Ortak.Isit();
+        NatUcu.Ortak.Isit();
         // Hazırda bekle/uyku bitince gelen oturumlar kapatılır (NAT relay bağlantısı ve DXGI yüzeyi bozuluyor).
-        using var uyku = new RentaZa.Agent.Interop.UykuDinleyici();
+        using var uyku = new UykuDinleyici();
         uyku.Uyandi += OnUykuBitti;
         while (!ct.IsCancellationRequested)
         {
@@ -207,12 +211,12 @@ public sealed class AgentClient
             try { ConnectionChanged?.Invoke(false); } catch { }
 
             // Durduruluyorsa tüm oturumları kapat ve çık.
-            if(ct.IsCancellationRequested)
+            if (ct.IsCancellationRequested)
             {
                 // On shutdown every session closes, P2P ones included; a plain disconnect only
                 // closes relay sessions below.
                 CloseAllSessionsForced("stopped");
-                try { _direct.Dispose(); }catch { }
+                try { _direct.Dispose(); } catch { }
                 return;
             }
 
@@ -471,7 +475,7 @@ public sealed class AgentClient
             return;
         }
 
-        var servers   = new Dictionary<string, Org.BouncyCastle.Crypto.Agreement.Srp.Srp6Server>();
+        var servers   = new Dictionary<string, Srp6Server>();
         var passwords = new Dictionary<string, string>();
         var challenge = new SrpChallengeMessage { SessionId = msg.SessionId };
 
@@ -645,7 +649,7 @@ public sealed class AgentClient
         // Hiç bağlantı kalmadıysa bekleyen yönetici-onay penceresini de kapat (karşı taraf bağlantıyı kesti).
         if (isimler.Count == 0)
         {
-            try { RentaZa.Agent.Approval.ElevationRequest.IptalEt(); } catch { }
+            try { ElevationRequest.IptalEt(); } catch { }
         }
         // Uzak bağlantı varken duvar kâğıdı gizlensin, oturumlar kapanınca geri gelsin.
         try
@@ -728,31 +732,31 @@ public sealed class AgentClient
     }
 
     /// <summary>Tüm oturumları zorla kapatır (uyku sonrası ya da durdurulurken).</summary>
-        private void CloseAllSessionsForced(string reason)
+    private void CloseAllSessionsForced(string reason)
+    {
+        foreach (var kvp in _sessions.ToArray())
         {
-            foreach (var kvp in _sessions.ToArray())
+            if (!_sessions.TryRemove(kvp.Key, out var s)) continue;
+            try
             {
-                if (!_sessions.TryRemove(kvp.Key, out var s)) continue;
-                try
-                {
-                    // The send is not awaited, so this sync path cannot block on a dead connection
-                    // while disposing sessions.
-                    if (_activeConn is not null)
-                        _activeConn.SendControlAsync(ControlType.SessionClosed, new SessionClosedMessage
-                        {
-                            SessionId = kvp.Key.ToString(),
-                            Reason = reason,
-                        }, CancellationToken.None);
-                }
-                catch { }
-                try { s.Dispose(); } catch { }
-                _incomingNames.TryRemove(kvp.Key, out _);
+                // The send is not awaited, so this sync path cannot block on a dead connection
+                // while disposing sessions.
+                if (_activeConn is not null)
+                    _activeConn.SendControlAsync(ControlType.SessionClosed, new SessionClosedMessage
+                    {
+                        SessionId = kvp.Key.ToString(),
+                        Reason = reason,
+                    }, CancellationToken.None);
             }
-            // The UI is told the list is empty directly, without RaiseIncoming's approval cancel
-            // step.
-            try { IncomingSessionsChanged?.Invoke(Array.Empty<string>()); } catch { }
-            try { Wallpaper.Restore(_config); } catch { }
+            catch { }
+            try { s.Dispose(); } catch { }
+            _incomingNames.TryRemove(kvp.Key, out _);
         }
+        // The UI is told the list is empty directly, without RaiseIncoming's approval cancel
+        // step.
+        try { IncomingSessionsChanged?.Invoke(Array.Empty<string>()); } catch { }
+        try { Wallpaper.Restore(_config); } catch { }
+    }
 
     /// <summary>
     /// Sunucu bağlantısı kapandığında P2P'de olmayan oturumları kapatır; doğrudan hattaki oturumlar sürer.
@@ -790,7 +794,7 @@ public sealed class AgentClient
     {
         public required string FromName;
         public required DateTime ExpiresUtc;   // viewer 25 sn içinde cevap vermezse artık dikkate alınmaz.
-        public required Dictionary<string, Org.BouncyCastle.Crypto.Agreement.Srp.Srp6Server> Servers;
+        public required Dictionary<string, Srp6Server> Servers;
         public required Dictionary<string, string> SlotPasswords;  // slotId → düz şifre (E2E için)
     }
 }

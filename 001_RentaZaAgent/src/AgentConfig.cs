@@ -1,13 +1,10 @@
-using System;
-using System.Collections.Generic;
-using System.IO;
+using System.Diagnostics;
 using System.Security.AccessControl;
 using System.Security.Cryptography;
 using System.Security.Principal;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using System.Threading;
 using RentaZa.Core.Security;
 using Org.BouncyCastle.Math;
 
@@ -246,16 +243,16 @@ public sealed class AgentConfig
         {
             var exe = Path.Combine(AppContext.BaseDirectory, "RentaZaAgent.exe");
             if (!File.Exists(exe)) return false;
-            var psi = new System.Diagnostics.ProcessStartInfo
+            var psi = new ProcessStartInfo
             {
                 FileName = exe,
                 Arguments = "--fix-acl",
                 UseShellExecute = true,
                 Verb = "runas",
-                WindowStyle = System.Diagnostics.ProcessWindowStyle.Hidden,
+                WindowStyle = ProcessWindowStyle.Hidden,
                 WorkingDirectory = AppContext.BaseDirectory,
             };
-            using var p = System.Diagnostics.Process.Start(psi);
+            using var p = Process.Start(psi);
             if (p == null) return false;
             if (!p.WaitForExit(zamanAsimiMs)) return false;
             return YazilabilirMi();
@@ -293,13 +290,13 @@ public sealed class AgentConfig
     public static AgentConfig LoadOrCreate() => Kilitte(() =>
     {
         // Önce agent.json, okunamazsa .bak denenir; ikisi de yoksa yeni kimlik üretilir.
-        foreach (var tasiyiciYol in new[] { ConfigPath, ConfigPath + ".bak" })
+        foreach (var adayYol in new[] { ConfigPath, ConfigPath + ".bak" })
         {
-            var acilanConfig = TryLoad(tasiyiciYol);
+            var acilanConfig = TryLoad(adayYol);
             if (acilanConfig != null)
             {
                 // .bak'tan kurtarıldıysa asıl dosyayı sessizce onar — bir sonraki başlangıç normal yolu açar.
-                if (tasiyiciYol != ConfigPath)
+                if (adayYol != ConfigPath)
                     try { acilanConfig.Save(); } catch { }
                 else
                     try { OtoriteKopru.Yaz(acilanConfig); } catch { }
@@ -347,7 +344,7 @@ public sealed class AgentConfig
                         config._kimlikBilgisiDegisti = true;
                         config.Save();
                     }
-                    if (config.EskiDonanimKararidiTemizle())
+                    if (config.AyarSurumunuGuncelle())
                         config.Save();
                     KlonAyrimi.Uygula(config);
                     return config;
@@ -361,7 +358,7 @@ public sealed class AgentConfig
     }
 
     // Eski ayar sürümlerini güncel sürüme (4) taşır; değişiklik olduysa true döner.
-    private bool EskiDonanimKararidiTemizle()
+    private bool AyarSurumunuGuncelle()
     {
         bool degisti = false;
         if (AyarSurumu < 2)

@@ -78,7 +78,7 @@ public static class Program
         client.FileActivity += (tur, ad, yol) => Console.WriteLine($"[dosya] {tur}: {ad} ({yol})");
 
         using var cts = CancellationTokenSource.CreateLinkedTokenSource(dis);
-        ElevationRequest.KapatmaIsteği = () => cts.Cancel();
+        ElevationRequest.KapatmaIstegi = () => cts.Cancel();
         if (konsol) new Thread(() => KonsolOku(client, cts.Token)) { IsBackground = true, Name = "RentaZaKonsol" }.Start();
 
         client.RunAsync(cts.Token).GetAwaiter().GetResult();

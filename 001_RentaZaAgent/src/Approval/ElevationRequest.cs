@@ -2,6 +2,8 @@ using RentaZa.Agent.Desktop;
 using RentaZa.Agent.Diagnostics;
 using System.ComponentModel;
 using System.Diagnostics;
+using System.Drawing;
+using System.Windows.Forms;
 
 namespace RentaZa.Agent.Approval;
 
@@ -14,7 +16,7 @@ namespace RentaZa.Agent.Approval;
 public static class ElevationRequest
 {
     /// <summary>Yeniden başlatmadan önce çağrılır: pencere kapatılır, süreç kapanışa hazırlanır.</summary>
-    public static Action? KapatmaIsteği;
+    public static Action? KapatmaIstegi;
 
     /// <summary>Karşı tarafa olay bildirir (olay adı, mesaj).</summary>
     public static Func<string, string, Task>? Bilgilendir;
@@ -39,7 +41,7 @@ public static class ElevationRequest
         try { form.BeginInvoke(() => { try { form.Close(); } catch { } }); } catch { }
     }
     // Açık olan istem penceresi (form iş parçacığı atama yapar, IptalEt okur).
-    private static volatile System.Windows.Forms.Form? _acikPencere;
+    private static volatile Form? _acikPencere;
 
     /// <summary>Yetki istemi teknik olarak uygulanabilir mi (ret dikkate alınmadan)?</summary>
     public static bool TeknikUygulanabilir()
@@ -136,7 +138,7 @@ public static class ElevationRequest
         var bitti = new ManualResetEventSlim(false);
         var thread = new Thread(() =>
         {
-            System.Windows.Forms.Form? form = null;
+            Form? form = null;
             try
             {
                 // The callback stores the button choice in the captured sonuc. PencereGoster reads
@@ -174,7 +176,7 @@ public static class ElevationRequest
         return sonuc;
     }
 
-    private static System.Windows.Forms.Form PencereKur(string engelleyenUygulama, Action<Cevap> cevapla)
+    private static Form PencereKur(string engelleyenUygulama, Action<Cevap> cevapla)
     {
         // Both the manual marker and "__UAC__" suppress the blocking-app sentence and use the
         // manual texts.
@@ -185,16 +187,16 @@ public static class ElevationRequest
                 ? AjanDil.T("Elev_WindowGeneric")
                 : AjanDil.T("Elev_WindowNamed", engelleyenUygulama);
 
-        var arka = System.Drawing.Color.FromArgb(14, 18, 28);
-        var metin = System.Drawing.Color.FromArgb(232, 236, 244);
+        var arka = Color.FromArgb(14, 18, 28);
+        var metin = Color.FromArgb(232, 236, 244);
 
-        var form = new System.Windows.Forms.Form
+        var form = new Form
         {
             Text = AjanDil.T("Elev_Title"),
             Width = 560,
             Height = 340,
-            StartPosition = System.Windows.Forms.FormStartPosition.CenterScreen,
-            FormBorderStyle = System.Windows.Forms.FormBorderStyle.FixedDialog,
+            StartPosition = FormStartPosition.CenterScreen,
+            FormBorderStyle = FormBorderStyle.FixedDialog,
             MinimizeBox = false,
             MaximizeBox = false,
             ControlBox = false,
@@ -202,65 +204,65 @@ public static class ElevationRequest
             ShowInTaskbar = true,
             BackColor = arka,
             ForeColor = metin,
-            Font = new System.Drawing.Font("Segoe UI", 9.75f),
+            Font = new Font("Segoe UI", 9.75f),
         };
 
-        var baslik = new System.Windows.Forms.Label
+        var baslik = new Label
         {
             Text = AjanDil.T(manuel ? "Elev_HeaderManual" : "Elev_Header"),
-            Dock = System.Windows.Forms.DockStyle.Top,
+            Dock = DockStyle.Top,
             Height = 46,
-            ForeColor = System.Drawing.Color.FromArgb(245, 158, 11),
-            BackColor = System.Drawing.Color.FromArgb(10, 13, 22),
-            TextAlign = System.Drawing.ContentAlignment.MiddleLeft,
-            Padding = new System.Windows.Forms.Padding(16, 0, 0, 0),
-            Font = new System.Drawing.Font("Segoe UI", 11f, System.Drawing.FontStyle.Bold),
+            ForeColor = Color.FromArgb(245, 158, 11),
+            BackColor = Color.FromArgb(10, 13, 22),
+            TextAlign = ContentAlignment.MiddleLeft,
+            Padding = new Padding(16, 0, 0, 0),
+            Font = new Font("Segoe UI", 11f, FontStyle.Bold),
         };
 
-        var govde = new System.Windows.Forms.Label
+        var govde = new Label
         {
             Text = manuel ? AjanDil.T("Elev_BodyManual") : AjanDil.T("Elev_Body", neden),
-            Dock = System.Windows.Forms.DockStyle.Fill,
-            Padding = new System.Windows.Forms.Padding(16, 12, 16, 8),
+            Dock = DockStyle.Fill,
+            Padding = new Padding(16, 12, 16, 8),
             ForeColor = metin,
         };
 
-        var alt = new System.Windows.Forms.Panel
+        var alt = new Panel
         {
-            Dock = System.Windows.Forms.DockStyle.Bottom,
+            Dock = DockStyle.Bottom,
             Height = 58,
-            BackColor = System.Drawing.Color.FromArgb(10, 13, 22),
+            BackColor = Color.FromArgb(10, 13, 22),
         };
 
-        var btnHayir = new System.Windows.Forms.Button
+        var btnHayir = new Button
         {
             Text = AjanDil.T("Elev_No"),
             Width = 130,
             Height = 34,
-            FlatStyle = System.Windows.Forms.FlatStyle.Flat,
+            FlatStyle = FlatStyle.Flat,
             ForeColor = metin,
-            BackColor = System.Drawing.Color.FromArgb(37, 44, 58),
+            BackColor = Color.FromArgb(37, 44, 58),
         };
-        var btnEvet = new System.Windows.Forms.Button
+        var btnEvet = new Button
         {
             Text = AjanDil.T("Elev_Yes"),
             Width = 190,
             Height = 34,
-            FlatStyle = System.Windows.Forms.FlatStyle.Flat,
-            ForeColor = System.Drawing.Color.White,
-            BackColor = System.Drawing.Color.FromArgb(22, 163, 74),
-            Font = new System.Drawing.Font("Segoe UI", 9.75f, System.Drawing.FontStyle.Bold),
+            FlatStyle = FlatStyle.Flat,
+            ForeColor = Color.White,
+            BackColor = Color.FromArgb(22, 163, 74),
+            Font = new Font("Segoe UI", 9.75f, FontStyle.Bold),
         };
-        btnHayir.FlatAppearance.BorderColor = System.Drawing.Color.FromArgb(58, 77, 119);
-        btnEvet.FlatAppearance.BorderColor = System.Drawing.Color.FromArgb(22, 163, 74);
+        btnHayir.FlatAppearance.BorderColor = Color.FromArgb(58, 77, 119);
+        btnEvet.FlatAppearance.BorderColor = Color.FromArgb(22, 163, 74);
 
         // The buttons are right-aligned against the panel width, No to the left of Yes with a 10
         // px gap. This runs on every resize and again when the form is shown, once sizes are
         // final.
         void Yerlestir()
         {
-            btnEvet.Location = new System.Drawing.Point(alt.ClientSize.Width - btnEvet.Width - 16, 12);
-            btnHayir.Location = new System.Drawing.Point(btnEvet.Left - btnHayir.Width - 10, 12);
+            btnEvet.Location = new Point(alt.ClientSize.Width - btnEvet.Width - 16, 12);
+            btnHayir.Location = new Point(btnEvet.Left - btnHayir.Width - 10, 12);
         }
         alt.Resize += (_, __) => Yerlestir();
         btnEvet.Click += (_, __) => { cevapla(Cevap.Evet); form.Close(); };
@@ -363,7 +365,7 @@ public static class ElevationRequest
 
         // Shutdown is requested first. The exit after 4 s is a backstop in case the shutdown hook
         // does not end the process.
-        try { KapatmaIsteği?.Invoke(); } catch { }
+        try { KapatmaIstegi?.Invoke(); } catch { }
         _ = Task.Delay(4000).ContinueWith(_ =>
         {
             try { Environment.Exit(0); } catch { }

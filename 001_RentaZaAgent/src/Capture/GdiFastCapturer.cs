@@ -4,7 +4,7 @@ using RentaZa.Agent.Interop;
 namespace RentaZa.Agent.Capture;
 
 /// <summary>
-/// Kaynak dikdörtgenini (ekran kooordinatı) hedef boyuta DIB'e StretchBlt eder, piksel alır.
+/// Kaynak dikdörtgenini (ekran koordinatı) hedef boyuta DIB'e StretchBlt eder, piksel alır.
 /// SetStretchBltMode(HALFTONE) mutlaka.
 /// Tek iş parçacığından sürer (sahip sıralı); SRCCOPY ile kopyalar.
 /// </summary>

@@ -1,6 +1,7 @@
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.Runtime.InteropServices;
+using RentaZa.Agent.Diagnostics;
 
 namespace RentaZa.Agent.Capture;
 
@@ -181,7 +182,7 @@ public sealed class GdiScreenCapturer : IScreenCapturer, IDisposable
             var mesaj = $"[{nereden} HATA] {ex.GetType().Name}: {ex.Message.Split('\n')[0]} " +
                         $"(ardışık {_hataArdisik}; kaynaklar yeniden kurulacak)";
             Console.WriteLine(mesaj);
-            try { Agent.Diagnostics.CaptureLog.Write(mesaj); } catch { }
+            try { CaptureLog.Write(mesaj); } catch { }
         }
     }
 
@@ -191,7 +192,7 @@ public sealed class GdiScreenCapturer : IScreenCapturer, IDisposable
         if (_hataArdisik == 0) return;
         var mesaj = $"[{nereden}] TOPARLANDI ({_hataArdisik} başarısız denemeden sonra görüntü geri geldi).";
         Console.WriteLine(mesaj);
-        try { Agent.Diagnostics.CaptureLog.Write(mesaj); } catch { }
+        try { CaptureLog.Write(mesaj); } catch { }
         _hataArdisik = 0;
     }
 

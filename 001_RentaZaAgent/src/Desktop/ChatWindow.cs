@@ -74,8 +74,8 @@ internal sealed class ChatWindow
         };
         // Falls back to a 1280x720 area when no primary screen is reported; the window is centred
         // horizontally, 50 px below the top.
-        Rectangle kisa = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1280, 720);
-        _form.Location = new Point(kisa.Left + (kisa.Width - _form.Width) / 2, kisa.Top + 50);
+        Rectangle alan = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1280, 720);
+        _form.Location = new Point(alan.Left + (alan.Width - _form.Width) / 2, alan.Top + 50);
 
         _form.Paint += (_, e) =>
         {
@@ -263,12 +263,12 @@ internal sealed class ChatWindow
             // A movement of more than 3 px marks the position as user-chosen, so GosterIc stops
             // repositioning the window under the bar.
             if (Math.Abs(dx) > 3 || Math.Abs(dy) > 3) _kullaniciTasidi = true;
-            Rectangle kisa = Screen.FromControl(_form).WorkingArea;
+            Rectangle alan = Screen.FromControl(_form).WorkingArea;
             // Keeps the window inside the working area of its current screen; Math.Max stops Clamp
             // from throwing when the window is wider or taller than the area.
             _form.Location = new Point(
-                Math.Clamp(_formBas.X + dx, kisa.Left, Math.Max(kisa.Left, kisa.Right - _form.Width)),
-                Math.Clamp(_formBas.Y + dy, kisa.Top, Math.Max(kisa.Top, kisa.Bottom - _form.Height)));
+                Math.Clamp(_formBas.X + dx, alan.Left, Math.Max(alan.Left, alan.Right - _form.Width)),
+                Math.Clamp(_formBas.Y + dy, alan.Top, Math.Max(alan.Top, alan.Bottom - _form.Height)));
         };
         c.MouseUp += (_, _) => _surukleniyor = false;
     }
@@ -309,11 +309,11 @@ internal sealed class ChatWindow
         if (_form == null || _form.IsDisposed) return;
         if (!_kullaniciTasidi && barMerkezX is int mx && barAltY is int ay)
         {
-            Rectangle kisa = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1280, 720);
+            Rectangle alan = Screen.PrimaryScreen?.WorkingArea ?? new Rectangle(0, 0, 1280, 720);
             // Centres on the bar with an 8 px margin. Example: mx=700, width 360 gives x=520,
             // clamped between Left+8 and Right-368.
-            int x = Math.Clamp(mx - _form.Width / 2, kisa.Left + 8, Math.Max(kisa.Left + 8, kisa.Right - _form.Width - 8));
-            int y = Math.Clamp(ay + 6, kisa.Top + 4, Math.Max(kisa.Top + 4, kisa.Bottom - _form.Height - 8));
+            int x = Math.Clamp(mx - _form.Width / 2, alan.Left + 8, Math.Max(alan.Left + 8, alan.Right - _form.Width - 8));
+            int y = Math.Clamp(ay + 6, alan.Top + 4, Math.Max(alan.Top + 4, alan.Bottom - _form.Height - 8));
             _form.Location = new Point(x, y);
         }
         // Restores the window first, since Show alone would leave a minimized window minimized.

@@ -36,7 +36,7 @@ internal static class DropHedefCozucu {
     private static extern bool GetWindowRect(IntPtr hWnd, out RECT lpRect);
     [DllImport("oleacc.dll", EntryPoint = "AccessibleObjectFromPoint")]
     private static extern int AccessibleObjectFromPoint(POINT pt,
-        [MarshalAs(UnmanagedType.Interface)] out Accessibility.IAccessible acc,
+        [MarshalAs(UnmanagedType.Interface)] out IAccessible acc,
         [MarshalAs(UnmanagedType.Struct)] out object child);
     private const int ROLE_SYSTEM_LISTITEM = 0x22;
     private const int CHILDID_SELF = 0;
@@ -131,7 +131,7 @@ internal static class DropHedefCozucu {
         List<string> liste = new List<string>();
         void Ekle(string? p) {
             if (!string.IsNullOrEmpty(p) && Directory.Exists(p)
-                && !System.Linq.Enumerable.Contains(liste, p, StringComparer.OrdinalIgnoreCase))
+                && !liste.Contains(p, StringComparer.OrdinalIgnoreCase))
                 liste.Add(p);
         }
         try {
@@ -154,13 +154,12 @@ internal static class DropHedefCozucu {
             app = Activator.CreateInstance(t);
             if (app == null) return null;
             dynamic kabuk = app;
-            object w = kabuk.Windows();
-            dynamic pencereler = w;
+            dynamic pencereler = kabuk.Windows();
             int toplam = (int)pencereler.Count;
             // Handles are compared on their low 32 bits only, so the Shell's HWND value and the
             // native handle match even when one is sign-extended.
-            long topDurum = top.ToInt64() & 0xFFFFFFFFL;
-            long hwndDurum = hwnd.ToInt64() & 0xFFFFFFFFL;
+            long topTutamak = top.ToInt64() & 0xFFFFFFFFL;
+            long hwndTutamak = hwnd.ToInt64() & 0xFFFFFFFFL;
             string? kapsayan = null;
             string? basliktaki = null;
             string? ilkYol = null;
@@ -186,8 +185,8 @@ internal static class DropHedefCozucu {
                 if (string.IsNullOrEmpty(yol) || !Directory.Exists(yol)) continue;
                 if (ilkYol == null) ilkYol = yol;
                 // İmlecin altındaki pencerenin kendisi ya da onunla akraba olan Explorer penceresi.
-                bool eslesti = (topDurum != 0 && hv == topDurum)
-                    || (hwndDurum != 0 && hv == hwndDurum)
+                bool eslesti = (topTutamak != 0 && hv == topTutamak)
+                    || (hwndTutamak != 0 && hv == hwndTutamak)
                     || (hwnd != IntPtr.Zero && IsChild(hp, hwnd))
                     || (top != IntPtr.Zero && IsChild(top, hp));
                 if (eslesti) return yol;

@@ -427,7 +427,7 @@ public sealed class LocalDesktopChannel : IDesktopChannel
     private static BlockingCollection<Action> DondurucuKur()
     {
         var kuyruk = new BlockingCollection<Action>();
-        new Thread(() => { foreach (var is_ in kuyruk.GetConsumingEnumerable()) is_(); }) { IsBackground = true, Name = "RentaZaGirisDondurma" }.Start();
+        new Thread(() => { foreach (var islem in kuyruk.GetConsumingEnumerable()) islem(); }) { IsBackground = true, Name = "RentaZaGirisDondurma" }.Start();
         return kuyruk;
     }
 
@@ -602,7 +602,7 @@ public sealed class LocalDesktopChannel : IDesktopChannel
             _kopru.Captured += c => ClipboardCaptured?.Invoke(c);
             _kopru.PullRequested += r => ClipboardPullRequested?.Invoke(r);
             // Yardımcı ölürse süreç içi panoya dönülür.
-            _kopru.Oldu += SurecIcindePano;
+            _kopru.Koptu += SurecIcindePano;
             return;
         }
         SurecIcindePano();

@@ -19,8 +19,8 @@ internal static class PanoYardimcisi {
     // Yardımcı süreç "--pano-yardimci <boru-adı>" ile başlatılır ve işçinin borusuna bağlanır.
     public static int YardimciCalistir(string boruAdi) {
         // Core clipboard and drop components log through CaptureLog with the helper's prefix.
-        RentaZa.Core.Clipboard.ClipboardSync.Log = m => CaptureLog.Write("[pano-yardımcı] " + m);
-        RentaZa.Core.Clipboard.ShellDrop.Log     = m => CaptureLog.Write("[pano-yardımcı] " + m);
+        ClipboardSync.Log = m => CaptureLog.Write("[pano-yardımcı] " + m);
+        ShellDrop.Log     = m => CaptureLog.Write("[pano-yardımcı] " + m);
         try {
             using var link = new NamedPipeClientStream(".", boruAdi,
                 PipeDirection.InOut, PipeOptions.Asynchronous);
@@ -94,12 +94,12 @@ internal static class PanoYardimcisi {
                                 // Reply layout is the 4-byte reqId followed by UTF-8 text. An
                                 // unresolved folder becomes an empty string, for example 4 bytes
                                 // in total.
-                                var rspB = new byte[4 + hb.Length];
-                                BinaryPrimitives.WriteInt32LittleEndian(rspB, reqId);
-                                hb.CopyTo(rspB, 4);
+                                var yanit = new byte[4 + hb.Length];
+                                BinaryPrimitives.WriteInt32LittleEndian(yanit, reqId);
+                                hb.CopyTo(yanit, 4);
                                 // Write failures are swallowed here; the worker side falls back to
                                 // its timeout.
-                                try { pl.WriteAsync(PipeMsg.DropResolved, rspB, cts.Token).GetAwaiter().GetResult(); } catch { }
+                                try { pl.WriteAsync(PipeMsg.DropResolved, yanit, cts.Token).GetAwaiter().GetResult(); } catch { }
                             });
                             break;
                         }
@@ -116,10 +116,10 @@ internal static class PanoYardimcisi {
                                     SeciliOgeCozucu.Coz(nx, ny, monX, monY, monW, monH)
                                         .ConvertAll(o => new SelectionEntry { Path = o.Yol, Name = o.Ad, Size = o.Boyut, IsDir = o.Klasor }));
                                 var pb = System.Text.Encoding.UTF8.GetBytes(payload ?? "[]");
-                                var rspB = new byte[4 + pb.Length];
-                                BinaryPrimitives.WriteInt32LittleEndian(rspB, reqId);
-                                pb.CopyTo(rspB, 4);
-                                try { pl.WriteAsync(PipeMsg.SelectionResolved, rspB, cts.Token).GetAwaiter().GetResult(); } catch { }
+                                var yanit = new byte[4 + pb.Length];
+                                BinaryPrimitives.WriteInt32LittleEndian(yanit, reqId);
+                                pb.CopyTo(yanit, 4);
+                                try { pl.WriteAsync(PipeMsg.SelectionResolved, yanit, cts.Token).GetAwaiter().GetResult(); } catch { }
                             });
                             break;
                         }
@@ -386,13 +386,13 @@ internal static class PanoYardimcisi {
             Log("yardımcı: bağlantı koptu (" + neden + ").");
             // Exceptions from subscribers are swallowed so they cannot escape into the read loop
             // or a write continuation.
-            try { Oldu?.Invoke(); } catch {}
+            try { Koptu?.Invoke(); } catch {}
         }
-        public event Action? Oldu;
+        public event Action? Koptu;
         public bool Canli => _canli;
 
         public void Dispose() {
-            // Dispose marks the link dead without raising Oldu.
+            // Dispose marks the link dead without raising Koptu.
             _canli = false;
             lock (_yazimLock) {
                 _bekleyenYazimTcs?.TrySetResult(false);

@@ -899,23 +899,23 @@ namespace RentaZa.Agent.Transfer
             // 90 px on the right is kept free for the pause and cancel buttons, which start at
             // KartGenislik − 76.
             int metinGenisligi = KartGenislik - metinSolX - 90;
-            string adletristrMeta = s.Bitti
+            string metaMetni = s.Bitti
                 ? (s.Basarili ? "\u2713 " + AjanDil.T("Ft_Done") : "")
                 : $"%{(oran * 100):0}";
             using (var adFont = new Font("Segoe UI", 9.5F, FontStyle.Bold))
-            using (var meteFonti = new Font("Segoe UI", 9.5F, FontStyle.Bold))
+            using (var metaFont = new Font("Segoe UI", 9.5F, FontStyle.Bold))
             {
                 // The name box is narrowed by the measured width of the percent or result text, so
                 // the right-aligned meta drawn over the same row never overlaps the name.
-                float metaGenislik = adletristrMeta.Length > 0
-                    ? g.MeasureString(adletristrMeta, meteFonti).Width : 0;
+                float metaGenislik = metaMetni.Length > 0
+                    ? g.MeasureString(metaMetni, metaFont).Width : 0;
                 using (var ad = new SolidBrush(Yazi))
                 using (var kirpma = new StringFormat { Trimming = StringTrimming.EllipsisCharacter, FormatFlags = StringFormatFlags.NoWrap })
                     g.DrawString(OrtadanKisalt(s.Ad), adFont, ad,
                         new RectangleF(metinSolX, 15, metinGenisligi - metaGenislik - 8, 18), kirpma);
-                if (adletristrMeta.Length > 0)
+                if (metaMetni.Length > 0)
                     using (var meta = new SolidBrush(renk))
-                        g.DrawString(adletristrMeta, meteFonti, meta,
+                        g.DrawString(metaMetni, metaFont, meta,
                             new RectangleF(metinSolX, 15, metinGenisligi, 18),
                             new StringFormat { Alignment = StringAlignment.Far, FormatFlags = StringFormatFlags.NoWrap });
             }
