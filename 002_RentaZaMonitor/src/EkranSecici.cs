@@ -32,7 +32,7 @@ public static class EkranSecici
     {
         if (string.IsNullOrWhiteSpace(ad)) return false;
         return ad.Contains(MonitorCihaz.EdidAdi, StringComparison.OrdinalIgnoreCase)
-            || ad.Contains("RentaZa Monitor", StringComparison.OrdinalIgnoreCase)
+            || ad.Contains(MonitorCihaz.CihazAdi, StringComparison.OrdinalIgnoreCase)
             || ad.Contains("RentaZa IDD", StringComparison.OrdinalIgnoreCase)
             || ad.Contains(MonitorCihaz.DonanimId, StringComparison.OrdinalIgnoreCase);
     }

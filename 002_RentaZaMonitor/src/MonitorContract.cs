@@ -1,3 +1,4 @@
+using System.Globalization;
 using System.Text;
 
 namespace RentaZa.Monitor;
@@ -99,7 +100,7 @@ public static class EdidUretici
         foreach (var p in parcalar)
         {
             if (p.Length < 2) continue;
-            if (byte.TryParse(p.AsSpan(0, 2), System.Globalization.NumberStyles.HexNumber, null, out var b))
+            if (byte.TryParse(p.AsSpan(0, 2), NumberStyles.HexNumber, null, out var b))
                 liste.Add(b);
         }
         return liste.Count == 128 ? liste.ToArray() : null;
@@ -138,7 +139,7 @@ public static class EdidUretici
         var yatayBos = 280;
         // Clock is in 10 kHz units; the preferred mode uses 14850 (148.5 MHz), other modes
         // (width+blanking)*(height+blanking)*hertz/10000, e.g. 1280x720x60 gives 7160, with a floor of 1.
-        var clock = kip.Genislik == 1920 && kip.Yukseklik == 1080 && kip.Hertz == 60
+        var clock = kip == MonitorCihaz.Tercih
             ? 14850
             : Math.Max(1, (kip.Genislik + yatayBos) * (kip.Yukseklik + dikeyBos) * kip.Hertz / 10000);
         e[o] = (byte)clock;
