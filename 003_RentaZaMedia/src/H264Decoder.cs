@@ -33,7 +33,7 @@ public sealed class H264Decoder : IDisposable
         inType.Set(MFInterop.MF_MT_FRAME_RATE, MFInterop.PackRatio(120, 1));
         inType.Set(MFInterop.MF_MT_INTERLACE_MODE, 2u);   // MFVideoInterlace_Progressive
         if (sequenceHeader != null && sequenceHeader.Length > 0)
-            inType.SetBlob(new Guid("3C036DE7-3AD0-4C9E-9216-EE6D6AC21CB3"), sequenceHeader); // MF_MT_MPEG_SEQUENCE_HEADER
+            inType.SetBlob(MFInterop.MF_MT_MPEG_SEQUENCE_HEADER, sequenceHeader);
         _mft.SetInputType(0, inType, 0);
 
         // Output setup may fail before the decoder has seen a sequence header; the stream-change
@@ -49,20 +49,20 @@ public sealed class H264Decoder : IDisposable
     {
         lock (_kilit)
         {
-        if (_disposed) return new();
-        var results = new List<DecodedFrame>();
-        using var buffer = MediaFactory.MFCreateMemoryBuffer(packet.Length);
-        buffer.Lock(out nint dst, out _, out _);
-        Marshal.Copy(packet, 0, dst, packet.Length);
-        buffer.Unlock();
-        buffer.CurrentLength = packet.Length;
+            if (_disposed) return new();
+            var results = new List<DecodedFrame>();
+            using var buffer = MediaFactory.MFCreateMemoryBuffer(packet.Length);
+            buffer.Lock(out nint dst, out _, out _);
+            Marshal.Copy(packet, 0, dst, packet.Length);
+            buffer.Unlock();
+            buffer.CurrentLength = packet.Length;
 
-        using var sample = MediaFactory.MFCreateSample();
-        sample.AddBuffer(buffer);
-        _mft.ProcessInput(0, sample, 0);
-        DrainInto(results);
-        return results;
-        }   // lock
+            using var sample = MediaFactory.MFCreateSample();
+            sample.AddBuffer(buffer);
+            _mft.ProcessInput(0, sample, 0);
+            DrainInto(results);
+            return results;
+        }
     }
 
     /// <summary>Drain komutuyla bekleyen kareleri cikarir.</summary>
@@ -70,11 +70,11 @@ public sealed class H264Decoder : IDisposable
     {
         lock (_kilit)
         {
-        if (_disposed) return new();
-        var results = new List<DecodedFrame>();
-        _mft.ProcessMessage(TMessageType.CommandDrain, UIntPtr.Zero);
-        DrainInto(results);
-        return results;
+            if (_disposed) return new();
+            var results = new List<DecodedFrame>();
+            _mft.ProcessMessage(TMessageType.CommandDrain, UIntPtr.Zero);
+            DrainInto(results);
+            return results;
         }
     }
 
@@ -185,17 +185,17 @@ public sealed class H264Decoder : IDisposable
     {
         lock (_kilit)
         {
-        if (_disposed) return;
-        // Setting the flag inside the lock makes later Decode and Drain calls return empty lists
-        // instead of using a released transform.
-        _disposed = true;
-        try
-        {
-            _mft.ProcessMessage(TMessageType.NotifyEndOfStream, UIntPtr.Zero);
-            _mft.ProcessMessage(TMessageType.NotifyEndStreaming, UIntPtr.Zero);
-        }
-        catch { }
-        _mft.Dispose();
+            if (_disposed) return;
+            // Setting the flag inside the lock makes later Decode and Drain calls return empty lists
+            // instead of using a released transform.
+            _disposed = true;
+            try
+            {
+                _mft.ProcessMessage(TMessageType.NotifyEndOfStream, UIntPtr.Zero);
+                _mft.ProcessMessage(TMessageType.NotifyEndStreaming, UIntPtr.Zero);
+            }
+            catch { }
+            _mft.Dispose();
         }
     }
 }

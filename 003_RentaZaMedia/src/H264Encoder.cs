@@ -105,10 +105,9 @@ public sealed class H264Encoder : IVideoEncoder, IDisposable
         try
         {
             using var t = _mft.GetOutputCurrentType(0);
-            var key = new Guid("3C036DE7-3AD0-4C9E-9216-EE6D6AC21CB3"); // MF_MT_MPEG_SEQUENCE_HEADER
             // A zero blob size is turned into null so callers cannot mistake an empty header for a
             // real one.
-            return t.GetBlobSize(key) > 0 ? t.GetBlob(key) : null;
+            return t.GetBlobSize(MFInterop.MF_MT_MPEG_SEQUENCE_HEADER) > 0 ? t.GetBlob(MFInterop.MF_MT_MPEG_SEQUENCE_HEADER) : null;
         }
         catch { return null; }
     }
