@@ -18,16 +18,15 @@ public static class SesSecici
         // A null or blank id from RentaZaMu lands here and counts as no match, so a device is then
         // judged by its name alone.
         if (string.IsNullOrWhiteSpace(ad)) return false;
-        return ad.Contains("RentaZa Audio", System.StringComparison.OrdinalIgnoreCase)
-            || ad.Contains(SesCihaz.DonanimId, System.StringComparison.OrdinalIgnoreCase)
-            || ad.Contains("RentaZa Audio", System.StringComparison.OrdinalIgnoreCase);
+        return ad.Contains(SesCihaz.CihazAdi, StringComparison.OrdinalIgnoreCase)
+            || ad.Contains(SesCihaz.DonanimId, StringComparison.OrdinalIgnoreCase);
     }
 
     /// <summary>
     /// Aday listesinden çıkış dizini. Sanal tercih ise ilk sanal aday;
     /// yoksa varsayılanlardan ilki; o da yoksa ilk aday. Liste boşsa -1.
     /// </summary>
-    public static int Sec(System.Collections.Generic.IReadOnlyList<SesAdayi> adaylar,
+    public static int Sec(IReadOnlyList<SesAdayi> adaylar,
                           bool sanalTercih)
     {
         // Returns -1 before the fallback below, which would otherwise index an empty list.
