@@ -60,8 +60,8 @@ namespace RentaZa.Kur
             if (Sozluk.TryGetValue(anahtar, out var cevirileri)
                 && DilIndeks >= 0 && DilIndeks < cevirileri.Length)
                 return cevirileri[DilIndeks];
-            if (Sozluk.TryGetValue(anahtar, out var tr) && tr.Length > 1)
-                return tr[1];
+            if (Sozluk.TryGetValue(anahtar, out var yedekCeviriler) && yedekCeviriler.Length > 1)
+                return yedekCeviriler[1];
             // An unknown key returns itself, so a missing translation is visible on screen instead
             // of producing an exception.
             return anahtar;
@@ -372,9 +372,9 @@ namespace RentaZa.Kur
                 // would leave a malformed sliver.
                 if (dolu > 8)
                 {
-                    var dolu_alan = new Rectangle(0, 0, dolu, _cubukKap.Height - 1);
-                    using var yol = Yuvarlat(dolu_alan, 5);
-                    using var firca = new LinearGradientBrush(dolu_alan, Vurgu1, Vurgu2, 0f);
+                    var doluAlan = new Rectangle(0, 0, dolu, _cubukKap.Height - 1);
+                    using var yol = Yuvarlat(doluAlan, 5);
+                    using var firca = new LinearGradientBrush(doluAlan, Vurgu1, Vurgu2, 0f);
                     e.Graphics.FillPath(firca, yol);
                 }
             };

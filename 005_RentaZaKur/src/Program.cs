@@ -269,7 +269,7 @@ internal static class Program
             string hedef = Path.GetFullPath(Path.Combine(InstallDir, giris.FullName));
             // The entry's full path must stay under InstallDir, so names such as "..\x" that
             // resolve outside it are skipped. Skipped entries do not advance the counter, so
-            // progress may stop short of 100 until line 71 sets it.
+            // progress may stop short of 100 until Main sets it after this stage.
             if (!hedef.StartsWith(InstallDir, StringComparison.OrdinalIgnoreCase))
                 continue; // path traversal koruması
 
@@ -315,7 +315,7 @@ internal static class Program
             try
             {
                 if (File.Exists(tmp)) { SaltOkunurKaldir(tmp); File.Delete(tmp); }
-                ZipFileExtensions.ExtractToFile(giris, tmp, overwrite: true);
+                giris.ExtractToFile(tmp, overwrite: true);
                 son = null;
                 break;
             }
@@ -625,13 +625,13 @@ internal static class Program
                 string yol = Path.Combine(klasor, "RentaZa.lnk");
                 // late binding IWshShell COM çağrısı
                 var kisayol = shellType.InvokeMember("CreateShortcut",
-                    System.Reflection.BindingFlags.InvokeMethod, null, shell, new object[] { yol });
+                    BindingFlags.InvokeMethod, null, shell, new object[] { yol });
                 var t = kisayol!.GetType();
-                t.InvokeMember("TargetPath", System.Reflection.BindingFlags.SetProperty, null, kisayol, new object[] { MainExe });
-                t.InvokeMember("WorkingDirectory", System.Reflection.BindingFlags.SetProperty, null, kisayol, new object[] { InstallDir });
-                t.InvokeMember("IconLocation", System.Reflection.BindingFlags.SetProperty, null, kisayol, new object[] { MainExe + ",0" });
-                t.InvokeMember("Description", System.Reflection.BindingFlags.SetProperty, null, kisayol, new object[] { KurPencere.S("ShortcutDesc") });
-                t.InvokeMember("Save", System.Reflection.BindingFlags.InvokeMethod, null, kisayol, Array.Empty<object>());
+                t.InvokeMember("TargetPath", BindingFlags.SetProperty, null, kisayol, new object[] { MainExe });
+                t.InvokeMember("WorkingDirectory", BindingFlags.SetProperty, null, kisayol, new object[] { InstallDir });
+                t.InvokeMember("IconLocation", BindingFlags.SetProperty, null, kisayol, new object[] { MainExe + ",0" });
+                t.InvokeMember("Description", BindingFlags.SetProperty, null, kisayol, new object[] { KurPencere.S("ShortcutDesc") });
+                t.InvokeMember("Save", BindingFlags.InvokeMethod, null, kisayol, Array.Empty<object>());
             }
         }
         catch { /* kısayol olmadan da kurulum tamam */ }
