@@ -71,9 +71,9 @@ public sealed class ClipboardHost : IDisposable
         }, applied, ann.Kind == "text" && eager is { Length: > 0 } ? "t:" + Ozet(eager) : null));
     }
 
-    private void Sirala(Action is_)
+    private void Sirala(Action islem)
     {
-        try { _isler.Add(is_); } catch (InvalidOperationException) { }
+        try { _isler.Add(islem); } catch (InvalidOperationException) { }
     }
 
     // Yazdıktan sonra panonun yeni imzası alınır ki kendi yazımımız yakalama sayılmasın. Metnin imzası
@@ -95,7 +95,7 @@ public sealed class ClipboardHost : IDisposable
         {
             try
             {
-                if (_isler.TryTake(out var is_, 500)) { is_(); continue; }
+                if (_isler.TryTake(out var islem, 500)) { islem(); continue; }
                 Yokla();
             }
             catch (InvalidOperationException) when (_isler.IsAddingCompleted) { break; }
