@@ -453,8 +453,7 @@ public sealed class AgentClient
         }
 
         // The plain password, not a hash, is handed on to the session for end-to-end encryption.
-        var rawPwForE2E = msg.Password ?? string.Empty;
-        await AcceptSessionAsync(conn, sid, msg.FromName, rawPwForE2E, srpM2: null, ct);
+        await AcceptSessionAsync(conn, sid, msg.FromName, msg.Password ?? string.Empty, srpM2: null, ct);
     }
 
     private async Task HandleSrpConnectStartAsync(
@@ -549,11 +548,10 @@ public sealed class AgentClient
             // goes on to the session.
             if (server.VerifyClientEvidenceMessage(m1))
             {
-                var m2    = server.CalculateServerEvidenceMessage();
+                var m2 = server.CalculateServerEvidenceMessage();
                 // M2 is returned to the viewer so it can check that the agent holds the same
                 // verifier.
-                var usedPw = pending.SlotPasswords[proof.SlotId];
-                await AcceptSessionAsync(conn, sid, pending.FromName, usedPw,
+                await AcceptSessionAsync(conn, sid, pending.FromName, pending.SlotPasswords[proof.SlotId],
                     SrpParams.ToBase64(m2), ct);
                 Console.WriteLine($"SRP ile bağlantı kabul edildi: {pending.FromName} (oturum {sid}, slot {proof.SlotId})");
                 return;

@@ -567,8 +567,8 @@ namespace RentaZa.Agent.Transfer
                            Gelen, Color.FromArgb(45, 122, 246), 45f))
                 using (var yol = YuvarlakYol(rozet, 10))
                     g.FillPath(a, yol);
-                using (var oklarFont = new Font("Segoe UI Emoji", 12f))
-                    g.DrawString("📁", oklarFont, Brushes.White,
+                using (var simgeFont = new Font("Segoe UI Emoji", 12f))
+                    g.DrawString("📁", simgeFont, Brushes.White,
                         new RectangleF(rozet.X, rozet.Y + 3, rozet.Width, rozet.Height),
                         new StringFormat { Alignment = StringAlignment.Center });
 
