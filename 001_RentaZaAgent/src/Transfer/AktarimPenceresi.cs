@@ -45,8 +45,8 @@ namespace RentaZa.Agent.Transfer
             public long SonBayt;
             public double HizBps;
             /// <summary>
-            /// Eased fill ratio in 0..1 that the flow timer moves toward Aktarilan/Toplam; set to 1
-            /// on success so the card shows full at once.
+            /// Eased fill ratio in 0..1 that the flow timer moves toward Aktarilan/Toplam while the
+            /// transfer runs; a finished card draws an empty ring and does not read it.
             /// </summary>
             public double CizilenOran;
         }
@@ -411,9 +411,9 @@ namespace RentaZa.Agent.Transfer
                 s.Bitti = true;
                 s.Basarili = basarili;
                 s.SonucMetni = mesaj ?? AjanDil.T(basarili ? "Ft_Done" : "Ft_Failed");
-                // Only success snaps the bytes and the eased ratio to full. A failure keeps the
-                // partial count so the card can show how far it got.
-                if (basarili) { s.Aktarilan = s.Toplam; s.CizilenOran = 1; }
+                // Only success snaps the bytes to full. A failure keeps the partial count so the
+                // header's batch totals show how far it got.
+                if (basarili) s.Aktarilan = s.Toplam;
                 Calistir(() =>
                 {
                     s.Iptal.Visible = false;
